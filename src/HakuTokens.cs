@@ -79,6 +79,7 @@ namespace HakuMod.Survivors.Haku
                 3, 1f, P(0.1f), 8f)
                 + "Strike a mirror: the attack comes out of all of them. <style=cIsUtility>Interact</style> by one: you dance through every mirror, striking. It bursts inward at its end.");
             Language.Add(prefix + "MIRROR_ENTER", "Go into the mirror");
+            Language.Add(prefix + "MIRROR_GUEST_ENTER", "Step into Haku's mirror");
             Language.Add(prefix + "MIRROR_WAIT", "The mirror isn't ready yet");
             Language.Add(prefix + "DOME_ENTER", "Dance of the mirrors");
             Language.Add(prefix + "MIRROR_TRAVEL", "Pass to the marked mirror");
@@ -141,6 +142,7 @@ namespace HakuMod.Survivors.Haku
                     3, 1f, P(0.1f), 8f)
                     + "Ataca un espejo: el ataque sale por todos. <style=cIsUtility>Interactúa</style> junto a uno: danzas por todos los espejos golpeando. Al acabar revienta hacia dentro.", language);
                 Language.Add(prefix + "MIRROR_ENTER", "Entrar en el espejo", language);
+                Language.Add(prefix + "MIRROR_GUEST_ENTER", "Entrar en el espejo de Haku", language);
                 Language.Add(prefix + "MIRROR_WAIT", "El espejo aún no está listo", language);
                 Language.Add(prefix + "DOME_ENTER", "Danza de los espejos", language);
                 Language.Add(prefix + "MIRROR_TRAVEL", "Pasar al espejo marcado", language);

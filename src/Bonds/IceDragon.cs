@@ -3,7 +3,6 @@ using EntityStates;
 using EntityStates.Merc;
 using HakuMod.Modules;
 using HakuMod.Survivors.Haku.Components;
-using HakuMod.Survivors.Haku.Data;
 using KizunaMod;
 using R2API;
 using RoR2;

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using HakuMod.Modules;
 using HakuMod.Survivors.Haku.Components;
-using HakuMod.Survivors.Haku.Data;
 using KizunaMod;
 using RoR2;
 using UnityEngine;

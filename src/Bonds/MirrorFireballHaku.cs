@@ -2,7 +2,6 @@ using EntityStates;
 using EntityStates.Merc;
 using HakuMod.Modules;
 using HakuMod.Survivors.Haku.Components;
-using HakuMod.Survivors.Haku.Data;
 using KizunaMod;
 using RoR2;
 using UnityEngine;

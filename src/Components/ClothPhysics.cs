@@ -244,10 +244,9 @@ namespace HakuMod.Survivors.Haku.Components
             var legPoints = new List<KimonoFollowLegs.LegPoint>();
             foreach (var pleg in new[] { "l ", "r " })
             {
-                bool hasLeg = bones.TryGetValue(P + pleg + "thigh", out var thighBone)
+                if (!(bones.TryGetValue(P + pleg + "thigh", out var thighBone)
                     && bones.TryGetValue(P + pleg + "calf", out var calfBone)
-                    && bones.TryGetValue(P + pleg + "foot", out var footBone);
-                if (!hasLeg) continue;
+                    && bones.TryGetValue(P + pleg + "foot", out var footBone))) continue;
                 legPoints.Add(new KimonoFollowLegs.LegPoint { 
                     from = thighBone, 
                     to = calfBone, 

@@ -10,8 +10,9 @@ using UnityEngine.UI;
 namespace HakuMod.Survivors.Haku.Components
 {
     /// <summary>
-    /// Draws one on-screen pin per live mirror owned by this body, only on the owning player's
-    /// machine, and tints each pin by whether the mirror is within 40 units.
+    /// Draws one on-screen pin per live mirror owned by this body (or by owner, the Haku whose
+    /// mirror a guest is in), only on the owning player's machine, and tints each pin by whether
+    /// the mirror is within 40 units.
     /// </summary>
     public class MirrorIndicator : MonoBehaviour
     {
@@ -32,6 +33,9 @@ namespace HakuMod.Survivors.Haku.Components
         private CharacterBody body;
         private EntityStateMachine bodyMachine;
         public IceMirror aimed;
+        // Set by HakuGift for a guest: whose mirrors to pin instead of this body's own.
+        public GameObject owner;
+        public bool guest;
         private static readonly Color inReach = new Color(0.62f, 0.9f, 1f, 0.95f);
         private static readonly Color outOfReach = new Color(0.55f, 0.58f, 0.66f, 0.55f);
         private const float diamondScale = 0.36f;
@@ -67,6 +71,8 @@ namespace HakuMod.Survivors.Haku.Components
                 && body.healthComponent && body.healthComponent.alive;
         }
 
+        private GameObject Whose => owner ? owner : gameObject;
+
         private void Update()
         {
             // Loaded lazily and retried each frame until it resolves; with no prefab no pin is
@@ -79,7 +85,7 @@ namespace HakuMod.Survivors.Haku.Components
             {
                 // Mine() is checked per mirror, so after death the loop adds nothing and the sweep
                 // below clears what is left.
-                if (!mirror || mirror.Going || !Mine() || mirror.Owner != gameObject || !indicatorPrefab) continue;
+                if (!mirror || mirror.Going || !Mine() || mirror.Owner != Whose || !indicatorPrefab) continue;
                 if (!markers.TryGetValue(mirror, out Marker m))
                 {
                     GameObject obj = Instantiate(indicatorPrefab, mirror.Center, Quaternion.identity);
@@ -112,7 +118,7 @@ namespace HakuMod.Survivors.Haku.Components
             }
             gone.Clear();
             foreach (KeyValuePair<IceMirror, Marker> pair in markers)
-                if (!pair.Key || pair.Key.Going || !Mine()) gone.Add(pair.Key);
+                if (!pair.Key || pair.Key.Going || !Mine() || pair.Key.Owner != Whose) gone.Add(pair.Key);
             foreach (IceMirror mirror in gone)
             {
                 // Destroying the pin object is enough; the anchor belongs to the mirror.
@@ -341,8 +347,8 @@ namespace HakuMod.Survivors.Haku.Components
         {
             int level = Level(body);
             // Any language code starting with "es" gets the Spanish text.
-            bool spanish = Language.currentLanguageName != null && Language.currentLanguageName.StartsWith("es");
-            string description = Language.GetString("QUANENIA_HAKU_DOME_DESCRIPTION");
+            bool spanish = RoR2.Language.currentLanguageName != null && RoR2.Language.currentLanguageName.StartsWith("es");
+            string description = RoR2.Language.GetString("QUANENIA_HAKU_DOME_DESCRIPTION");
             int damage = Mathf.RoundToInt((DamageScale(body) - 1f) * 100f);
             int recharge = Mathf.RoundToInt((RechargeScale(body) - 1f) * 100f);
             string mastery = spanish

@@ -11,7 +11,7 @@ using UnityEngine.Networking;
 namespace HakuMod.Survivors.Haku.Components
 {
     [RequireComponent(typeof(ProjectileController))]
-    public class IceMirror : MonoBehaviour, IInteractable
+    public partial class IceMirror : MonoBehaviour, IInteractable
     {
         public static readonly List<IceMirror> all = new List<IceMirror>();
 

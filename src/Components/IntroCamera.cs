@@ -112,8 +112,8 @@ namespace HakuMod.Survivors.Haku.Components
         }
 
         // Hand the camera back over a blend so it comes back where the player
-        // is actually standing.
-        public void Release(float blend)
+        // is actually standing; by default as long as the intro's last swing behind her.
+        public void Release(float blend = 0.4f)
         {
             released = true;
             if (rig)

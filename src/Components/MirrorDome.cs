@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using HakuMod.Components;
 using RoR2;
 using RoR2.Projectile;
 using UnityEngine;

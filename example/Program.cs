@@ -1,0 +1,115 @@
+// The example: the host's part and no more. The stand-in loader loads the built plug-in from this
+// program's folder, a run starts on a flat stage with the local player as HakuBody, and each line of
+// standard input is one action; the program prints what the game would show.
+using System;
+using System.Globalization;
+using System.Linq;
+using Console = System.Console;
+using KizunaMod;
+using RoR2;
+using UnityEngine;
+
+static class Program
+{
+    static CharacterBody player;
+
+    static void Main()
+    {
+        GameHost.onPrint += line => Console.WriteLine($"{Time.time,6:0.00}  {line}");
+        GlobalEventManager.onServerDamageDealt += report =>
+        {
+            var tag = HakuMod.Modules.DamageMeter.tag?.Invoke(report.damageInfo);
+            GameHost.Print($"damage {Name(report.attackerBody)} -> {Name(report.victimBody)} {report.damageDealt:0.##}" + (tag != null ? $" [{tag}]" : ""));
+        };
+        GameHost.Boot(AppContext.BaseDirectory);
+        player = GameHost.StartRun("HakuBody");
+        // The player takes control once the spawn intro has played out, as in the game.
+        var body = EntityStateMachine.FindByCustomName(player.gameObject, "Body");
+        for (int i = 0; i < 500 && !body.IsInMainState(); i++) GameHost.Wait(0.02f);
+        string line;
+        while ((line = Console.ReadLine()) != null)
+        {
+            line = line.Trim();
+            if (line.Length == 0 || line.StartsWith("#")) continue;
+            try { Do(line.Split(' ', StringSplitOptions.RemoveEmptyEntries)); }
+            catch (Exception e) { Console.WriteLine($"error: {e.Message}"); }
+        }
+    }
+
+    static string Name(CharacterBody body) => body ? body.name.Replace("(Clone)", "") : "world";
+
+    static Vector3 V(string[] w, int at) => at + 2 < w.Length
+        ? new Vector3(F(w[at]), F(w[at + 1]), F(w[at + 2]))
+        : Vector3.zero;
+
+    static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);
+
+    static void Do(string[] w)
+    {
+        var input = GameHost.input;
+        switch (w[0])
+        {
+            case "primary": case "secondary": case "utility": case "special":
+            case "interact": case "jump": case "sprint":
+                Button(w[0], true);
+                GameHost.Wait(0.02f);
+                Button(w[0], false);
+                break;
+            case "hold": Button(w[1], true); break;
+            case "release": Button(w[1], false); break;
+            case "dome": Key(KeyCode.X); break;
+            case "key": Key((KeyCode)Enum.Parse(typeof(KeyCode), w[1], true)); break;
+            case "aim": input.aim = V(w, 1).normalized; break;
+            case "aimat": input.aim = (V(w, 1) - player.inputBank.aimOrigin).normalized; break;
+            case "move": input.move = new Vector3(F(w[1]), 0f, F(w[2])); break;
+            case "stop": input.move = Vector3.zero; break;
+            case "wait": GameHost.Wait(F(w[1])); break;
+            case "spawn":
+                var team = w.Length > 5 ? (TeamIndex)Enum.Parse(typeof(TeamIndex), w[5], true) : TeamIndex.Monster;
+                var name = w[1] == "enemy" ? "CommandoBody" : w[1];
+                GameHost.Print($"spawned {Name(GameHost.Spawn(name, V(w, 2), team))}");
+                break;
+            case "partner":
+                GameHost.CreatePartnerBody(w[1]);
+                Kizuna.RegisterCharacter(w[1]);
+                GameHost.Print($"spawned {Name(GameHost.Spawn(w[1], V(w, 2), TeamIndex.Player))}");
+                break;
+            case "signal":
+                Kizuna.Raise(w[1], Find(w[2]), V(w, 3));
+                break;
+            case "combo":
+                KizunaCombos.Run(w[1], player, Find(w[2]), V(w, 3));
+                break;
+            case "where":
+                GameHost.Print($"at {Name(player)} {player.corePosition}");
+                break;
+            case "quit": Environment.Exit(0); break;
+            default: GameHost.RunCommand(string.Join(" ", w)); break;
+        }
+    }
+
+    static CharacterBody Find(string bodyName) => UnityEngine.Object.FindObjectsOfType<CharacterBody>()
+        .FirstOrDefault(b => b.name.StartsWith(bodyName) && b != player);
+
+    static void Button(string button, bool down)
+    {
+        var input = GameHost.input;
+        switch (button)
+        {
+            case "primary": input.primary = down; break;
+            case "secondary": input.secondary = down; break;
+            case "utility": input.utility = down; break;
+            case "special": input.special = down; break;
+            case "interact": input.interact = down; break;
+            case "jump": input.jump = down; break;
+            case "sprint": input.sprint = down; break;
+        }
+    }
+
+    static void Key(KeyCode key)
+    {
+        Input.SetKey(key, true);
+        GameHost.Wait(0.02f);
+        Input.SetKey(key, false);
+    }
+}

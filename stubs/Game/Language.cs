@@ -1,0 +1,65 @@
+// Stand-in for RoR2.Language: a token table per language; lookups fall back to English, then to the token itself.
+using System;
+using System.Collections.Generic;
+
+namespace RoR2
+{
+    public class Language
+    {
+        private static readonly Dictionary<string, Language> languagesByName = new Dictionary<string, Language>();
+        public static readonly Language english = new Language("en", "English");
+        public static Language currentLanguage { get; private set; } = english;
+        public static string currentLanguageName => currentLanguage != null ? currentLanguage.name : "";
+        public static event Action onCurrentLanguageChanged;
+
+        public readonly string name;
+        public readonly string selfName;
+        private readonly Dictionary<string, string> stringsByToken = new Dictionary<string, string>();
+
+        static Language()
+        {
+            foreach (var (code, self) in new[] { ("es-419", "Español (Latinoamérica)"), ("es-ES", "Español (España)"), ("fr", "Français"),
+                         ("de", "Deutsch"), ("it", "Italiano"), ("pt-BR", "Português (Brasil)"), ("ru", "Русский"), ("tr", "Türkçe"),
+                         ("ja", "日本語"), ("ko", "한국어"), ("zh-CN", "简体中文") })
+                new Language(code, self);
+        }
+
+        private Language(string name, string selfName)
+        {
+            this.name = name; this.selfName = selfName;
+            languagesByName[name] = this;
+        }
+
+        public static Language FindLanguageByName(string languageName) =>
+            languageName != null && languagesByName.TryGetValue(languageName, out Language l) ? l : null;
+
+        public static void SetCurrentLanguage(string newCurrentLanguageName)
+        {
+            Language l = FindLanguageByName(newCurrentLanguageName);
+            if (l == null || l == currentLanguage) return;
+            currentLanguage = l;
+            onCurrentLanguageChanged?.Invoke();
+        }
+
+        public static string GetString(string token) => currentLanguage != null ? currentLanguage.GetLocalizedStringByToken(token) : token;
+        public static string GetStringFormatted(string token, params object[] args) =>
+            currentLanguage != null ? currentLanguage.GetLocalizedFormattedStringByToken(token, args) : token;
+
+        public string GetLocalizedStringByToken(string token)
+        {
+            if (token == null) return "";
+            if (stringsByToken.TryGetValue(token, out string s)) return s;
+            return this != english ? english.GetLocalizedStringByToken(token) : token;
+        }
+
+        public string GetLocalizedFormattedStringByToken(string token, params object[] args)
+        {
+            string format = GetLocalizedStringByToken(token);
+            try { return string.Format(format, args); }
+            catch (FormatException) { return format; }
+        }
+
+        public void SetStringByToken(string token, string localizedString) => stringsByToken[token] = localizedString;
+        public bool TokenIsRegistered(string token) => token != null && stringsByToken.ContainsKey(token);
+    }
+}

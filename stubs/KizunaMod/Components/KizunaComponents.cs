@@ -1,0 +1,41 @@
+// Stand-in for KizunaMod, the bond library (another mod): a small working replacement written from its callers.
+using System.Collections.Generic;
+using RoR2;
+using UnityEngine;
+
+namespace KizunaMod.Components
+{
+    // The named transforms a partner's body exposes during a combo (Dragon, Moon, Rasengan...).
+    // Kept as two lists so Instantiate copies them.
+    public class KizunaAnchors : MonoBehaviour
+    {
+        public List<string> names = new List<string>();
+        public List<Transform> points = new List<Transform>();
+
+        public void Set(string name, Transform point)
+        {
+            int i = names.IndexOf(name);
+            if (i >= 0) points[i] = point;
+            else { names.Add(name); points.Add(point); }
+        }
+
+        public Transform Find(string name)
+        {
+            int i = names.IndexOf(name);
+            return i >= 0 && points[i] ? points[i] : null;
+        }
+    }
+
+    // One bond thread: the giver's power helped the receiver at that time.
+    public class BondThread
+    {
+        public readonly CharacterBody giver, receiver;
+        public readonly float time;
+        public BondThread(CharacterBody giver, CharacterBody receiver, float time)
+        {
+            this.giver = giver;
+            this.receiver = receiver;
+            this.time = time;
+        }
+    }
+}

@@ -1,0 +1,328 @@
+// Stand-in for the Unity engine (UnityEngine.PhysicsModule): a flat ground at y=0 plus sphere/box/capsule colliders answered by exact geometry; rigidbodies integrate in the fixed step.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace UnityEngine
+{
+    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+    public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
+    public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
+    public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic, ContinuousSpeculative }
+    [Flags] public enum RigidbodyConstraints { None = 0, FreezePositionX = 2, FreezePositionY = 4, FreezePositionZ = 8, FreezeRotationX = 16, FreezeRotationY = 32, FreezeRotationZ = 64, FreezePosition = 14, FreezeRotation = 112, FreezeAll = 126 }
+
+    public struct RaycastHit
+    {
+        internal Collider col;
+        public Vector3 point { get; set; }
+        public Vector3 normal { get; set; }
+        public float distance { get; set; }
+        public Collider collider => col;
+        public Transform transform => col ? col.transform : null;
+        public Rigidbody rigidbody => col ? col.attachedRigidbody : null;
+    }
+
+    public class PhysicMaterial : Object
+    {
+        public float dynamicFriction = 0.6f, staticFriction = 0.6f, bounciness;
+    }
+
+    public class Collider : Component
+    {
+        public bool enabled { get; set; } = true;
+        public bool isTrigger { get; set; }
+        public PhysicMaterial sharedMaterial { get; set; }
+        public PhysicMaterial material { get => sharedMaterial; set => sharedMaterial = value; }
+        public float contactOffset { get; set; } = 0.01f;
+        [NonSerialized] internal bool isGround;
+        internal override void Attached() => Physics.colliders.Add(this);
+        internal bool Live => enabled && !destroyed && go != null && go.activeInHierarchy;
+        internal virtual bool HasShape => true;
+        internal virtual bool Closest(Vector3 p, out Vector3 q) { q = p; return false; }
+        internal virtual Bounds WorldBounds() => new Bounds(transform.position, Vector3.zero);
+        public Rigidbody attachedRigidbody => go.GetComponentsInParent<Rigidbody>(true).FirstOrDefault();
+        public Bounds bounds => WorldBounds();
+        public Vector3 ClosestPoint(Vector3 position) => Closest(position, out var q) ? position : q;
+        public Vector3 ClosestPointOnBounds(Vector3 position) => bounds.ClosestPoint(position);
+        public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance) => Physics.Cast(this, ray.origin, ray.direction, 0, maxDistance, out hitInfo);
+        internal static float MaxAbs(Vector3 v) => Math.Max(Math.Abs(v.x), Math.Max(Math.Abs(v.y), Math.Abs(v.z)));
+        internal static Bounds BoundsOf(Transform t, Vector3 center, Vector3 size)
+        {
+            var b = new Bounds(t.TransformPoint(center), Vector3.zero);
+            for (int i = 0; i < 8; i++)
+                b.Encapsulate(t.TransformPoint(center + Vector3.Scale(size * 0.5f, new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1))));
+            return b;
+        }
+    }
+
+    public class SphereCollider : Collider
+    {
+        public Vector3 center { get; set; }
+        public float radius { get; set; } = 0.5f;
+        float WorldRadius => radius * MaxAbs(transform.lossyScale);
+        internal override bool Closest(Vector3 p, out Vector3 q)
+        {
+            var c = transform.TransformPoint(center);
+            float r = WorldRadius, m = (p - c).magnitude;
+            if (m <= r) { q = p; return true; }
+            q = c + (p - c) / m * r;
+            return false;
+        }
+        internal override Bounds WorldBounds() => new Bounds(transform.TransformPoint(center), Vector3.one * (2 * WorldRadius));
+    }
+
+    public class BoxCollider : Collider
+    {
+        public Vector3 center { get; set; }
+        public Vector3 size { get; set; } = Vector3.one;
+        internal override bool Closest(Vector3 p, out Vector3 q) => ClosestInBox(transform, center, size, p, out q);
+        internal static bool ClosestInBox(Transform t, Vector3 center, Vector3 size, Vector3 p, out Vector3 q)
+        {
+            var l = t.InverseTransformPoint(p);
+            var mn = center - size * 0.5f; var mx = center + size * 0.5f;
+            var c = Vector3.Max(mn, Vector3.Min(mx, l));
+            if (c.Equals(l)) { q = p; return true; }
+            q = t.TransformPoint(c);
+            return false;
+        }
+        internal override Bounds WorldBounds() => BoundsOf(transform, center, size);
+    }
+
+    public class CapsuleCollider : Collider
+    {
+        public Vector3 center { get; set; }
+        public float radius { get; set; } = 0.5f;
+        public float height { get; set; } = 2f;
+        public int direction { get; set; } = 1;
+        void Segment(out Vector3 a, out Vector3 b, out float r)
+        {
+            var s = transform.lossyScale; s = new Vector3(Math.Abs(s.x), Math.Abs(s.y), Math.Abs(s.z));
+            var axis = direction == 0 ? Vector3.right : direction == 2 ? Vector3.forward : Vector3.up;
+            float sa = s[direction], rs = direction == 0 ? Math.Max(s.y, s.z) : direction == 2 ? Math.Max(s.x, s.y) : Math.Max(s.x, s.z);
+            r = radius * rs;
+            float half = Math.Max(0, height * sa * 0.5f - r);
+            var c = transform.TransformPoint(center); var ax = transform.rotation * axis;
+            a = c - ax * half; b = c + ax * half;
+        }
+        internal override bool Closest(Vector3 p, out Vector3 q)
+        {
+            Segment(out var a, out var b, out float r);
+            var ab = b - a; float den = ab.sqrMagnitude;
+            var s = den < 1e-12f ? a : a + ab * Mathf.Clamp01(Vector3.Dot(p - a, ab) / den);
+            float m = (p - s).magnitude;
+            if (m <= r) { q = p; return true; }
+            q = s + (p - s) / m * r;
+            return false;
+        }
+        internal override Bounds WorldBounds()
+        {
+            Segment(out var a, out var b, out float r);
+            var bd = new Bounds(a, Vector3.one * 2 * r); bd.Encapsulate(new Bounds(b, Vector3.one * 2 * r)); return bd;
+        }
+    }
+
+    public class MeshCollider : Collider
+    {
+        public Mesh sharedMesh { get; set; }
+        public bool convex { get; set; }
+        internal override bool HasShape => isGround || sharedMesh != null && sharedMesh.vertexCount > 0;
+        internal override bool Closest(Vector3 p, out Vector3 q)
+        {
+            if (isGround) { q = p.y <= 0 ? p : new Vector3(p.x, 0, p.z); return p.y <= 0; }
+            var b = sharedMesh.bounds;
+            return BoxCollider.ClosestInBox(transform, b.center, b.size, p, out q);
+        }
+        internal override Bounds WorldBounds() => isGround ? new Bounds(Vector3.zero, new Vector3(float.PositiveInfinity, 0, float.PositiveInfinity)) : sharedMesh ? BoundsOf(transform, sharedMesh.bounds.center, sharedMesh.bounds.size) : base.WorldBounds();
+    }
+
+    public sealed class Rigidbody : Component
+    {
+        public Vector3 velocity { get; set; }
+        public Vector3 angularVelocity { get; set; }
+        public bool isKinematic { get; set; }
+        public bool useGravity { get; set; } = true;
+        public float mass { get; set; } = 1f;
+        public float drag { get; set; }
+        public float angularDrag { get; set; } = 0.05f;
+        public bool detectCollisions { get; set; } = true;
+        public RigidbodyInterpolation interpolation { get; set; }
+        public CollisionDetectionMode collisionDetectionMode { get; set; }
+        public RigidbodyConstraints constraints { get; set; }
+        public bool freezeRotation { get => (constraints & RigidbodyConstraints.FreezeRotation) == RigidbodyConstraints.FreezeRotation; set => constraints = value ? constraints | RigidbodyConstraints.FreezeRotation : constraints & ~RigidbodyConstraints.FreezeRotation; }
+        public Vector3 centerOfMass { get; set; }
+        public Vector3 worldCenterOfMass => transform.TransformPoint(centerOfMass);
+        public Vector3 position { get => transform.position; set => transform.position = value; }
+        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
+        internal override void Attached() => Physics.bodies.Add(this);
+        public void MovePosition(Vector3 p) => position = p;
+        public void MoveRotation(Quaternion q) => rotation = q;
+        static Vector3 Delta(Vector3 f, ForceMode mode, float mass)
+            => mode == ForceMode.Force ? f / mass * Time.fixedDeltaTime : mode == ForceMode.Acceleration ? f * Time.fixedDeltaTime : mode == ForceMode.Impulse ? f / mass : f;
+        public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force) => velocity += Delta(force, mode, mass);
+        public void AddForce(float x, float y, float z, ForceMode mode = ForceMode.Force) => AddForce(new Vector3(x, y, z), mode);
+        public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force) => angularVelocity += Delta(torque, mode, mass);
+        public void AddExplosionForce(float force, Vector3 position, float radius, float upwardsModifier = 0, ForceMode mode = ForceMode.Force)
+        {
+            var d = worldCenterOfMass - (position - Vector3.up * upwardsModifier);
+            float m = d.magnitude;
+            if (radius > 0 && m > radius) return;
+            AddForce(d.normalized * force * (radius > 0 ? 1 - m / radius : 1), mode);
+        }
+        public void Sleep() { velocity = Vector3.zero; angularVelocity = Vector3.zero; }
+        public void WakeUp() { }
+        public bool IsSleeping() => false;
+
+        internal void Step(float dt)
+        {
+            var v = velocity;
+            if (useGravity) v += Physics.gravity * dt;
+            if (drag > 0) v *= Mathf.Clamp01(1 - drag * dt);
+            var c = constraints;
+            if ((c & RigidbodyConstraints.FreezePositionX) != 0) v.x = 0;
+            if ((c & RigidbodyConstraints.FreezePositionY) != 0) v.y = 0;
+            if ((c & RigidbodyConstraints.FreezePositionZ) != 0) v.z = 0;
+            var p = position + v * dt;
+            var w = angularVelocity;
+            if (angularDrag > 0) w *= Mathf.Clamp01(1 - angularDrag * dt);
+            angularVelocity = w;
+            if (w.sqrMagnitude > 1e-12f && (c & RigidbodyConstraints.FreezeRotation) != RigidbodyConstraints.FreezeRotation)
+                rotation = Quaternion.AngleAxis(w.magnitude * dt * Mathf.Rad2Deg, w) * rotation;
+            position = p;
+            if (detectCollisions && !Physics.GetIgnoreLayerCollision(go.layer, Physics.groundLayer))
+            {
+                float low = p.y;
+                foreach (var col in go.GetComponentsInChildren<Collider>())
+                    if (col.Live && !col.isTrigger && col.HasShape) low = Math.Min(low, col.bounds.min.y);
+                if (low < 0) { position = p + Vector3.up * -low; if (v.y < 0) v.y = 0; }
+            }
+            velocity = v;
+        }
+    }
+
+    public static class Physics
+    {
+        internal static readonly List<Collider> colliders = new List<Collider>();
+        internal static readonly List<Rigidbody> bodies = new List<Rigidbody>();
+        static readonly HashSet<long> ignoredPairs = new HashSet<long>();
+        static readonly HashSet<int> ignoredLayers = new HashSet<int>();
+        public const int IgnoreRaycastLayer = 4, DefaultRaycastLayers = -5, AllLayers = -1;
+        public static Vector3 gravity { get; set; } = new Vector3(0, -9.81f, 0);
+        public static bool queriesHitTriggers { get; set; } = true;
+        public static bool autoSyncTransforms { get; set; }
+        static int groundLayerValue = 11;
+        static MeshCollider groundCollider;
+        public static int groundLayer { get => groundLayerValue; set { groundLayerValue = value; if (groundCollider) groundCollider.gameObject.layer = value; } }
+        static void EnsureGround()
+        {
+            if (groundCollider) return;
+            var g = new GameObject("Ground") { layer = groundLayerValue };
+            g.dontDestroy = true;
+            groundCollider = g.AddComponent<MeshCollider>();
+            groundCollider.isGround = true;
+        }
+
+        public static void SyncTransforms() { }
+        public static void IgnoreCollision(Collider a, Collider b, bool ignore = true) { long k = PairKey(a.GetInstanceID(), b.GetInstanceID()); if (ignore) ignoredPairs.Add(k); else ignoredPairs.Remove(k); }
+        public static bool GetIgnoreCollision(Collider a, Collider b) => ignoredPairs.Contains(PairKey(a.GetInstanceID(), b.GetInstanceID()));
+        public static void IgnoreLayerCollision(int a, int b, bool ignore = true) { int k = Math.Min(a, b) * 32 + Math.Max(a, b); if (ignore) ignoredLayers.Add(k); else ignoredLayers.Remove(k); }
+        public static bool GetIgnoreLayerCollision(int a, int b) => ignoredLayers.Contains(Math.Min(a, b) * 32 + Math.Max(a, b));
+        static long PairKey(int a, int b) => ((long)Math.Min(a, b) << 32) ^ (uint)Math.Max(a, b);
+
+        internal static void Simulate(float dt)
+        {
+            bodies.RemoveAll(b => b.destroyed);
+            colliders.RemoveAll(c => c.destroyed);
+            foreach (var b in bodies.ToArray()) if (!b.destroyed && !b.isKinematic && b.go.activeInHierarchy) b.Step(dt);
+        }
+
+        static IEnumerable<Collider> Candidates(int mask, QueryTriggerInteraction q)
+        {
+            EnsureGround();
+            bool triggers = q == QueryTriggerInteraction.Collide || q == QueryTriggerInteraction.UseGlobal && queriesHitTriggers;
+            foreach (var c in colliders.ToArray())
+                if (c.Live && c.HasShape && ((mask >> c.go.layer) & 1) != 0 && (triggers || !c.isTrigger)) yield return c;
+        }
+
+        internal static bool Cast(Collider c, Vector3 origin, Vector3 dir, float radius, float maxDistance, out RaycastHit hit)
+        {
+            hit = default;
+            dir = dir.normalized;
+            if (dir == Vector3.zero) return false;
+            if (c.isGround)
+            {
+                if (origin.y - radius < 0 || dir.y >= 0) return false;
+                float tg = (origin.y - radius) / -dir.y;
+                if (tg > maxDistance) return false;
+                hit = new RaycastHit { col = c, point = origin + dir * tg - Vector3.up * radius, normal = Vector3.up, distance = tg };
+                return true;
+            }
+            float t = 0;
+            for (int i = 0; i < 256; i++)
+            {
+                var p = origin + dir * t;
+                bool inside = c.Closest(p, out var q);
+                float d = inside ? 0 : (q - p).magnitude - radius;
+                if (i == 0 && d <= 0) return false;
+                if (d < 1e-4f)
+                {
+                    hit = new RaycastHit { col = c, point = q, normal = (p - q).sqrMagnitude > 1e-12f ? (p - q).normalized : -dir, distance = t };
+                    return true;
+                }
+                if (Vector3.Dot(q - p, dir) <= 0) return false;
+                t += d;
+                if (t > maxDistance) return false;
+            }
+            return false;
+        }
+        static RaycastHit[] CastAll(Vector3 origin, Vector3 dir, float radius, float maxDistance, int mask, QueryTriggerInteraction q)
+        {
+            var list = new List<RaycastHit>();
+            foreach (var c in Candidates(mask, q)) if (Cast(c, origin, dir, radius, maxDistance, out var h)) list.Add(h);
+            return list.OrderBy(h => h.distance).ToArray();
+        }
+        static bool CastFirst(Vector3 origin, Vector3 dir, float radius, float maxDistance, int mask, QueryTriggerInteraction q, out RaycastHit hit)
+        {
+            var all = CastAll(origin, dir, radius, maxDistance, mask, q);
+            hit = all.Length > 0 ? all[0] : default;
+            return all.Length > 0;
+        }
+
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => CastFirst(origin, direction, 0, maxDistance, layerMask, queryTriggerInteraction, out hitInfo);
+        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => CastFirst(origin, direction, 0, maxDistance, layerMask, queryTriggerInteraction, out _);
+        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => CastFirst(ray.origin, ray.direction, 0, maxDistance, layerMask, queryTriggerInteraction, out hitInfo);
+        public static bool Raycast(Ray ray, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => CastFirst(ray.origin, ray.direction, 0, maxDistance, layerMask, queryTriggerInteraction, out _);
+        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => CastAll(origin, direction, 0, maxDistance, layerMask, queryTriggerInteraction);
+        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => CastAll(ray.origin, ray.direction, 0, maxDistance, layerMask, queryTriggerInteraction);
+        public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => Fill(CastAll(ray.origin, ray.direction, 0, maxDistance, layerMask, queryTriggerInteraction), results);
+        public static bool Linecast(Vector3 start, Vector3 end, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => Linecast(start, end, out _, layerMask, queryTriggerInteraction);
+        public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => CastFirst(start, end - start, 0, (end - start).magnitude, layerMask, queryTriggerInteraction, out hitInfo);
+        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => CastFirst(origin, direction, radius, maxDistance, layerMask, queryTriggerInteraction, out hitInfo);
+        public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => CastFirst(ray.origin, ray.direction, radius, maxDistance, layerMask, queryTriggerInteraction, out hitInfo);
+        public static bool SphereCast(Ray ray, float radius, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => CastFirst(ray.origin, ray.direction, radius, maxDistance, layerMask, queryTriggerInteraction, out _);
+        public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => CastAll(origin, direction, radius, maxDistance, layerMask, queryTriggerInteraction);
+        public static RaycastHit[] SphereCastAll(Ray ray, float radius, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => CastAll(ray.origin, ray.direction, radius, maxDistance, layerMask, queryTriggerInteraction);
+        public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => Fill(CastAll(origin, direction, radius, maxDistance, layerMask, queryTriggerInteraction), results);
+        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => Candidates(layerMask, queryTriggerInteraction).Where(c => c.Closest(position, out var q) || (q - position).sqrMagnitude <= radius * radius).ToArray();
+        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => Fill(OverlapSphere(position, radius, layerMask, queryTriggerInteraction), results);
+        public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => OverlapSphere(position, radius, layerMask, queryTriggerInteraction).Length > 0;
+        static int Fill<T>(T[] all, T[] results) { int n = Math.Min(all.Length, results.Length); Array.Copy(all, results, n); return n; }
+    }
+}
