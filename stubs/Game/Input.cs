@@ -1,6 +1,7 @@
 // Stand-in for RoR2's input and users (InputBankTest, PlayerCharacterMasterController, LocalUser, LocalUserManager,
 // NetworkUser, UserProfile) and interaction (Interactor, InteractionDriver, IInteractable): the local player's buttons
-// (GameHost.input) reach the body's input bank each fixed step; the nearest available interactable is the current one.
+// (GameHost.input) reach the body's input bank each fixed step; the current interactable is the usable one (not disabled) whose
+// trigger collider the aim ray meets first, else the nearest within reach of the aim origin; interacting needs it available.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -192,22 +193,44 @@ namespace RoR2
     {
         public float maxInteractionDistance = 3f;
 
-        public GameObject FindBestInteractableObject(Vector3 position, float reach)
+        // As the game does: the first interactable trigger along the aim ray, else the best one whose collider
+        // lies within the overlap radius; a collider stands for its EntityLocator's entity.
+        public GameObject FindBestInteractableObject(Ray raycastRay, float maxRaycastDistance, Vector3 overlapPosition, float overlapRadius)
         {
+            int mask = LayerIndex.pickups.mask;
+            foreach (RaycastHit hit in Physics.RaycastAll(raycastRay, maxRaycastDistance, mask, QueryTriggerInteraction.Collide))
+            {
+                GameObject entity = EntityOf(hit.collider, out IInteractable interactable);
+                if (entity && !interactable.ShouldIgnoreSpherecastForInteractibility(this)) return entity;
+            }
             GameObject best = null;
             int bestPriority = int.MinValue;
             float bestDistance = float.MaxValue;
-            foreach (MonoBehaviour behaviour in UnityEngine.Object.FindObjectsOfType<MonoBehaviour>())
+            foreach (Collider collider in Physics.OverlapSphere(overlapPosition, overlapRadius, mask, QueryTriggerInteraction.Collide))
             {
-                if (!(behaviour is IInteractable interactable) || !behaviour || !behaviour.isActiveAndEnabled) continue;
-                if (behaviour.gameObject == gameObject) continue;
-                float distance = Vector3.Distance(position, behaviour.transform.position);
-                if (distance > reach || interactable.GetInteractability(this) != Interactability.Available) continue;
+                GameObject entity = EntityOf(collider, out IInteractable interactable);
+                if (!entity) continue;
+                float distance = Vector3.Distance(overlapPosition, collider.transform.position);
                 int priority = interactable.GetInteractablePriority(this);
                 if (priority < bestPriority || (priority == bestPriority && distance >= bestDistance)) continue;
-                best = behaviour.gameObject; bestPriority = priority; bestDistance = distance;
+                best = entity; bestPriority = priority; bestDistance = distance;
             }
             return best;
+        }
+
+        private GameObject EntityOf(Collider collider, out IInteractable interactable)
+        {
+            interactable = null;
+            EntityLocator locator = collider.GetComponent<EntityLocator>();
+            GameObject entity = locator && locator.entity ? locator.entity : collider.gameObject;
+            if (entity == gameObject) return null;
+            foreach (MonoBehaviour behaviour in entity.GetComponents<MonoBehaviour>())
+                if (behaviour is IInteractable found && behaviour.isActiveAndEnabled)
+                {
+                    interactable = found;
+                    return found.GetInteractability(this) != Interactability.Disabled ? entity : null;
+                }
+            return null;
         }
 
         public void AttemptInteraction(GameObject interactableObject)
@@ -241,8 +264,8 @@ namespace RoR2
         public GameObject FindBestInteractableObject()
         {
             if (!interactor) return null;
-            Vector3 from = characterBody ? characterBody.corePosition : transform.position;
-            return interactor.FindBestInteractableObject(from, interactor.maxInteractionDistance);
+            Ray aim = inputBank ? inputBank.GetAimRay() : new Ray(characterBody ? characterBody.corePosition : transform.position, transform.forward);
+            return interactor.FindBestInteractableObject(aim, interactor.maxInteractionDistance, aim.origin, interactor.maxInteractionDistance);
         }
 
         private void FixedUpdate()
