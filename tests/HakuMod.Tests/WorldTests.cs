@@ -1,0 +1,218 @@
+using System.Linq;
+using EntityStates.FalseSonBoss;
+using HakuMod.Survivors.Haku.Components;
+using KizunaMod;
+using RoR2;
+using RoR2.UI;
+using TMPro;
+using UnityEngine;
+using Xunit;
+
+namespace HakuMod.Tests
+{
+    // Jobs 13-19: the intro, the AI master, achievements, the HUD, voice and sound, cloth and pose, death.
+    public class WorldTests
+    {
+        static readonly Vector3 Down = new Vector3(0f, -0.45f, 1f).normalized;
+
+        static CharacterModel Model(CharacterBody body) => body.modelLocator.modelTransform.GetComponent<CharacterModel>();
+
+        static GameObject Display() => SurvivorCatalog.allSurvivorDefs.Single(s => s.bodyPrefab && s.bodyPrefab.name == "HakuBody").displayPrefab;
+
+        static int Count(string start) => Game.Lines.Count(l => l.StartsWith(start));
+
+        static void Mirrors(int n)
+        {
+            GameHost.input.aim = Down;
+            for (int i = 0; i < n; i++) { Game.Utility(); GameHost.Wait(0.6f); }
+        }
+
+        // Job 13: hidden, invincible and filmed until the skip point; move input ends it from 1.65 s on.
+        [Fact]
+        public void TheIntroPlaysOnSpawnAndInputSkipsItFromItsSkipPoint()
+        {
+            var haku = Game.Start();
+            GameHost.input.move = Vector3.forward;
+            Assert.Equal("HakuIntro", Game.State(haku));
+            Assert.True(Model(haku).invisibilityCount > 0);
+            Assert.True(haku.HasBuff(RoR2Content.Buffs.HiddenInvincibility));
+            GameHost.Wait(0.1f);
+            var rig = CameraRigController.readOnlyInstancesList.Single();
+            Assert.True(rig.hasOverride);
+
+            GameHost.Wait(1.45f);
+            Assert.Equal("HakuIntro", Game.State(haku));
+            Assert.True(Game.Saw("sound Play_Haku_Intro_0"));
+            GameHost.Wait(0.2f);
+            Assert.Equal("HakuMain", Game.State(haku));
+            Assert.Equal(0, Model(haku).invisibilityCount);
+            Assert.False(haku.HasBuff(RoR2Content.Buffs.HiddenInvincibility));
+            Assert.False(rig.hasOverride);
+        }
+
+        // Job 14: an AI Haku on the player's team fights an enemy with its skills.
+        [Fact]
+        public void TheAiMasterFightsWithItsSkills()
+        {
+            Game.Ready();
+            var foe = Game.Enemy(new Vector3(0f, 0f, 30f));
+            foe.baseMaxHealth = 100000f;
+            foe.RecalculateStats();
+            foe.healthComponent.health = foe.healthComponent.fullHealth;
+            var ai = GameHost.Spawn("HakuMonsterMaster", new Vector3(0f, 0f, 12f), TeamIndex.Player);
+            GameHost.Wait(14f);
+            var sources = Game.Hits.Where(h => h.attackerBody == ai && h.victimBody == foe)
+                .Select(h => h.damageInfo.damageType.damageSource).ToList();
+            Assert.Contains(DamageSource.Primary, sources);
+            Assert.Contains(DamageSource.Secondary, sources);
+            Assert.Contains(DamageSource.Special, sources);
+        }
+
+        // Job 15: only a Monsoon win as Haku grants the masked skin; the False Son's death, seen as Haku, the kimono.
+        [Fact]
+        public void AchievementsGrantTheirSkins()
+        {
+            Game.Start(difficulty: DifficultyIndex.Normal);
+            GameHost.WinRun();
+            GameHost.Wait(0.1f);
+            Assert.False(Game.Saw("unlock Skins.Quanenia.Haku.Mastery"));
+            Game.Start(difficulty: DifficultyIndex.Hard);
+            GameHost.WinRun();
+            GameHost.Wait(0.1f);
+            Assert.True(Game.Saw("unlock Skins.Quanenia.Haku.Mastery"));
+
+            foreach (string body in new[] { "CommandoBody", "HakuBody" })
+            {
+                Game.Start(body);
+                var falseSon = Game.Enemy(new Vector3(0f, 0f, 20f));
+                EntityStateMachine.FindByCustomName(falseSon.gameObject, "Body").SetNextState(new SkyJumpDeathState());
+                GameHost.Wait(0.1f);
+                Assert.Equal(body == "HakuBody", Game.Saw("unlock Skins.Quanenia.Haku.FalseSon"));
+            }
+        }
+
+        // Job 16: the dome slot counts mirrors, each mirror gets a pin, and inside one the prompt explains.
+        [Fact]
+        public void TheHudCountsMirrorsPinsThemAndPromptsInside()
+        {
+            var haku = Game.Ready();
+            foreach (float y in new[] { -0.1f, -0.45f })
+            {
+                GameHost.input.aim = new Vector3(0f, y, 1f).normalized;
+                Game.Utility();
+                GameHost.Wait(0.6f);
+            }
+            var hud = HUD.readOnlyInstanceList.Single();
+            var count = hud.GetComponentsInChildren<TextMeshProUGUI>(true)
+                .Single(t => t.name == "CooldownText" && t.transform.parent.name == "HakuDomeSlot");
+            Assert.True(count.transform.parent.gameObject.activeInHierarchy);
+            Assert.Equal("2/3", count.text);
+            Assert.Equal(2, Object.FindObjectsOfType<PositionIndicator>().Count(p => p.targetTransform && p.targetTransform.name == "HakuMirrorMark"));
+
+            Game.Interact();
+            GameHost.input.aim = Vector3.back;
+            GameHost.Wait(0.2f);
+            Assert.Equal("InMirror", Game.State(haku));
+            var context = hud.contextManager;
+            string exit = "<style=cKeyBinding>Space</style> " + Language.GetString("QUANENIA_HAKU_MIRROR_EXIT");
+            Assert.Equal(Language.GetString("QUANENIA_HAKU_MIRROR_AIM") + "   " + exit, context.descriptionTMP.text);
+            Assert.Equal("", context.glyphTMP.text);
+            GameHost.input.aim = Vector3.forward;
+            GameHost.Wait(0.1f);
+            Assert.Equal(Language.GetString("QUANENIA_HAKU_MIRROR_TRAVEL") + "   " + exit, context.descriptionTMP.text);
+            Assert.NotEqual("", context.glyphTMP.text);
+        }
+
+        // Job 16: needle points, the skill list entry, the stage report by tag, hit stop; none of it for another body.
+        [Fact]
+        public void TheHudShowsNeedlesTheMeterReportsTheStageAndHitsStop()
+        {
+            Game.Start("CommandoBody");
+            GameHost.Wait(0.1f);
+            var hud = HUD.readOnlyInstanceList.Single();
+            Assert.DoesNotContain(hud.GetComponentsInChildren<Transform>(), t => t.name == "HakuDomeSlot" || t.name == "PipHud");
+
+            var entry = KizunaSkillList.Entries("HakuBody").Single();
+            Assert.Equal("QUANENIA_HAKU_DOME_NAME", entry.nameToken);
+            Assert.Equal("X", entry.keyLabel);
+
+            var haku = Game.Ready();
+            var animator = haku.modelLocator.modelTransform.GetComponent<Animator>();
+            Game.Enemy(new Vector3(0f, 0f, 8f));
+            GameHost.input.primary = true;
+            for (int i = 0; i < 50 && Game.Hits.Count == 0; i++) GameHost.Wait(0.02f);
+            GameHost.input.primary = false;
+            Assert.Equal(0f, animator.speed);
+            GameHost.Wait(0.5f);
+            Assert.Equal(1f, animator.speed);
+
+            hud = HUD.readOnlyInstanceList.Single();
+            var points = hud.GetComponentsInChildren<TextMeshProUGUI>().Single(t => t.name == "Points");
+            Assert.Equal(IceNeedles.Count(haku).ToString(), points.text);
+            Assert.Equal("1", points.text);
+
+            new GameObject("Stage").AddComponent<Stage>();
+            GameHost.Wait(0.02f);
+            var report = Game.Lines.Single(l => l.Contains("[Haku] stage"));
+            Assert.Contains("ice needles 1", report);
+            Assert.Contains("untagged", report);
+        }
+
+        // Job 17: hurt (once per 4 s), skill lines, dome ready, the lobby line, one death line; sounds by name.
+        [Fact]
+        public void TheVoiceSpeaksAndSoundsPlayByName()
+        {
+            var haku = Game.Ready();
+            for (int i = 0; i < 2; i++)
+            {
+                haku.healthComponent.TakeDamage(new DamageInfo { damage = 40f, position = haku.corePosition, procCoefficient = 0f });
+                GameHost.Wait(0.1f);
+            }
+            Assert.Equal(1, Count("sound Play_Haku_Hurt_"));
+
+            Game.Secondary();
+            GameHost.Wait(1f);
+            Assert.True(Game.Saw("sound Play_Haku_Sensatsu_0"));
+            Assert.True(Game.Saw("sound Play_HakuSfx_WaterRise_"));
+            Game.Special();
+            GameHost.Wait(1f);
+            Assert.True(Game.Saw("sound Play_Haku_Swallows_0"));
+
+            Mirrors(3);
+            GameHost.Wait(0.2f);
+            Assert.Equal(1, Count("sound Play_Haku_DomeReady_0"));
+
+            var display = Object.Instantiate(Display());
+            GameHost.Wait(0.3f);
+            Assert.True(Game.Saw("sound Play_Haku_Lobby_"));
+            Object.Destroy(display);
+
+            haku.healthComponent.Suicide();
+            GameHost.Wait(1f);
+            Assert.Equal(1, Count("sound Play_Haku_Death_0"));
+        }
+
+        // Job 18: swaying cloth on the model and the display.
+        [Fact]
+        public void ClothSwaysOnTheModelAndTheDisplay()
+        {
+            var haku = Game.Start();
+            var display = Display();
+            Assert.Equal(15, haku.modelLocator.modelTransform.GetComponentsInChildren<DynamicBone>(true).Length);
+            Assert.Equal(15, display.GetComponentsInChildren<DynamicBone>(true).Length);
+        }
+
+        // Job 19: death enters the Commando death state and the model goes limp.
+        [Fact]
+        public void DeathEntersTheDeathStateAndRagdolls()
+        {
+            var haku = Game.Ready();
+            var ragdoll = haku.modelLocator.modelTransform.GetComponent<RagdollController>();
+            Assert.NotEmpty(ragdoll.bones);
+            haku.healthComponent.Suicide();
+            GameHost.Wait(0.1f);
+            Assert.Equal("DeathState", Game.State(haku));
+            Assert.All(ragdoll.bones, b => Assert.False(b.GetComponent<Rigidbody>().isKinematic));
+        }
+    }
+}
