@@ -1,6 +1,6 @@
 // Stand-in for RoR2's input and users (InputBankTest, PlayerCharacterMasterController, LocalUser, LocalUserManager,
 // NetworkUser, UserProfile) and interaction (Interactor, InteractionDriver, IInteractable): the local player's buttons
-// (GameHost.input) reach the body's input bank each fixed step; the nearest available interactable is the current one.
+// (GameHost.input) reach the body's input bank each fixed step; the nearest available interactable (its position or a trigger standing for it) is the current one.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -202,6 +202,10 @@ namespace RoR2
                 if (!(behaviour is IInteractable interactable) || !behaviour || !behaviour.isActiveAndEnabled) continue;
                 if (behaviour.gameObject == gameObject) continue;
                 float distance = Vector3.Distance(position, behaviour.transform.position);
+                // a trigger whose EntityLocator names the object stands for it, as in the game
+                foreach (EntityLocator locator in behaviour.GetComponentsInChildren<EntityLocator>())
+                    if (locator.entity == behaviour.gameObject && locator.GetComponent<Collider>() is Collider c)
+                        distance = Mathf.Min(distance, Vector3.Distance(position, c.ClosestPoint(position)));
                 if (distance > reach || interactable.GetInteractability(this) != Interactability.Available) continue;
                 int priority = interactable.GetInteractablePriority(this);
                 if (priority < bestPriority || (priority == bestPriority && distance >= bestDistance)) continue;
