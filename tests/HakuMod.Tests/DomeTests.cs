@@ -1,0 +1,215 @@
+using System.Linq;
+using HakuMod.Survivors.Haku;
+using HakuMod.Survivors.Haku.Components;
+using RoR2;
+using RoR2.UI;
+using TMPro;
+using UnityEngine;
+using Xunit;
+
+namespace HakuMod.Tests
+{
+    // Jobs 7-10: Tsubame Fubuki, the dome (raise, hold, burst, reflect, dance) and its mastery.
+    public class DomeTests
+    {
+        static CharacterBody Haku()
+        {
+            var p = Game.Ready();
+            p.baseCrit = 0f;                 // no 1% crit doubling a hit
+            p.RecalculateStats();
+            return p;
+        }
+
+        static CharacterBody Foe(Vector3 at, float health = 5000f)
+        {
+            var e = Game.Enemy(at);
+            e.baseMaxHealth = health;
+            e.RecalculateStats();
+            return e;
+        }
+
+        static void AimAt(CharacterBody p, Vector3 point) => GameHost.input.aim = (point - p.inputBank.aimOrigin).normalized;
+
+        // Places mirrors with the utility, waiting for its stock to recharge.
+        static void Mirrors(CharacterBody p, params Vector3[] at)
+        {
+            foreach (var point in at)
+            {
+                while (p.skillLocator.utility.stock == 0) GameHost.Wait(0.1f);
+                AimAt(p, point);
+                Game.Utility();
+                GameHost.Wait(0.3f);
+            }
+        }
+
+        static readonly Vector3[] three = { new Vector3(4, 0, 6), new Vector3(-4, 0, 6), new Vector3(0, 0, 3) };
+
+        static MirrorDome Raise(CharacterBody p, Vector3 at, params Vector3[] mirrors)
+        {
+            Mirrors(p, mirrors);
+            AimAt(p, at);
+            Game.Key(KeyCode.X);
+            GameHost.Wait(0.1f);
+            return MirrorDome.Of(p.gameObject);
+        }
+
+        static float[] Damage(CharacterBody victim, string tag) =>
+            Game.On(victim).Where(h => Game.Tag(h) == tag).Select(h => h.damageDealt).ToArray();
+
+        static string HudText(string name)
+        {
+            var slot = HUD.readOnlyInstanceList.Last().GetComponentsInChildren<Transform>(true).First(t => t.name == "HakuDomeSlot");
+            return slot.GetComponentsInChildren<TextMeshProUGUI>(true).First(t => t.name == name).text;
+        }
+
+        static void Hit(CharacterBody attacker, CharacterBody victim, float damage) =>
+            victim.healthComponent.TakeDamage(new DamageInfo { attacker = attacker.gameObject, damage = damage, position = victim.corePosition });
+
+        [Fact]
+        public void TsubameFubukiSendsEightSwallowsAtOneTargetAndOnlyVisualsWithoutOne()
+        {
+            var p = Haku();
+            Game.Special();
+            GameHost.Wait(1f);
+            Assert.Contains("state HakuBody(Clone) Swallows TsubameFubuki", Game.Lines);
+            Assert.Empty(Game.Hits);
+
+            var e = Foe(new Vector3(0, 0, 12));
+            GameHost.Wait(9f);
+            AimAt(p, e.corePosition);
+            Game.Special();
+            GameHost.Wait(1.5f);
+            Assert.Equal(Enumerable.Repeat(2.5f * 12f, 8), Game.On(e).Select(h => h.damageDealt));
+        }
+
+        [Fact]
+        public void TheDomeKeyGathersThreeMirrorsIntoADomeThatHoldsAndBursts()
+        {
+            var p = Haku();
+            var e = Foe(new Vector3(0, 0, 10));
+            var dome = Raise(p, e.corePosition, three);
+            Assert.NotNull(dome);
+            Assert.Empty(IceMirror.Of(p.gameObject));
+            Assert.True(e.HasBuff(HakuBuffs.chillBuff));
+
+            TeleportHelper.TeleportBody(e, new Vector3(0, 0, 40));
+            GameHost.Wait(0.1f);
+            Assert.InRange(Vector3.Distance(e.corePosition, dome.transform.position), 0f, 17f);
+
+            GameHost.Wait(7.6f);
+            Assert.True(e.HasBuff(HakuBuffs.chillBuff));
+            Assert.Empty(Damage(e, "Dome"));
+            GameHost.Wait(1.2f);
+            Assert.Equal(Enumerable.Repeat(0.4f * 12f, 24), Damage(e, "Dome"));
+        }
+
+        [Fact]
+        public void TwoMirrorsRaiseNothingAndSixMakeAnElevenSecondDomeWithBonus()
+        {
+            var p = Haku();
+            var e = Foe(new Vector3(0, 0, 10));
+            Mirrors(p, three.Take(2).ToArray());
+            GameHost.Wait(0.1f);
+            Assert.Equal("2/3", HudText("CooldownText"));
+            Game.Key(KeyCode.X);
+            GameHost.Wait(0.1f);
+            Assert.Null(MirrorDome.Of(p.gameObject));
+            Assert.Equal(2, IceMirror.Of(p.gameObject).Count());
+
+            var dome = Raise(p, e.corePosition, new Vector3(0, 0, 3), new Vector3(6, 0, 2), new Vector3(-6, 0, 2), new Vector3(0, 0, -4));
+            Assert.Equal(1.3f, dome.Bonus, 3);
+            GameHost.Wait(10.6f);
+            Assert.Empty(Damage(e, "Dome"));
+            GameHost.Wait(0.8f);
+            Assert.Equal(24, Damage(e, "Dome").Count(d => Mathf.Approximately(d, 0.4f * 1.3f * 12f)));
+
+            Game.Start("CommandoBody");
+            GameHost.Wait(0.1f);
+            Assert.DoesNotContain(HUD.readOnlyInstanceList.Last().GetComponentsInChildren<Transform>(true), t => t.name == "HakuDomeSlot" && t.gameObject.activeInHierarchy);
+        }
+
+        [Fact]
+        public void StrikingTheDomeReflectsOnlyWhileItHoldsSomeone()
+        {
+            var p = Haku();
+            var dome = Raise(p, new Vector3(0, 0, 12), three);
+            var glass = dome.slots[0].center;            // the far floor mirror, straight ahead
+            AimAt(p, glass);
+            Game.Primary();
+            GameHost.Wait(0.6f);
+            Assert.Empty(Game.Hits);
+
+            var e = Foe(new Vector3(3, 0, 12));
+            GameHost.Wait(0.1f);
+            AimAt(p, glass);
+            Game.Primary();
+            GameHost.Wait(0.8f);
+            Assert.Equal(Enumerable.Repeat(1.56f * 0.1f * 12f, 24), Damage(e, "Dome"), new Near());
+            Assert.Equal(24, Game.On(e).Count);
+
+            Game.Special();                               // the swallows, spent as one 20x return
+            GameHost.Wait(1.2f);
+            Assert.Equal(24, Game.On(e).Count(h => Game.Tag(h) == "Dome" && Mathf.Approximately(h.damageDealt, 2f * 12f)));
+            Assert.Equal(48, Game.On(e).Count);
+        }
+
+        [Fact]
+        public void InteractingWithTheDomeDancesThenLocksOut()
+        {
+            var p = Haku();
+            var e = Foe(new Vector3(0, 0, 12));
+            var dome = Raise(p, e.corePosition, three);
+            AimAt(p, dome.slots[6].center);               // the floor mirror just behind her
+            Game.Interact();
+            GameHost.Wait(0.04f);
+            Assert.Equal("MirrorDance", Game.State(p));
+            GameHost.Wait(2.8f);
+            Assert.Equal(Enumerable.Repeat(0.3f * 12f, 48), Damage(e, "Dome"), new Near());
+            Assert.Contains("state HakuBody(Clone) Body ExitMirror", Game.Lines);
+            Assert.True(p.HasBuff(HakuBuffs.lockoutBuff));
+
+            GameHost.Wait(0.5f);
+            Game.Interact();
+            GameHost.Wait(0.1f);
+            Assert.NotEqual("MirrorDance", Game.State(p));
+            Assert.Equal(48, Damage(e, "Dome").Length);
+        }
+
+        [Fact]
+        public void DomeMasteryLevelsFromDamageAndRaisesIt()
+        {
+            var p = Haku();
+            var e = Foe(new Vector3(0, 0, 10), 100000f);
+            Hit(p, e, 2500f);                             // 5% of it is 125, level 0's cost
+            GameHost.Wait(0.1f);
+            Assert.Equal(12f * 1.04f, p.damage, 3);
+            Assert.Equal("  Lv1", DomeMastery.HudSuffix(p));
+            Assert.Equal("X  Lv1", HudText("SkillKeyText"));
+        }
+
+        [Fact]
+        public void DomeMasteryCountsDamageUpToFullHealthNotSelfHarmAndStopsAtForty()
+        {
+            var p = Haku();
+            var small = Foe(new Vector3(0, 0, 10), 3000f);
+            Hit(p, small, 1e6f);                          // counts as 3000: 150, one level and 25 over
+            p.healthComponent.TakeDamage(new DamageInfo { attacker = p.gameObject, damage = 50f, position = p.corePosition });
+            GameHost.Wait(0.1f);
+            Assert.Equal(1, DomeMastery.Level(p));
+            Assert.Equal(25f, DomeMastery.Of(p).experience, 3);
+
+            var big = Foe(new Vector3(0, 0, -10), 1e8f);
+            Hit(p, big, 1e7f);                            // far past the 63500 that 40 levels cost
+            GameHost.Wait(0.1f);
+            Assert.Equal(40, DomeMastery.Level(p));
+            Assert.Equal(12f * 2.6f, p.damage, 3);
+            Assert.Equal(1f / 1.5f, DomeController.SkillOf(p).cooldownScale, 3);
+        }
+
+        class Near : System.Collections.Generic.IEqualityComparer<float>
+        {
+            public bool Equals(float a, float b) => Mathf.Abs(a - b) < 1e-3f;
+            public int GetHashCode(float f) => 0;
+        }
+    }
+}
