@@ -151,6 +151,10 @@ namespace HakuMod.Tests
             GameHost.Wait(1.2f);
             Assert.Equal(24, Game.On(e).Count(h => Game.Tag(h) == "Dome" && Mathf.Approximately(h.damageDealt, 2f * 12f)));
             Assert.Equal(48, Game.On(e).Count);
+
+            Game.Secondary();                             // Sensatsu: its blast, and a 4x return
+            GameHost.Wait(1.2f);
+            Assert.Equal(24, Game.On(e).Skip(48).Count(h => Game.Tag(h) == "Dome" && Mathf.Approximately(h.damageDealt, 0.4f * 12f)));
         }
 
         [Fact]
