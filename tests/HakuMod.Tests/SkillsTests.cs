@@ -3,6 +3,7 @@ using System.Linq;
 using HakuMod.Survivors.Haku;
 using HakuMod.Survivors.Haku.Components;
 using HakuMod.Survivors.Haku.SkillStates;
+using R2API;
 using RoR2;
 using UnityEngine;
 using Xunit;
@@ -12,6 +13,15 @@ namespace HakuMod.Tests
     // Jobs 2, 3, 4, 11, 12: the senbon, the dive kick, Sensatsu, the ice needles and chill, the wall run.
     public class SkillsTests
     {
+        // Past the intro, with no crits, so every hit is its plain coefficient.
+        static CharacterBody Ready()
+        {
+            var haku = Game.Ready();
+            haku.baseCrit = 0f;
+            haku.RecalculateStats();
+            return haku;
+        }
+
         static int Needles(CharacterBody haku) => haku.GetBuffCount(HakuBuffs.needleBuff);
 
         static void Place(CharacterBody body, Vector3 at)
@@ -21,18 +31,18 @@ namespace HakuMod.Tests
         }
 
         // A world wall (layer 11) whose near face is at z = 0.8, facing the player's spawn.
-        static void Wall()
+        static void Wall(float height = 30f)
         {
             var wall = new GameObject("Wall") { layer = 11 };
-            wall.transform.position = new Vector3(0f, 15f, 1.3f);
-            wall.transform.localScale = new Vector3(10f, 30f, 1f);
+            wall.transform.position = new Vector3(0f, height / 2f, 10.8f);
+            wall.transform.localScale = new Vector3(10f, height, 20f);
             wall.AddComponent<BoxCollider>();
         }
 
         [Fact]
         public void SenbonThrowsThreeBulletsSteppedAndEarnsOneNeedle()
         {
-            var haku = Game.Ready();
+            var haku = Ready();
             var enemy = Game.Enemy(new Vector3(0f, 0f, 8f));
             var machine = EntityStateMachine.FindByCustomName(haku.gameObject, "Weapon");
             var model = haku.modelLocator.modelTransform.GetComponent<ChildLocator>();
@@ -67,7 +77,7 @@ namespace HakuMod.Tests
         [Fact]
         public void DiveKickBlastsEnemiesBelowForThreeAndAThird()
         {
-            var haku = Game.Ready();
+            var haku = Ready();
             var enemies = new[] { new Vector3(0f, 0f, 4f), new Vector3(2f, 0f, 3f), new Vector3(-2f, 0f, 3f) }.Select(p => Game.Enemy(p)).ToList();
             GameHost.Wait(0.6f);
             GameHost.input.aim = new Vector3(0f, -1f, 1f).normalized;
@@ -83,13 +93,18 @@ namespace HakuMod.Tests
             Assert.Equal("HakuMain", Game.State(haku));
         }
 
+        // The dive needs the aim 35° down, comes once per airtime, and its fall (even after the 2.5 s cap) does no damage.
         [Fact]
-        public void OneDivePerAirtimeAndNoFallDamageAfterIt()
+        public void OneDivePerAirtimeAimedDownAndNoFallDamageAfterIt()
         {
-            var haku = Game.Ready();
+            var haku = Ready();
             Place(haku, new Vector3(0f, 150f, 0f));
-            GameHost.input.aim = new Vector3(0f, -1f, 1f).normalized;
+            GameHost.input.aim = new Vector3(0f, -0.5f, 1f).normalized;
             GameHost.Wait(0.1f);
+            Game.Primary();
+            GameHost.Wait(0.5f);
+            Assert.Equal("HakuMain", Game.State(haku));
+            GameHost.input.aim = new Vector3(0f, -1f, 1f).normalized;
             Game.Primary();
             GameHost.Wait(0.02f);
             Assert.Equal("DiveKick", Game.State(haku));
@@ -103,6 +118,14 @@ namespace HakuMod.Tests
             Assert.True(haku.characterMotor.isGrounded);
             Assert.Empty(Game.On(haku));
 
+            // Landing gives the dive back.
+            Game.Jump();
+            GameHost.Wait(0.2f);
+            Game.Primary();
+            GameHost.Wait(0.02f);
+            Assert.Equal("DiveKick", Game.State(haku));
+            GameHost.Wait(1.5f);
+
             // Without a dive, the same fall hurts.
             Place(haku, new Vector3(0f, 150f, 0f));
             GameHost.Wait(4f);
@@ -113,7 +136,7 @@ namespace HakuMod.Tests
         [Fact]
         public void SensatsuBlastsAndCashesTheNeedlesAsWaves()
         {
-            var haku = Game.Ready();
+            var haku = Ready();
             var enemy = Game.Enemy(new Vector3(0f, 0f, 8f));
             IceNeedles.Add(haku, 10);
             Game.Secondary();
@@ -127,10 +150,12 @@ namespace HakuMod.Tests
             Assert.Equal(1, Needles(haku));
         }
 
+        // Without needles: no cut and no waves.
         [Fact]
         public void SensatsuCutsTheOtherCooldownsOnlyWhileHoldingNeedles()
         {
-            var haku = Game.Ready();
+            var haku = Ready();
+            Game.Enemy(new Vector3(0f, 0f, 8f));
             var special = haku.skillLocator.special;
             foreach (bool holding in new[] { false, true })
             {
@@ -141,13 +166,14 @@ namespace HakuMod.Tests
                 Game.Secondary();
                 Assert.Equal(holding ? 1.02f : 0.02f, before - special.cooldownRemaining, 2);
                 GameHost.Wait(7f);
+                Assert.Equal(holding, Game.Hits.Any(h => Game.Tag(h) == "Ice needles"));
             }
         }
 
         [Fact]
         public void NeedlesHoldWhileStillMeltAfterMovingAndChillSlows()
         {
-            var haku = Game.Ready();
+            var haku = Ready();
             var enemy = Game.Enemy(new Vector3(0f, 0f, 8f));
             GameHost.Wait(0.6f);
             float speed = enemy.moveSpeed;
@@ -167,22 +193,34 @@ namespace HakuMod.Tests
             Assert.Equal(0, Needles(haku));
         }
 
+        // An item proc (no skill source) and a damage-over-time tick neither chill nor earn; a self hit earns no needle.
         [Fact]
-        public void OnlySkillHitsChill()
+        public void OnlyDirectSkillHitsChillAndEarn()
         {
-            var haku = Game.Ready();
+            var haku = Ready();
             var enemy = Game.Enemy(new Vector3(0f, 0f, 8f));
-            enemy.healthComponent.TakeDamage(new DamageInfo { attacker = haku.gameObject, damage = 1f, position = enemy.corePosition, procCoefficient = 1f });
+            void Hit(CharacterBody victim, DamageTypeCombo type)
+            {
+                var info = new DamageInfo { attacker = haku.gameObject, damage = 1f, position = victim.corePosition, procCoefficient = 1f, damageType = type };
+                info.AddModdedDamageType(HakuDamage.needle);
+                victim.healthComponent.TakeDamage(info);
+            }
+            Hit(enemy, new DamageTypeCombo { damageType = DamageType.Generic });
             Assert.False(enemy.HasBuff(HakuBuffs.chillBuff));
-            enemy.healthComponent.TakeDamage(new DamageInfo { attacker = haku.gameObject, damage = 1f, position = enemy.corePosition, damageType = new DamageTypeCombo { damageSource = DamageSource.Utility } });
+            Assert.Equal(1, Needles(haku));
+            Hit(enemy, new DamageTypeCombo { damageType = DamageType.DoT, damageSource = DamageSource.Primary });
+            Hit(haku, new DamageTypeCombo { damageSource = DamageSource.Primary });
+            Assert.False(enemy.HasBuff(HakuBuffs.chillBuff));
+            Assert.Equal(1, Needles(haku));
+            Hit(enemy, new DamageTypeCombo { damageSource = DamageSource.Utility });
             Assert.True(enemy.HasBuff(HakuBuffs.chillBuff));
-            Assert.Equal(0, Needles(haku));
+            Assert.Equal(2, Needles(haku));
         }
 
         [Fact]
         public void HeldJumpClingsToAWallAndPushingInRunsUpIt()
         {
-            var haku = Game.Ready();
+            var haku = Ready();
             Wall();
             GameHost.input.jump = true;
             GameHost.Wait(0.5f);
@@ -197,10 +235,35 @@ namespace HakuMod.Tests
             Assert.Equal(1.25f * sprint, haku.characterMotor.velocity.y, 1);
         }
 
+        // An air jump against a wall is kept, letting go of jump lets her fall, and topping a wall lifts her onto it.
+        [Fact]
+        public void AnAirJumpAtAWallIsKeptAndTheClimbTopsTheWall()
+        {
+            var haku = Ready();
+            Wall(4f);
+            Game.Jump();
+            GameHost.Wait(0.1f);
+            Game.Jump();
+            Assert.Equal(1, haku.characterMotor.jumpCount);
+            GameHost.input.jump = true;
+            GameHost.Wait(0.5f);
+            GameHost.input.jump = false;
+            GameHost.Wait(1f);
+            Assert.True(haku.characterMotor.isGrounded);
+            Assert.True(haku.transform.position.y < 1f);
+
+            Game.Jump();
+            GameHost.input.jump = true;
+            GameHost.input.move = Vector3.forward;
+            GameHost.Wait(2f);
+            Assert.True(haku.characterMotor.isGrounded);
+            Assert.True(haku.footPosition.y > 3.9f && haku.transform.position.z > 1f);
+        }
+
         [Fact]
         public void SprintIsHeldBackWhileAttackingOffAim()
         {
-            var haku = Game.Ready();
+            var haku = Ready();
             GameHost.input.sprint = true;
             GameHost.input.primary = true;
             GameHost.input.move = Vector3.right;
