@@ -47,12 +47,12 @@ namespace KizunaMod
         private static readonly string[] table =
         {
             "IceDragon | domeRadius 10, impactRadius 10, impactDamage 4, needleWaves 4, needleDamage 1.2, finalRadius 14, finalDamage 8 | freeze 1, impact 1.6, needles 1.9, burst 3",
-            "ThousandReflections | mirrorCount 12, ringRadius 6, needleWaves 6, needleGap 0.15 | close 1, needles 1.3, burst 2.8",
+            "ThousandReflections | mirrorCount 12, ringRadius 6 | burst 2.8",
             "IceSong | echo 0.8, echoGap 0.15, echoRadius 3, echoDamage 0.8 | song 2.2, implode 2.6, burst 3",
             "MirrorFireball | mirrorCount 6, bounce 0.6, bounceGap 0.25, needleWaves 4 | close 2.5, needles 2.7, burst 3.7",
             "MirrorAmaterasu | mirrorCount 9, lowCount 5, highHeight 6, beam 1.2, beamGap 0.15, finalDamage 7 | eye 0.8, shatter 3",
             "CrystalRasengan | towerCount 6, towerRadius 3, topHeight 12, climb 0.4, climbGap 0.15, needleWaves 5, mirrorScale 0.8 | freeze 1.6, dive 2, impact 2.6, burst 3.4",
-            "TruthReflected | mirrorCount 10, needleWaves 4 | close 1.2, needles 1.5, burst 3",
+            "TruthReflected | mirrorCount 10 | burst 3",
             "IceMoon | mirrorCount 10, pull 0.8, pullGap 0.08, pullTime 0.6, moonRadius 3, moonHeight 14, needleWaves 4 | freeze 2.2, impact 2.6, burst 3.4",
         };
 
