@@ -32,7 +32,7 @@ namespace HakuMod.Tests
         }
 
         // In through the mirror beside her, then one primary: MirrorVolley.
-        static void VolleyFromInside(CharacterBody enemy)
+        static void VolleyFromInside()
         {
             Game.Interact();
             GameHost.Wait(1f);
@@ -50,7 +50,7 @@ namespace HakuMod.Tests
             Kizuna.Raise("Zabuza.ChilledCut", zabuza, Vector3.forward * 5);
             Kizuna.Raise("Zabuza.ChilledCut", zabuza, Vector3.forward * 5);
             Assert.Equal(1, IceNeedles.Count(haku));
-            GameHost.Wait(1f);
+            GameHost.Wait(1.02f); // a step past the second: summed float steps may fall short of exactly 1 s
             Kizuna.Raise("Zabuza.ChilledCut", zabuza, Vector3.forward * 5);
             Assert.Equal(2, IceNeedles.Count(haku));
         }
@@ -97,7 +97,7 @@ namespace HakuMod.Tests
             var mirror = Mirror(haku, new Vector3(0, 0, 2));
             var enemy = Game.Enemy(new Vector3(0, 0, 14));
             Kizuna.Raise("SasukeMangekyou.Amaterasu", sasuke, mirror.Center);
-            VolleyFromInside(enemy);
+            VolleyFromInside();
             Assert.Contains(Game.On(enemy), h => By(h, haku) && (h.damageInfo.damageType.damageType & DamageType.DoT) != 0);
         }
 
@@ -105,7 +105,7 @@ namespace HakuMod.Tests
         public void SusanooBlowIsReflectedByHerDome()
         {
             var haku = Game.Ready();
-            var sasuke = Partner("SasukeRinnegan" + "Body", new Vector3(3, 0, 0));
+            var sasuke = Partner("SasukeRinneganBody", new Vector3(3, 0, 0));
             for (int i = 0; i < 3; i++) Mirror(haku, new Vector3(-4 + 4 * i, 0, 6));
             var enemy = Game.Enemy(new Vector3(0, 0, 12));
             GameHost.input.aim = (enemy.corePosition - haku.inputBank.aimOrigin).normalized;
@@ -124,7 +124,7 @@ namespace HakuMod.Tests
         public void ChibakuDrawsThreeMirrorsIntoOrbit()
         {
             var haku = Game.Ready();
-            var sasuke = Partner("SasukeRinnegan" + "Body", new Vector3(3, 0, 0));
+            var sasuke = Partner("SasukeRinneganBody", new Vector3(3, 0, 0));
             for (int i = 0; i < 3; i++) Mirror(haku, new Vector3(-6 + 4 * i, 0, 8));
             GameHost.Wait(4f); // a fourth stock
             Mirror(haku, new Vector3(6, 0, 8));
@@ -203,7 +203,7 @@ namespace HakuMod.Tests
             orb.localPosition = Vector3.up * 2f;
             Mirror(haku, new Vector3(0, 0, 2));
             var enemy = Game.Enemy(new Vector3(0, 0, 14));
-            VolleyFromInside(enemy);
+            VolleyFromInside();
             // three icicles from the mirror and three from the orb
             Assert.Equal(6, Game.On(enemy).Count(h => By(h, haku) && DamageAPI.HasModdedDamageType(h.damageInfo, HakuDamage.mirror)));
             Assert.True(Game.Saw("log Kizuna thread NarutoSixPathsBody -> HakuBody"));
