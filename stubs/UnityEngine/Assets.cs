@@ -457,7 +457,8 @@ namespace UnityEngine
 
         public int GetLayerIndex(string layerName) => layerNames.IndexOf(layerName);
         public string GetLayerName(int layerIndex) => layerIndex >= 0 && layerIndex < layerNames.Count ? layerNames[layerIndex] : null;
-        public float GetLayerWeight(int layerIndex) => weights.TryGetValue(layerIndex, out var w) ? w : layerIndex == 0 ? 1f : 0f;
+        // the placeholder controller's layers start at full weight
+        public float GetLayerWeight(int layerIndex) => weights.TryGetValue(layerIndex, out var w) ? w : layerIndex >= 0 && layerIndex < layerNames.Count ? 1f : 0f;
         public void SetLayerWeight(int layerIndex, float weight) => weights[layerIndex] = weight;
         public bool HasState(int layerIndex, int stateID)
             => layerIndex >= 0 && layerIndex < layerNames.Count && (stateNames.Any(n => StringToHash(n) == stateID || StringToHash(layerNames[layerIndex] + "." + n) == stateID)
@@ -502,9 +503,9 @@ namespace UnityEngine
             var l = Layer(layerIndex);
             return l.next == null ? default : new AnimatorTransitionInfo { dur = l.transition, hash = StringToHash(l.next), norm = (float)((Time.timeAsDouble - l.nextStart) / l.transition) };
         }
-        static bool HasClip(string state) => state != null && state != "Empty";
-        public int GetCurrentAnimatorClipInfoCount(int layerIndex) => HasClip(Layer(layerIndex).current) ? 1 : 0;
-        public int GetNextAnimatorClipInfoCount(int layerIndex) => HasClip(Layer(layerIndex).next) ? 1 : 0;
+        // a placeholder controller holds no clips
+        public int GetCurrentAnimatorClipInfoCount(int layerIndex) => 0;
+        public int GetNextAnimatorClipInfoCount(int layerIndex) => 0;
 
         void Set(string name, object v, AnimatorControllerParameterType type)
         {
@@ -652,6 +653,9 @@ namespace UnityEngine
                             }
                             if (colon >= 0) AddComponents(t.gameObject, e.Substring(colon + 1).Split('+'));
                         }
+                    // a fourth part names the layers of the placeholder's animator controller
+                    if (parts.Length > 3 && go.GetComponent<Animator>() is Animator animator)
+                        animator.layerNames.AddRange(parts[3].Split(';').Select(l => l.Trim()).Where(l => l.Length > 0 && !animator.layerNames.Contains(l)));
                     return go;
                 case "Material": return new Material(Shader.Find("Standard")) { name = name };
                 case "Texture":

@@ -202,6 +202,22 @@ namespace HakuMod.Tests
             Assert.Equal(15, display.GetComponentsInChildren<DynamicBone>(true).Length);
         }
 
+        // Job 18: during a throw the chest and head turn toward the aim, and let go after it.
+        [Fact]
+        public void ThrowPoseTurnsTheHeadToTheAimDuringAThrow()
+        {
+            var haku = Game.Ready();
+            var model = haku.modelLocator.modelTransform;
+            var head = model.GetComponentsInChildren<Transform>().First(t => t.name.EndsWith(" head"));
+            GameHost.input.aim = new Vector3(0f, 0.6f, 1f).normalized;
+            Game.Primary();
+            GameHost.Wait(0.1f);
+            float during = Quaternion.Angle(head.rotation, model.rotation);
+            GameHost.Wait(2f);
+            Assert.True(during > 3f, $"head turned {during}");
+            Assert.True(Quaternion.Angle(head.rotation, model.rotation) < 0.5f);
+        }
+
         // Job 19: death enters the Commando death state and the model goes limp.
         [Fact]
         public void DeathEntersTheDeathStateAndRagdolls()
