@@ -75,8 +75,29 @@ static class Program
                 GameHost.Print($"spawned {Name(GameHost.Spawn(w[1], V(w, 2), TeamIndex.Player))}");
                 break;
             case "signal":
-                Kizuna.Raise(w[1], Find(w[2]), V(w, 3));
+                Kizuna.Raise(w[1], Find(w[2]), V(w, 3), w.Length > 6 ? Find(w[6]) : null);
                 break;
+            case "blast":
+                // a partner's own attack at a point, with the library's wind mark if asked
+                var by = Find(w[1]);
+                var blast = new BlastAttack { attacker = by.gameObject, teamIndex = by.teamComponent.teamIndex, position = V(w, 2), radius = 4f, baseDamage = by.damage, procCoefficient = 1f };
+                if (w.Length > 5 && w[5] == "wind") KizunaMarks.Mark(blast, KizunaMarks.wind);
+                blast.Fire();
+                break;
+            case "anchor":
+                // a partner holds out a named point (e.g. the orb)
+                var anchor = new GameObject(w[2]).transform;
+                anchor.position = V(w, 3);
+                var holder = Find(w[1]);
+                anchor.SetParent(holder.transform, true);
+                (holder.GetComponent<KizunaMod.Components.KizunaAnchors>() ?? holder.gameObject.AddComponent<KizunaMod.Components.KizunaAnchors>()).Set(w[2], anchor);
+                break;
+            case "run":
+                player = GameHost.StartRun(w[1], w.Length > 2 ? (DifficultyIndex)Enum.Parse(typeof(DifficultyIndex), w[2], true) : DifficultyIndex.Normal);
+                break;
+            case "win": GameHost.WinRun(); break;
+            case "lose": GameHost.EndRun(false); break;
+            case "stage": new GameObject("Stage").AddComponent<Stage>(); break;
             case "combo":
                 KizunaCombos.Run(w[1], player, Find(w[2]), V(w, 3));
                 break;
