@@ -43,6 +43,9 @@ namespace HakuMod.Tests
             Assert.Equal("Haku", Language.english.GetLocalizedStringByToken("QUANENIA_HAKU_NAME"));
             Assert.Equal("Makyō Hyōshō", Language.FindLanguageByName("es-419").GetLocalizedStringByToken("QUANENIA_HAKU_DOME_NAME"));
             Assert.NotEqual("QUANENIA_HAKU_DOME_NAME", Language.FindLanguageByName("es-ES").GetLocalizedStringByToken("QUANENIA_HAKU_DOME_NAME"));
+
+            var config = System.IO.File.ReadAllText(System.IO.Path.Combine(BepInEx.Paths.ConfigPath, "com.Quanenia.HakuMod.cfg"));
+            Assert.Contains("Dome key = X", config);
         }
     }
 }
