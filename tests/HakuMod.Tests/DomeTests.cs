@@ -12,14 +12,6 @@ namespace HakuMod.Tests
     // Jobs 7-10: Tsubame Fubuki, the dome (raise, hold, burst, reflect, dance) and its mastery.
     public class DomeTests
     {
-        static CharacterBody Haku()
-        {
-            var p = Game.Ready();
-            p.baseCrit = 0f;                 // no 1% crit doubling a hit
-            p.RecalculateStats();
-            return p;
-        }
-
         static CharacterBody Foe(Vector3 at, float health = 5000f)
         {
             var e = Game.Enemy(at);
@@ -68,7 +60,7 @@ namespace HakuMod.Tests
         [Fact]
         public void TsubameFubukiSendsEightSwallowsAtOneTargetAndOnlyVisualsWithoutOne()
         {
-            var p = Haku();
+            var p = Game.Ready();
             Game.Special();
             GameHost.Wait(1f);
             Assert.Contains("state HakuBody(Clone) Swallows TsubameFubuki", Game.Lines);
@@ -85,7 +77,7 @@ namespace HakuMod.Tests
         [Fact]
         public void TheDomeKeyGathersThreeMirrorsIntoADomeThatHoldsAndBursts()
         {
-            var p = Haku();
+            var p = Game.Ready();
             var e = Foe(new Vector3(0, 0, 10));
             var dome = Raise(p, e.corePosition, three);
             Assert.NotNull(dome);
@@ -106,7 +98,7 @@ namespace HakuMod.Tests
         [Fact]
         public void TwoMirrorsRaiseNothingAndSixMakeAnElevenSecondDomeWithBonus()
         {
-            var p = Haku();
+            var p = Game.Ready();
             var e = Foe(new Vector3(0, 0, 10));
             Mirrors(p, three.Take(2).ToArray());
             GameHost.Wait(0.1f);
@@ -131,7 +123,7 @@ namespace HakuMod.Tests
         [Fact]
         public void StrikingTheDomeReflectsOnlyWhileItHoldsSomeone()
         {
-            var p = Haku();
+            var p = Game.Ready();
             var dome = Raise(p, new Vector3(0, 0, 12), three);
             var glass = dome.slots[0].center;            // the far floor mirror, straight ahead
             AimAt(p, glass);
@@ -160,7 +152,7 @@ namespace HakuMod.Tests
         [Fact]
         public void InteractingWithTheDomeDancesThenLocksOut()
         {
-            var p = Haku();
+            var p = Game.Ready();
             var e = Foe(new Vector3(0, 0, 12));
             var dome = Raise(p, e.corePosition, three);
             AimAt(p, dome.slots[6].center);               // the floor mirror just behind her
@@ -182,7 +174,7 @@ namespace HakuMod.Tests
         [Fact]
         public void DomeMasteryLevelsFromDamageAndRaisesIt()
         {
-            var p = Haku();
+            var p = Game.Ready();
             var e = Foe(new Vector3(0, 0, 10), 100000f);
             Hit(p, e, 2500f);                             // 5% of it is 125, level 0's cost
             GameHost.Wait(0.1f);
@@ -194,7 +186,7 @@ namespace HakuMod.Tests
         [Fact]
         public void DomeMasteryCountsDamageUpToFullHealthNotSelfHarmAndStopsAtForty()
         {
-            var p = Haku();
+            var p = Game.Ready();
             var small = Foe(new Vector3(0, 0, 10), 3000f);
             Hit(p, small, 1e6f);                          // counts as 3000: 150, one level and 25 over
             p.healthComponent.TakeDamage(new DamageInfo { attacker = p.gameObject, damage = 50f, position = p.corePosition });

@@ -33,10 +33,13 @@ namespace HakuMod.Tests
             return player;
         }
 
-        // Past the intro, so the body is in its main state and the skills run.
+        // Past the intro, so the body is in its main state and the skills run; with no crits, so every hit
+        // is its plain coefficient.
         public static CharacterBody Ready(string body = "HakuBody", DifficultyIndex difficulty = DifficultyIndex.Normal)
         {
             var player = Start(body, difficulty);
+            player.baseCrit = 0f;
+            player.RecalculateStats();
             GameHost.Wait(4f);
             Lines.Clear();
             Hits.Clear();

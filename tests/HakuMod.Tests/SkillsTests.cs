@@ -13,15 +13,6 @@ namespace HakuMod.Tests
     // Jobs 2, 3, 4, 11, 12: the senbon, the dive kick, Sensatsu, the ice needles and chill, the wall run.
     public class SkillsTests
     {
-        // Past the intro, with no crits, so every hit is its plain coefficient.
-        static CharacterBody Ready()
-        {
-            var haku = Game.Ready();
-            haku.baseCrit = 0f;
-            haku.RecalculateStats();
-            return haku;
-        }
-
         static int Needles(CharacterBody haku) => haku.GetBuffCount(HakuBuffs.needleBuff);
 
         static void Place(CharacterBody body, Vector3 at)
@@ -42,7 +33,7 @@ namespace HakuMod.Tests
         [Fact]
         public void SenbonThrowsThreeBulletsSteppedAndEarnsOneNeedle()
         {
-            var haku = Ready();
+            var haku = Game.Ready();
             var enemy = Game.Enemy(new Vector3(0f, 0f, 8f));
             var machine = EntityStateMachine.FindByCustomName(haku.gameObject, "Weapon");
             var model = haku.modelLocator.modelTransform.GetComponent<ChildLocator>();
@@ -77,7 +68,7 @@ namespace HakuMod.Tests
         [Fact]
         public void DiveKickBlastsEnemiesBelowForThreeAndAThird()
         {
-            var haku = Ready();
+            var haku = Game.Ready();
             var enemies = new[] { new Vector3(0f, 0f, 4f), new Vector3(2f, 0f, 3f), new Vector3(-2f, 0f, 3f) }.Select(p => Game.Enemy(p)).ToList();
             GameHost.Wait(0.6f);
             GameHost.input.aim = new Vector3(0f, -1f, 1f).normalized;
@@ -97,7 +88,7 @@ namespace HakuMod.Tests
         [Fact]
         public void OneDivePerAirtimeAimedDownAndNoFallDamageAfterIt()
         {
-            var haku = Ready();
+            var haku = Game.Ready();
             Place(haku, new Vector3(0f, 150f, 0f));
             GameHost.input.aim = new Vector3(0f, -0.5f, 1f).normalized;
             GameHost.Wait(0.1f);
@@ -136,7 +127,7 @@ namespace HakuMod.Tests
         [Fact]
         public void SensatsuBlastsAndCashesTheNeedlesAsWaves()
         {
-            var haku = Ready();
+            var haku = Game.Ready();
             var enemy = Game.Enemy(new Vector3(0f, 0f, 8f));
             IceNeedles.Add(haku, 10);
             Game.Secondary();
@@ -154,7 +145,7 @@ namespace HakuMod.Tests
         [Fact]
         public void SensatsuCutsTheOtherCooldownsOnlyWhileHoldingNeedles()
         {
-            var haku = Ready();
+            var haku = Game.Ready();
             Game.Enemy(new Vector3(0f, 0f, 8f));
             var special = haku.skillLocator.special;
             foreach (bool holding in new[] { false, true })
@@ -173,7 +164,7 @@ namespace HakuMod.Tests
         [Fact]
         public void NeedlesHoldWhileStillMeltAfterMovingAndChillSlows()
         {
-            var haku = Ready();
+            var haku = Game.Ready();
             var enemy = Game.Enemy(new Vector3(0f, 0f, 8f));
             GameHost.Wait(0.6f);
             float speed = enemy.moveSpeed;
@@ -197,7 +188,7 @@ namespace HakuMod.Tests
         [Fact]
         public void OnlyDirectSkillHitsChillAndEarn()
         {
-            var haku = Ready();
+            var haku = Game.Ready();
             var enemy = Game.Enemy(new Vector3(0f, 0f, 8f));
             void Hit(CharacterBody victim, DamageTypeCombo type)
             {
@@ -220,7 +211,7 @@ namespace HakuMod.Tests
         [Fact]
         public void HeldJumpClingsToAWallAndPushingInRunsUpIt()
         {
-            var haku = Ready();
+            var haku = Game.Ready();
             Wall();
             GameHost.input.jump = true;
             GameHost.Wait(0.5f);
@@ -239,7 +230,7 @@ namespace HakuMod.Tests
         [Fact]
         public void AnAirJumpAtAWallIsKeptAndTheClimbTopsTheWall()
         {
-            var haku = Ready();
+            var haku = Game.Ready();
             Wall(4f);
             Game.Jump();
             GameHost.Wait(0.1f);
@@ -263,7 +254,7 @@ namespace HakuMod.Tests
         [Fact]
         public void SprintIsHeldBackWhileAttackingOffAim()
         {
-            var haku = Ready();
+            var haku = Game.Ready();
             GameHost.input.sprint = true;
             GameHost.input.primary = true;
             GameHost.input.move = Vector3.right;
