@@ -71,7 +71,7 @@ namespace HakuMod.Survivors.Haku.Components
                 && body.healthComponent && body.healthComponent.alive;
         }
 
-        private GameObject Whose => owner ? owner : gameObject;
+        private GameObject Whose => guest && owner ? owner : gameObject;
 
         private void Update()
         {
