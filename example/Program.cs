@@ -98,6 +98,17 @@ static class Program
             case "win": GameHost.WinRun(); break;
             case "lose": GameHost.EndRun(false); break;
             case "stage": new GameObject("Stage").AddComponent<Stage>(); break;
+            case "wall":
+                // stage geometry: a box on the world layer at a point, of a size
+                var wall = new GameObject("Wall") { layer = LayerIndex.world.intVal };
+                wall.transform.position = V(w, 1);
+                wall.AddComponent<BoxCollider>().size = V(w, 4);
+                break;
+            case "hud":
+                // the texts the player's HUD shows now
+                foreach (var text in RoR2.UI.HUD.readOnlyInstanceList.SelectMany(h => h.GetComponentsInChildren<TMPro.TextMeshProUGUI>()))
+                    if (!string.IsNullOrEmpty(text.text)) GameHost.Print($"hud {text.transform.parent.name}/{text.name}: {text.text}");
+                break;
             case "combo":
                 KizunaCombos.Run(w[1], player, Find(w[2]), V(w, 3));
                 break;
