@@ -11,7 +11,6 @@ namespace KizunaMod
     {
         // How far apart two partners may stand and still be bonded.
         public const float range = 60f;
-        private const int threadsKept = 100;
 
         public class Signal
         {
@@ -20,34 +19,24 @@ namespace KizunaMod
             public Vector3 point;
         }
 
-        private class Character
-        {
-            public Func<CharacterBody, bool> isCharged;
-            public GameObject chargeEffect;
-        }
-
-        private static readonly Dictionary<string, Character> characters = new Dictionary<string, Character>();
+        // each registered character's charge effect, shown when it starts its part
+        private static readonly Dictionary<string, GameObject> characters = new Dictionary<string, GameObject>();
         private static readonly Dictionary<(string combo, string body), Type> parts = new Dictionary<(string, string), Type>();
         private static readonly Dictionary<string, Func<CharacterBody, bool>> checks = new Dictionary<string, Func<CharacterBody, bool>>();
         private static readonly Dictionary<string, List<Action<Signal>>> handlers = new Dictionary<string, List<Action<Signal>>>();
         private static readonly Dictionary<string, Func<CharacterBody, List<Vector3>>> places = new Dictionary<string, Func<CharacterBody, List<Vector3>>>();
         private static readonly Dictionary<string, GameObject> shared = new Dictionary<string, GameObject>();
-        private static readonly List<BondThread> threads = new List<BondThread>();
 
-        public static IReadOnlyList<BondThread> Threads => threads;
-
+        // Combos are started by their callers here, so whether a body is charged is never asked.
         public static void RegisterCharacter(string bodyName, Func<CharacterBody, bool> isCharged = null, GameObject chargeEffect = null)
         {
-            characters[bodyName] = new Character { isCharged = isCharged, chargeEffect = chargeEffect };
+            characters[bodyName] = chargeEffect;
         }
 
         public static bool Registered(CharacterBody body) => body && characters.ContainsKey(NameOf(body));
 
-        public static bool Charged(CharacterBody body) =>
-            body && characters.TryGetValue(NameOf(body), out Character c) && c.isCharged != null && c.isCharged(body);
-
         internal static GameObject ChargeEffect(CharacterBody body) =>
-            characters.TryGetValue(NameOf(body), out Character c) ? c.chargeEffect : null;
+            characters.TryGetValue(NameOf(body), out GameObject effect) ? effect : null;
 
         public static void RegisterPart<T>(string comboName, string bodyName) where T : KizunaPart, new()
         {
@@ -108,8 +97,6 @@ namespace KizunaMod
         public static void Thread(CharacterBody giver, CharacterBody receiver)
         {
             if (!giver || !receiver) return;
-            threads.Add(new BondThread(giver, receiver, Time.fixedTime));
-            if (threads.Count > threadsKept) threads.RemoveAt(0);
             Debug.Log("Kizuna thread " + NameOf(giver) + " -> " + NameOf(receiver));
         }
 

@@ -33,7 +33,6 @@ namespace KizunaMod
                 Debug.LogWarning("Kizuna combo " + name + " has no value " + key);
                 return 0f;
             }
-            set => values[key] = value;
         }
 
         public float Mark(string mark) => marks.TryGetValue(mark, out float at) ? at : float.NaN;

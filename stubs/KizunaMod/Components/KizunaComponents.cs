@@ -1,6 +1,5 @@
 // Stand-in for KizunaMod, the bond library (another mod): a small working replacement written from its callers.
 using System.Collections.Generic;
-using RoR2;
 using UnityEngine;
 
 namespace KizunaMod.Components
@@ -23,19 +22,6 @@ namespace KizunaMod.Components
         {
             int i = names.IndexOf(name);
             return i >= 0 && points[i] ? points[i] : null;
-        }
-    }
-
-    // One bond thread: the giver's power helped the receiver at that time.
-    public class BondThread
-    {
-        public readonly CharacterBody giver, receiver;
-        public readonly float time;
-        public BondThread(CharacterBody giver, CharacterBody receiver, float time)
-        {
-            this.giver = giver;
-            this.receiver = receiver;
-            this.time = time;
         }
     }
 }
