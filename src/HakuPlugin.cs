@@ -23,14 +23,11 @@ namespace HakuMod
         // the bond library Haku's bond parts derive from
         public const string KizunaGUID = "com.KizunaMod";
 
-        public static HakuPlugin instance;
-
         // the folder this plugin was loaded from: the asset bundle and the soundbanks sit beside the dll
         public static string folder;
 
         private void Awake()
         {
-            instance = this;
             Log.Init(Logger);
             Modules.Config.file = Config;
             string location = Info != null && !string.IsNullOrEmpty(Info.Location) ? Info.Location : typeof(HakuPlugin).Assembly.Location;

@@ -23,13 +23,9 @@ namespace HakuMod.Modules
         internal static readonly List<NetworkSoundEventDef> networkSoundEventDefs = new List<NetworkSoundEventDef>();
         internal static readonly List<UnlockableDef> unlockableDefs = new List<UnlockableDef>();
 
-        private static bool registered;
-
         // hands the pack to the game when it collects content
         public static void Register()
         {
-            if (registered) return;
-            registered = true;
             ContentManager.collectContentPackProviders += add => add(new ContentPacks());
         }
 

@@ -22,11 +22,8 @@ namespace HakuMod.Modules
 
         public static void Init(string label, Func<CharacterBody, bool> isMine)
         {
-            if (DamageMeter.isMine == null)
-            {
-                GlobalEventManager.onServerDamageDealt += OnServerDamageDealt;
-                Stage.onServerStageBegin += OnServerStageBegin;
-            }
+            GlobalEventManager.onServerDamageDealt += OnServerDamageDealt;
+            Stage.onServerStageBegin += OnServerStageBegin;
             DamageMeter.label = label;
             DamageMeter.isMine = isMine;
         }

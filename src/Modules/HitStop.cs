@@ -12,7 +12,7 @@ namespace HakuMod.Modules
 
         public static void Init(Func<CharacterBody, bool> isMine)
         {
-            if (HitStop.isMine == null) GlobalEventManager.onServerDamageDealt += OnServerDamageDealt;
+            GlobalEventManager.onServerDamageDealt += OnServerDamageDealt;
             HitStop.isMine = isMine;
         }
 

@@ -13,7 +13,7 @@ namespace HakuMod.Modules.Characters
         public abstract string assetBundleName { get; }
         public abstract string bodyName { get; }
         public abstract string modelPrefabName { get; }
-        public virtual string masterName => bodyName.Replace("Body", "MonsterMaster");
+        public abstract string masterName { get; }
 
         public abstract BodyInfo bodyInfo { get; }
         public abstract CustomRendererInfo[] customRendererInfos { get; }
