@@ -1,19 +1,6 @@
 namespace HakuMod.Survivors.Haku.Bonds {
 
-    /// <summary>The truth reflected. The ring of mirrors rises about the target, and the burst ends it.</summary>
-    public class TruthReflectedHaku : HakuKizunaPart {
-
-        public override void OnEnter() {
-            base.OnEnter();
-            if (combo == null) return;
-            Arrive(Frame(combo["hakuSide"], -combo["standDistance"], 0f));
-            RaiseRing(-1f);
-        }
-
-        public override void FixedUpdate() {
-            base.FixedUpdate();
-            if (combo == null) return;
-            if (Passed("burst")) LastBurst(false);
-        }
+    /// <summary>The truth reflected: Haku's half plays as in the thousand reflections (the ring rises, the burst ends it).</summary>
+    public class TruthReflectedHaku : ThousandReflectionsHaku {
     }
 }
