@@ -21,16 +21,6 @@ namespace HakuMod.Tests
             return GameHost.Spawn(body, at, TeamIndex.Player);
         }
 
-        // Haku places a mirror where she aims on the ground.
-        static IceMirror Mirror(CharacterBody haku, Vector3 ground)
-        {
-            GameHost.input.aim = (ground - haku.inputBank.aimOrigin).normalized;
-            Game.Utility();
-            GameHost.Wait(0.6f);
-            GameHost.input.aim = Vector3.forward;
-            return IceMirror.Of(haku.gameObject).Last();
-        }
-
         // In through the mirror beside her, then one primary: MirrorVolley.
         static void VolleyFromInside()
         {
@@ -60,8 +50,8 @@ namespace HakuMod.Tests
         {
             var haku = Game.Ready();
             var naruto = Partner("NarutoShippudenBody", new Vector3(3, 0, 0));
-            Mirror(haku, new Vector3(0, 0, 8));
-            Mirror(haku, new Vector3(8, 0, 9)); // 7 u off: in the blast's reach, not the Rasengan's
+            Game.Mirror(haku, new Vector3(0, 0, 8));
+            Game.Mirror(haku, new Vector3(8, 0, 9)); // 7 u off: in the blast's reach, not the Rasengan's
             var enemy = Game.Enemy(new Vector3(1, 0, 9));
             Kizuna.Raise("NarutoShippuden.Rasengan", naruto, enemy.corePosition, enemy);
             GameHost.Wait(0.1f);
@@ -94,7 +84,7 @@ namespace HakuMod.Tests
         {
             var haku = Game.Ready();
             var sasuke = Partner("SasukeMangekyouBody", new Vector3(3, 0, 0));
-            var mirror = Mirror(haku, new Vector3(0, 0, 2));
+            var mirror = Game.Mirror(haku, new Vector3(0, 0, 2));
             var enemy = Game.Enemy(new Vector3(0, 0, 14));
             Kizuna.Raise("SasukeMangekyou.Amaterasu", sasuke, mirror.Center);
             VolleyFromInside();
@@ -106,9 +96,9 @@ namespace HakuMod.Tests
         {
             var haku = Game.Ready();
             var sasuke = Partner("SasukeRinneganBody", new Vector3(3, 0, 0));
-            for (int i = 0; i < 3; i++) Mirror(haku, new Vector3(-4 + 4 * i, 0, 6));
+            for (int i = 0; i < 3; i++) Game.Mirror(haku, new Vector3(-4 + 4 * i, 0, 6));
             var enemy = Game.Enemy(new Vector3(0, 0, 12));
-            GameHost.input.aim = (enemy.corePosition - haku.inputBank.aimOrigin).normalized;
+            Game.AimAt(haku, enemy.corePosition);
             Game.Key(KeyCode.X);
             GameHost.Wait(1.5f);
             var dome = MirrorDome.Of(haku.gameObject);
@@ -125,9 +115,8 @@ namespace HakuMod.Tests
         {
             var haku = Game.Ready();
             var sasuke = Partner("SasukeRinneganBody", new Vector3(3, 0, 0));
-            for (int i = 0; i < 3; i++) Mirror(haku, new Vector3(-6 + 4 * i, 0, 8));
-            GameHost.Wait(4f); // a fourth stock
-            Mirror(haku, new Vector3(6, 0, 8));
+            for (int i = 0; i < 3; i++) Game.Mirror(haku, new Vector3(-6 + 4 * i, 0, 8));
+            Game.Mirror(haku, new Vector3(6, 0, 8));
             Assert.Equal(4, IceMirror.Of(haku.gameObject).Count);
             var enemy = Game.Enemy(new Vector3(0, 0, 12));
             Kizuna.Raise("SasukeRinnegan.Chibaku", sasuke, enemy.corePosition);
@@ -168,7 +157,7 @@ namespace HakuMod.Tests
             var near = Partner("SasukeShippudenBody", new Vector3(3, 0, 0));
             var far = GameHost.Spawn("SasukeShippudenBody", new Vector3(12, 0, 0), TeamIndex.Player);
             var enemy = Game.Enemy(new Vector3(0, 0, 10));
-            haku.healthComponent.TakeDamage(new DamageInfo { attacker = enemy.gameObject, damage = 100f, position = haku.corePosition });
+            Game.Hit(enemy, haku, 100f);
             var shared = Assert.Single(Game.On(near));
             Assert.Equal(30f, shared.damageInfo.damage, 2);
             Assert.True((shared.damageInfo.damageType.damageType & DamageType.NonLethal) != 0);
@@ -176,7 +165,7 @@ namespace HakuMod.Tests
             Assert.Equal(70f, Assert.Single(Game.On(haku)).damageInfo.damage, 2);
             // nothing is shared while she cannot be hurt (in a mirror)
             haku.AddBuff(RoR2Content.Buffs.HiddenInvincibility);
-            haku.healthComponent.TakeDamage(new DamageInfo { attacker = enemy.gameObject, damage = 100f, position = haku.corePosition });
+            Game.Hit(enemy, haku, 100f);
             Assert.Single(Game.On(near));
         }
 
@@ -201,7 +190,7 @@ namespace HakuMod.Tests
             var orb = new GameObject("Orb").transform;
             orb.SetParent(sage.transform, false);
             orb.localPosition = Vector3.up * 2f;
-            Mirror(haku, new Vector3(0, 0, 2));
+            Game.Mirror(haku, new Vector3(0, 0, 2));
             var enemy = Game.Enemy(new Vector3(0, 0, 14));
             VolleyFromInside();
             // three icicles from the mirror and three from the orb
@@ -217,10 +206,7 @@ namespace HakuMod.Tests
             {
                 var haku = Game.Ready();
                 var partner = Partner("SasukeShippudenBody", new Vector3(3, 0, 0));
-                var enemy = Game.Enemy(new Vector3(0, 0, 12));
-                enemy.baseMaxHealth = 100000f;
-                enemy.RecalculateStats();
-                enemy.healthComponent.health = enemy.healthComponent.fullHealth;
+                var enemy = Game.Foe(new Vector3(0, 0, 12), 100000f);
                 Assert.Equal(1, KizunaCombos.Run(combo, haku, partner, enemy.footPosition));
                 GameHost.Wait(0.1f);
                 Assert.Equal(combo + "Haku", Game.State(haku));

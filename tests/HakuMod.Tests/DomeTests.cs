@@ -12,34 +12,12 @@ namespace HakuMod.Tests
     // Jobs 7-10: Tsubame Fubuki, the dome (raise, hold, burst, reflect, dance) and its mastery.
     public class DomeTests
     {
-        static CharacterBody Foe(Vector3 at, float health = 5000f)
-        {
-            var e = Game.Enemy(at);
-            e.baseMaxHealth = health;
-            e.RecalculateStats();
-            return e;
-        }
-
-        static void AimAt(CharacterBody p, Vector3 point) => GameHost.input.aim = (point - p.inputBank.aimOrigin).normalized;
-
-        // Places mirrors with the utility, waiting for its stock to recharge.
-        static void Mirrors(CharacterBody p, params Vector3[] at)
-        {
-            foreach (var point in at)
-            {
-                while (p.skillLocator.utility.stock == 0) GameHost.Wait(0.1f);
-                AimAt(p, point);
-                Game.Utility();
-                GameHost.Wait(0.3f);
-            }
-        }
-
         static readonly Vector3[] three = { new Vector3(4, 0, 6), new Vector3(-4, 0, 6), new Vector3(0, 0, 3) };
 
         static MirrorDome Raise(CharacterBody p, Vector3 at, params Vector3[] mirrors)
         {
-            Mirrors(p, mirrors);
-            AimAt(p, at);
+            foreach (var point in mirrors) Game.Mirror(p, point);
+            Game.AimAt(p, at);
             Game.Key(KeyCode.X);
             GameHost.Wait(0.1f);
             return MirrorDome.Of(p.gameObject);
@@ -54,9 +32,6 @@ namespace HakuMod.Tests
             return slot.GetComponentsInChildren<TextMeshProUGUI>(true).First(t => t.name == name).text;
         }
 
-        static void Hit(CharacterBody attacker, CharacterBody victim, float damage) =>
-            victim.healthComponent.TakeDamage(new DamageInfo { attacker = attacker.gameObject, damage = damage, position = victim.corePosition });
-
         [Fact]
         public void TsubameFubukiSendsEightSwallowsAtOneTargetAndOnlyVisualsWithoutOne()
         {
@@ -66,9 +41,9 @@ namespace HakuMod.Tests
             Assert.Contains("state HakuBody(Clone) Swallows TsubameFubuki", Game.Lines);
             Assert.Empty(Game.Hits);
 
-            var e = Foe(new Vector3(0, 0, 12));
+            var e = Game.Foe(new Vector3(0, 0, 12));
             GameHost.Wait(9f);
-            AimAt(p, e.corePosition);
+            Game.AimAt(p, e.corePosition);
             Game.Special();
             GameHost.Wait(1.5f);
             Assert.Equal(Enumerable.Repeat(2.5f * 12f, 8), Game.On(e).Select(h => h.damageDealt));
@@ -78,7 +53,7 @@ namespace HakuMod.Tests
         public void TheDomeKeyGathersThreeMirrorsIntoADomeThatHoldsAndBursts()
         {
             var p = Game.Ready();
-            var e = Foe(new Vector3(0, 0, 10));
+            var e = Game.Foe(new Vector3(0, 0, 10));
             var dome = Raise(p, e.corePosition, three);
             Assert.NotNull(dome);
             Assert.Empty(IceMirror.Of(p.gameObject));
@@ -99,8 +74,8 @@ namespace HakuMod.Tests
         public void TwoMirrorsRaiseNothingAndSixMakeAnElevenSecondDomeWithBonus()
         {
             var p = Game.Ready();
-            var e = Foe(new Vector3(0, 0, 10));
-            Mirrors(p, three.Take(2).ToArray());
+            var e = Game.Foe(new Vector3(0, 0, 10));
+            foreach (var point in three.Take(2)) Game.Mirror(p, point);
             GameHost.Wait(0.1f);
             Assert.Equal("2/3", HudText("CooldownText"));
             Game.Key(KeyCode.X);
@@ -126,14 +101,14 @@ namespace HakuMod.Tests
             var p = Game.Ready();
             var dome = Raise(p, new Vector3(0, 0, 12), three);
             var glass = dome.slots[0].center;            // the far floor mirror, straight ahead
-            AimAt(p, glass);
+            Game.AimAt(p, glass);
             Game.Primary();
             GameHost.Wait(0.6f);
             Assert.Empty(Game.Hits);
 
-            var e = Foe(new Vector3(3, 0, 12));
+            var e = Game.Foe(new Vector3(3, 0, 12));
             GameHost.Wait(0.1f);
-            AimAt(p, glass);
+            Game.AimAt(p, glass);
             Game.Primary();
             GameHost.Wait(0.8f);
             Assert.Equal(Enumerable.Repeat(1.56f * 0.1f * 12f, 24), Damage(e, "Dome"), new Near());
@@ -153,9 +128,9 @@ namespace HakuMod.Tests
         public void InteractingWithTheDomeDancesThenLocksOut()
         {
             var p = Game.Ready();
-            var e = Foe(new Vector3(0, 0, 12));
+            var e = Game.Foe(new Vector3(0, 0, 12));
             var dome = Raise(p, e.corePosition, three);
-            AimAt(p, dome.slots[6].center);               // the floor mirror just behind her
+            Game.AimAt(p, dome.slots[6].center);               // the floor mirror just behind her
             Game.Interact();
             GameHost.Wait(0.04f);
             Assert.Equal("MirrorDance", Game.State(p));
@@ -172,30 +147,21 @@ namespace HakuMod.Tests
         }
 
         [Fact]
-        public void DomeMasteryLevelsFromDamageAndRaisesIt()
+        public void DomeMasteryLevelsFromDamageUpToFullHealthNotSelfHarmRaisesItAndStopsAtForty()
         {
             var p = Game.Ready();
-            var e = Foe(new Vector3(0, 0, 10), 100000f);
-            Hit(p, e, 2500f);                             // 5% of it is 125, level 0's cost
-            GameHost.Wait(0.1f);
-            Assert.Equal(12f * 1.04f, p.damage, 3);
-            Assert.Equal("  Lv1", DomeMastery.HudSuffix(p));
-            Assert.Equal("X  Lv1", HudText("SkillKeyText"));
-        }
-
-        [Fact]
-        public void DomeMasteryCountsDamageUpToFullHealthNotSelfHarmAndStopsAtForty()
-        {
-            var p = Game.Ready();
-            var small = Foe(new Vector3(0, 0, 10), 3000f);
-            Hit(p, small, 1e6f);                          // counts as 3000: 150, one level and 25 over
-            p.healthComponent.TakeDamage(new DamageInfo { attacker = p.gameObject, damage = 50f, position = p.corePosition });
+            var small = Game.Foe(new Vector3(0, 0, 10), 3000f);
+            Game.Hit(p, small, 1e6f);                          // counts as 3000: 150, one level (125) and 25 over
+            Game.Hit(p, p, 50f);
             GameHost.Wait(0.1f);
             Assert.Equal(1, DomeMastery.Level(p));
             Assert.Equal(25f, DomeMastery.Of(p).experience, 3);
+            Assert.Equal(12f * 1.04f, p.damage, 3);
+            Assert.Equal("  Lv1", DomeMastery.HudSuffix(p));
+            Assert.Equal("X  Lv1", HudText("SkillKeyText"));
 
-            var big = Foe(new Vector3(0, 0, -10), 1e8f);
-            Hit(p, big, 1e7f);                            // far past the 63500 that 40 levels cost
+            var big = Game.Foe(new Vector3(0, 0, -10), 1e8f);
+            Game.Hit(p, big, 1e7f);                            // far past the 63500 that 40 levels cost
             GameHost.Wait(0.1f);
             Assert.Equal(40, DomeMastery.Level(p));
             Assert.Equal(12f * 2.6f, p.damage, 3);

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using HakuMod.Survivors.Haku.Components;
 using RoR2;
 using UnityEngine;
 using Xunit;
@@ -35,9 +36,9 @@ namespace HakuMod.Tests
 
         // Past the intro, so the body is in its main state and the skills run; with no crits, so every hit
         // is its plain coefficient.
-        public static CharacterBody Ready(string body = "HakuBody", DifficultyIndex difficulty = DifficultyIndex.Normal)
+        public static CharacterBody Ready(string body = "HakuBody")
         {
-            var player = Start(body, difficulty);
+            var player = Start(body);
             player.baseCrit = 0f;
             player.RecalculateStats();
             GameHost.Wait(4f);
@@ -46,12 +47,36 @@ namespace HakuMod.Tests
             return player;
         }
 
-        public static CharacterBody Enemy(Vector3 at, string name = "CommandoBody") => GameHost.Spawn(name, at, TeamIndex.Monster);
+        public static CharacterBody Enemy(Vector3 at) => GameHost.Spawn("CommandoBody", at, TeamIndex.Monster);
 
-        public static void Press(Action<PlayerInput, bool> button, float hold = 0.02f)
+        // An enemy with that much health, so it lives through the test.
+        public static CharacterBody Foe(Vector3 at, float health = 5000f)
+        {
+            var foe = Enemy(at);
+            foe.baseMaxHealth = health;
+            foe.RecalculateStats();
+            return foe;
+        }
+
+        public static void Hit(CharacterBody attacker, CharacterBody victim, float damage) =>
+            victim.healthComponent.TakeDamage(new DamageInfo { attacker = attacker.gameObject, damage = damage, position = victim.corePosition });
+
+        public static void AimAt(CharacterBody body, Vector3 point) => GameHost.input.aim = (point - body.inputBank.aimOrigin).normalized;
+
+        // The utility aimed at a spot on the ground, waiting for a stock first; returns the new mirror.
+        public static IceMirror Mirror(CharacterBody body, Vector3 spot)
+        {
+            for (int i = 0; i < 300 && body.skillLocator.utility.stock == 0; i++) GameHost.Wait(0.02f);
+            AimAt(body, spot);
+            Utility();
+            GameHost.Wait(0.3f);
+            return IceMirror.Of(body.gameObject).Last();
+        }
+
+        static void Press(Action<PlayerInput, bool> button)
         {
             button(GameHost.input, true);
-            GameHost.Wait(hold);
+            GameHost.Wait(0.02f);
             button(GameHost.input, false);
         }
 
@@ -62,12 +87,7 @@ namespace HakuMod.Tests
         public static void Interact() => Press((i, d) => i.interact = d);
         public static void Jump() => Press((i, d) => i.jump = d);
 
-        public static void Key(KeyCode key)
-        {
-            Input.SetKey(key, true);
-            GameHost.Wait(0.02f);
-            Input.SetKey(key, false);
-        }
+        public static void Key(KeyCode key) => Press((_, down) => Input.SetKey(key, down));
 
         public static string Tag(DamageReport r) => Modules.DamageMeter.tag?.Invoke(r.damageInfo);
 

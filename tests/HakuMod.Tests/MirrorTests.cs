@@ -13,18 +13,6 @@ namespace HakuMod.Tests
     // ally Haku's mirrors with a bonded partner as the guest, driven by haku_gift.
     public class MirrorTests
     {
-        static void AimAt(CharacterBody body, Vector3 point) => GameHost.input.aim = (point - body.inputBank.aimOrigin).normalized;
-
-        // Utility aimed at a spot on the ground, waiting for a stock first; returns the new mirror.
-        static IceMirror Place(CharacterBody body, Vector3 spot)
-        {
-            for (int i = 0; i < 300 && body.skillLocator.utility.stock == 0; i++) GameHost.Wait(0.02f);
-            AimAt(body, spot);
-            Game.Utility();
-            GameHost.Wait(0.3f);
-            return IceMirror.Of(body.gameObject).Last();
-        }
-
         // What an enemy's search finds around the body.
         static bool Targetable(CharacterBody body)
         {
@@ -76,12 +64,12 @@ namespace HakuMod.Tests
             var p = Game.Ready();
             var near = Game.Enemy(new Vector3(2, 0, 10));
             var far = Game.Enemy(new Vector3(7, 0, 10));
-            var first = Place(p, new Vector3(0, 0, 10));
-            for (int i = 1; i < 6; i++) Place(p, new Vector3(-3 * i, 0, 20));
+            var first = Game.Mirror(p, new Vector3(0, 0, 10));
+            for (int i = 1; i < 6; i++) Game.Mirror(p, new Vector3(-3 * i, 0, 20));
             Assert.Equal(6, IceMirror.Of(p.gameObject).Count);
             Assert.Empty(Game.Hits);
 
-            Place(p, new Vector3(-20, 0, 20));
+            Game.Mirror(p, new Vector3(-20, 0, 20));
             var mirrors = IceMirror.Of(p.gameObject);
             Assert.Equal(6, mirrors.Count);
             Assert.DoesNotContain(first, mirrors);
@@ -97,8 +85,8 @@ namespace HakuMod.Tests
         {
             var p = Game.Ready();
             var enemy = Game.Enemy(new Vector3(0, 0, -3));
-            var a = Place(p, new Vector3(0, 0, 4));
-            var b = Place(p, new Vector3(8, 0, 4));
+            var a = Game.Mirror(p, new Vector3(0, 0, 4));
+            var b = Game.Mirror(p, new Vector3(8, 0, 4));
             Assert.True(Targetable(p));
 
             Game.Interact();
@@ -109,7 +97,7 @@ namespace HakuMod.Tests
             Assert.True(p.HasBuff(HakuBuffs.mirrorBuff) && p.HasBuff(RoR2Content.Buffs.HiddenInvincibility));
 
             int stock = p.skillLocator.utility.stock;
-            AimAt(p, b.Center);
+            Game.AimAt(p, b.Center);
             GameHost.Wait(0.3f);
             Game.Utility();
             GameHost.Wait(0.1f);
@@ -134,9 +122,9 @@ namespace HakuMod.Tests
         public void PrimaryInsideFiresAVolleyFromEveryMirrorWithAnEnemyNear()
         {
             var p = Game.Ready();
-            Place(p, new Vector3(0, 0, 4));
-            Place(p, new Vector3(8, 0, 4));
-            Place(p, new Vector3(-25, 0, 10));
+            Game.Mirror(p, new Vector3(0, 0, 4));
+            Game.Mirror(p, new Vector3(8, 0, 4));
+            Game.Mirror(p, new Vector3(-25, 0, 10));
             var e1 = Game.Enemy(new Vector3(3, 0, 8));
             var e2 = Game.Enemy(new Vector3(10, 0, 3));
             GameHost.input.aim = Vector3.forward;
@@ -161,7 +149,7 @@ namespace HakuMod.Tests
         public void WhileLockedOutTheMirrorSaysWaitAndRefusesEntry()
         {
             var p = Game.Ready();
-            Place(p, new Vector3(0, 0, 4));
+            Game.Mirror(p, new Vector3(0, 0, 4));
             GameHost.Wait(0.1f);
             Assert.Equal(Text("MIRROR_ENTER"), Prompt());
             Game.Interact();
@@ -192,7 +180,7 @@ namespace HakuMod.Tests
             IceMirror Enter(out CharacterBody body)
             {
                 body = Game.Ready();
-                var mirror = Place(body, new Vector3(0, 0, 4));
+                var mirror = Game.Mirror(body, new Vector3(0, 0, 4));
                 Game.Interact();
                 GameHost.Wait(0.3f);
                 Assert.Equal("InMirror", Game.State(body));

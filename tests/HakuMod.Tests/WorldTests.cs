@@ -13,19 +13,11 @@ namespace HakuMod.Tests
     // Jobs 13-19: the intro, the AI master, achievements, the HUD, voice and sound, cloth and pose, death.
     public class WorldTests
     {
-        static readonly Vector3 Down = new Vector3(0f, -0.45f, 1f).normalized;
-
         static CharacterModel Model(CharacterBody body) => body.modelLocator.modelTransform.GetComponent<CharacterModel>();
 
         static GameObject Display() => SurvivorCatalog.allSurvivorDefs.Single(s => s.bodyPrefab && s.bodyPrefab.name == "HakuBody").displayPrefab;
 
         static int Count(string start) => Game.Lines.Count(l => l.StartsWith(start));
-
-        static void Mirrors(int n)
-        {
-            GameHost.input.aim = Down;
-            for (int i = 0; i < n; i++) { Game.Utility(); GameHost.Wait(0.6f); }
-        }
 
         // Job 13: hidden, invincible and filmed until the skip point; move input ends it from 1.65 s on.
         [Fact]
@@ -55,10 +47,7 @@ namespace HakuMod.Tests
         public void TheAiMasterFightsWithItsSkills()
         {
             Game.Ready();
-            var foe = Game.Enemy(new Vector3(0f, 0f, 30f));
-            foe.baseMaxHealth = 100000f;
-            foe.RecalculateStats();
-            foe.healthComponent.health = foe.healthComponent.fullHealth;
+            var foe = Game.Foe(new Vector3(0f, 0f, 30f), 100000f);
             var ai = GameHost.Spawn("HakuMonsterMaster", new Vector3(0f, 0f, 12f), TeamIndex.Player);
             GameHost.Wait(14f);
             var sources = Game.Hits.Where(h => h.attackerBody == ai && h.victimBody == foe)
@@ -96,12 +85,8 @@ namespace HakuMod.Tests
         public void TheHudCountsMirrorsPinsThemAndPromptsInside()
         {
             var haku = Game.Ready();
-            foreach (float y in new[] { -0.1f, -0.45f })
-            {
-                GameHost.input.aim = new Vector3(0f, y, 1f).normalized;
-                Game.Utility();
-                GameHost.Wait(0.6f);
-            }
+            Game.Mirror(haku, new Vector3(0f, 0f, 12f));
+            Game.Mirror(haku, new Vector3(0f, 0f, 3f));
             var hud = HUD.readOnlyInstanceList.Single();
             var count = hud.GetComponentsInChildren<TextMeshProUGUI>(true)
                 .Single(t => t.name == "CooldownText" && t.transform.parent.name == "HakuDomeSlot");
@@ -178,7 +163,7 @@ namespace HakuMod.Tests
             GameHost.Wait(1f);
             Assert.True(Game.Saw("sound Play_Haku_Swallows_0"));
 
-            Mirrors(3);
+            foreach (float x in new[] { -2f, 0f, 2f }) Game.Mirror(haku, new Vector3(x, 0f, 3f));
             GameHost.Wait(0.2f);
             Assert.Equal(1, Count("sound Play_Haku_DomeReady_0"));
 
