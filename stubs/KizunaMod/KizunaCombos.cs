@@ -91,9 +91,7 @@ namespace KizunaMod
         {
             KizunaCombo data = Get(combo);
             if (data == null || !a || !b) { Debug.LogWarning("Kizuna combo " + combo + " cannot run"); return 0; }
-            Vector3 forward = target - a.footPosition;
-            forward.y = 0f;
-            forward = forward.sqrMagnitude > 0.0001f ? forward.normalized : Vector3.forward;
+            Vector3 forward = Flat(target - a.footPosition);
             int started = 0;
             foreach (var (body, other) in new[] { (a, b), (b, a) })
             {
