@@ -2,25 +2,21 @@
 // enemy body, takes the first skill driver whose conditions hold, and drives the body's InputBankTest (aim, move,
 // sprint, skill buttons); the body's skills then run as for a player. No node graph: movement is straight-line.
 using System;
-using RoR2.Skills;
 using UnityEngine;
 
 namespace RoR2.CharacterAI
 {
     public class AISkillDriver : MonoBehaviour
     {
-        public enum TargetType { CurrentEnemy, NearestFriendlyInSkillRange, CurrentLeader, Custom }
-        public enum AimType { None, AtMoveTarget, AtCurrentEnemy, AtCurrentLeader, MoveDirection }
-        public enum MovementType { Stop, ChaseMoveTarget, StrafeMovetarget, FleeMoveTarget }
-        public enum ButtonPressType { Hold, Abstain, TapContinuous }
+        public enum TargetType { CurrentEnemy }
+        public enum AimType { AtMoveTarget, AtCurrentEnemy }
+        public enum MovementType { ChaseMoveTarget, StrafeMovetarget, FleeMoveTarget }
+        public enum ButtonPressType { Hold, TapContinuous }
 
         public string customName;
         public SkillSlot skillSlot = SkillSlot.None;
-        public SkillDef requiredSkill;
         public bool requireSkillReady;
         public TargetType moveTargetType;
-        public float minUserHealthFraction = float.NegativeInfinity;
-        public float maxUserHealthFraction = float.PositiveInfinity;
         public float minDistance;
         public float maxDistance = float.PositiveInfinity;
         public bool selectionRequiresTargetLoS;
@@ -33,12 +29,8 @@ namespace RoR2.CharacterAI
         public MovementType movementType = MovementType.ChaseMoveTarget;
         public float moveInputScale = 1f;
         public AimType aimType = AimType.AtMoveTarget;
-        public bool ignoreNodeGraph;
-        public bool shouldSprint;
         public ButtonPressType buttonPressType;
         public float driverUpdateTimerOverride = -1f;
-        public bool resetCurrentEnemyOnNextDriverSelection;
-        public bool noRepeat;
         public int timesSelected { get; set; }
     }
 
@@ -46,9 +38,7 @@ namespace RoR2.CharacterAI
     {
         public class Target
         {
-            private readonly BaseAI owner;
             private GameObject _gameObject;
-            public Target(BaseAI owner) { this.owner = owner; }
             public GameObject gameObject
             {
                 get => _gameObject;
@@ -62,14 +52,11 @@ namespace RoR2.CharacterAI
             public CharacterBody characterBody { get; private set; }
             public HealthComponent healthComponent { get; private set; }
             public bool hasLoS;
-            public bool unset => !_gameObject;
             public Vector3 position => characterBody ? characterBody.corePosition : _gameObject ? _gameObject.transform.position : Vector3.zero;
             public bool alive => _gameObject && (!healthComponent || healthComponent.alive);
             public void Reset() { gameObject = null; hasLoS = false; }
         }
 
-        public bool fullVision;
-        public bool neverRetaliateFriendlies;
         public float aimVectorDampTime = 0.2f;
         public float aimVectorMaxSpeed = 6f;
         public float visionRange = 200f;
@@ -78,8 +65,6 @@ namespace RoR2.CharacterAI
         public AISkillDriver[] skillDrivers = Array.Empty<AISkillDriver>();
         public AISkillDriver dominantSkillDriver { get; private set; }
         public Target currentEnemy;
-        public Target leader;
-        public Target customTarget;
         private float driverUpdateTimer;
         private float targetRefreshTimer;
         private bool tapPressedLastStep;
@@ -90,15 +75,11 @@ namespace RoR2.CharacterAI
         {
             master = GetComponent<CharacterMaster>();
             skillDrivers = GetComponents<AISkillDriver>();
-            currentEnemy = new Target(this);
-            leader = new Target(this);
-            customTarget = new Target(this);
+            currentEnemy = new Target();
         }
 
-        private static float HealthFraction(HealthComponent h) => h && h.fullCombinedHealth > 0f ? h.combinedHealth / h.fullCombinedHealth : 1f;
-
         private bool HasLoS(Vector3 from, Vector3 to) =>
-            fullVision || !Physics.Linecast(from, to, LayerIndex.world.mask, QueryTriggerInteraction.Ignore);
+            !Physics.Linecast(from, to, LayerIndex.world.mask, QueryTriggerInteraction.Ignore);
 
         private void UpdateTargets(Vector3 eyes)
         {
@@ -121,44 +102,23 @@ namespace RoR2.CharacterAI
                 else if (!currentEnemy.alive) currentEnemy.Reset();
             }
             if (currentEnemy.alive) currentEnemy.hasLoS = HasLoS(eyes, currentEnemy.position);
-            MinionOwnership ownership = master ? master.minionOwnership : null;
-            CharacterMaster owner = ownership ? ownership.ownerMaster : null;
-            CharacterBody ownerBody = owner ? owner.GetBody() : null;
-            leader.gameObject = ownerBody ? ownerBody.gameObject : null;
-        }
-
-        private Target TargetFor(AISkillDriver driver)
-        {
-            switch (driver.moveTargetType)
-            {
-                case AISkillDriver.TargetType.CurrentEnemy: return currentEnemy;
-                case AISkillDriver.TargetType.CurrentLeader: return leader;
-                case AISkillDriver.TargetType.Custom: return customTarget;
-                default: return null;
-            }
         }
 
         private AISkillDriver EvaluateSkillDrivers(Vector3 eyes)
         {
             SkillLocator locator = body.GetComponent<SkillLocator>();
-            float userHealth = HealthFraction(body.healthComponent);
             foreach (AISkillDriver driver in skillDrivers)
             {
                 if (!driver || !driver.enabled) continue;
-                if (driver.noRepeat && driver == dominantSkillDriver) continue;
                 if (driver.maxTimesSelected >= 0 && driver.timesSelected >= driver.maxTimesSelected) continue;
                 GenericSkill skill = driver.skillSlot != SkillSlot.None && locator ? locator.GetSkill(driver.skillSlot) : null;
                 if (driver.skillSlot != SkillSlot.None && !skill) continue;
-                if (driver.requiredSkill && (!skill || skill.skillDef != driver.requiredSkill)) continue;
                 if (driver.requireSkillReady && (!skill || !skill.IsReady())) continue;
-                if (userHealth < driver.minUserHealthFraction || userHealth > driver.maxUserHealthFraction) continue;
                 if (driver.selectionRequiresOnGround && !(body.characterMotor && body.characterMotor.isGrounded)) continue;
-                Target target = TargetFor(driver);
-                if (driver.moveTargetType == AISkillDriver.TargetType.NearestFriendlyInSkillRange) continue;
-                if (target == null || !target.alive) continue;
-                float distance = Vector3.Distance(eyes, target.position);
+                if (!currentEnemy.alive) continue;
+                float distance = Vector3.Distance(eyes, currentEnemy.position);
                 if (distance < driver.minDistance || distance > driver.maxDistance) continue;
-                if (driver.selectionRequiresTargetLoS && !HasLoS(eyes, target.position)) continue;
+                if (driver.selectionRequiresTargetLoS && !HasLoS(eyes, currentEnemy.position)) continue;
                 return driver;
             }
             return null;
@@ -175,23 +135,18 @@ namespace RoR2.CharacterAI
             UpdateTargets(eyes);
 
             driverUpdateTimer -= dt;
-            if (driverUpdateTimer <= 0f || (dominantSkillDriver && !TargetAlive(dominantSkillDriver)))
+            if (driverUpdateTimer <= 0f || (dominantSkillDriver && !currentEnemy.alive))
             {
                 driverUpdateTimer = 0.2f;
                 AISkillDriver chosen = EvaluateSkillDrivers(eyes);
-                if (chosen && chosen != dominantSkillDriver)
-                {
-                    chosen.timesSelected++;
-                    if (chosen.resetCurrentEnemyOnNextDriverSelection) { currentEnemy.Reset(); targetRefreshTimer = 0f; UpdateTargets(eyes); }
-                }
+                if (chosen && chosen != dominantSkillDriver) chosen.timesSelected++;
                 if (chosen && chosen.driverUpdateTimerOverride >= 0f) driverUpdateTimer = chosen.driverUpdateTimerOverride;
                 dominantSkillDriver = chosen;
             }
 
             AISkillDriver driver = dominantSkillDriver;
-            Target target = driver ? TargetFor(driver) : null;
-            bool hasTarget = target != null && target.alive;
-            Vector3 toTarget = hasTarget ? target.position - eyes : Vector3.zero;
+            bool hasTarget = driver && currentEnemy.alive;
+            Vector3 toTarget = hasTarget ? currentEnemy.position - eyes : Vector3.zero;
             Vector3 flat = new Vector3(toTarget.x, 0f, toTarget.z);
 
             Vector3 move = Vector3.zero;
@@ -216,8 +171,6 @@ namespace RoR2.CharacterAI
                 {
                     case AISkillDriver.AimType.AtMoveTarget: if (hasTarget) desiredAim = toTarget; break;
                     case AISkillDriver.AimType.AtCurrentEnemy: if (currentEnemy.alive) desiredAim = currentEnemy.position - eyes; break;
-                    case AISkillDriver.AimType.AtCurrentLeader: if (leader.alive) desiredAim = leader.position - eyes; break;
-                    case AISkillDriver.AimType.MoveDirection: if (move != Vector3.zero) desiredAim = move; break;
                 }
             }
             if (desiredAim.sqrMagnitude < 0.0001f) desiredAim = bank.aimDirection;
@@ -228,9 +181,9 @@ namespace RoR2.CharacterAI
             bool aimConfirmed = Vector3.Dot(aim.normalized, desiredAim) >= 0.95f;
 
             bool press = false;
-            if (driver && driver.skillSlot != SkillSlot.None && driver.buttonPressType != AISkillDriver.ButtonPressType.Abstain)
+            if (driver && driver.skillSlot != SkillSlot.None)
             {
-                bool los = !hasTarget || target.hasLoS || HasLoS(eyes, target.position);
+                bool los = !hasTarget || currentEnemy.hasLoS || HasLoS(eyes, currentEnemy.position);
                 press = (!driver.activationRequiresTargetLoS || los) && (!driver.activationRequiresAimTargetLoS || los)
                         && (!driver.activationRequiresAimConfirmation || aimConfirmed);
                 if (press && driver.buttonPressType == AISkillDriver.ButtonPressType.TapContinuous) press = !tapPressedLastStep;
@@ -242,15 +195,9 @@ namespace RoR2.CharacterAI
             bank.skill2.PushState(press && driver.skillSlot == SkillSlot.Secondary);
             bank.skill3.PushState(press && driver.skillSlot == SkillSlot.Utility);
             bank.skill4.PushState(press && driver.skillSlot == SkillSlot.Special);
-            bank.sprint.PushState(driver && driver.shouldSprint && move != Vector3.zero);
+            bank.sprint.PushState(false);
             bank.jump.PushState(false);
             bank.interact.PushState(false);
-        }
-
-        private bool TargetAlive(AISkillDriver driver)
-        {
-            Target t = TargetFor(driver);
-            return t != null && t.alive;
         }
     }
 }
