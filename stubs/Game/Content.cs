@@ -15,8 +15,6 @@ namespace RoR2.ContentManagement
         private readonly Func<TAsset, string> nameGetter;
         private readonly List<TAsset> assets = new List<TAsset>();
         public NamedAssetCollection(Func<TAsset, string> nameGetter) { this.nameGetter = nameGetter; }
-        public int Count => assets.Count;
-        public TAsset this[int i] => assets[i];
         public void Add(TAsset[] newAssets)
         {
             foreach (TAsset asset in newAssets)
@@ -27,10 +25,7 @@ namespace RoR2.ContentManagement
                 assets.Add(asset);
             }
         }
-        public void Clear() => assets.Clear();
         public void CopyFrom(NamedAssetCollection<TAsset> other) { assets.Clear(); assets.AddRange(other.assets); }
-        public TAsset Find(string name) => assets.Find(a => nameGetter(a) == name);
-        public TAsset[] ToArray() => assets.ToArray();
         public IEnumerator<TAsset> GetEnumerator() => assets.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => assets.GetEnumerator();
     }
@@ -42,7 +37,6 @@ namespace RoR2.ContentManagement
         public NamedAssetCollection<GameObject> bodyPrefabs = new NamedAssetCollection<GameObject>(Name);
         public NamedAssetCollection<GameObject> masterPrefabs = new NamedAssetCollection<GameObject>(Name);
         public NamedAssetCollection<GameObject> projectilePrefabs = new NamedAssetCollection<GameObject>(Name);
-        public NamedAssetCollection<GameObject> networkedObjectPrefabs = new NamedAssetCollection<GameObject>(Name);
         public NamedAssetCollection<EffectDef> effectDefs = new NamedAssetCollection<EffectDef>(d => d.prefab ? d.prefab.name : "");
         public NamedAssetCollection<SurvivorDef> survivorDefs = new NamedAssetCollection<SurvivorDef>(d => d.cachedName ?? Name(d));
         public NamedAssetCollection<BuffDef> buffDefs = new NamedAssetCollection<BuffDef>(Name);
@@ -56,8 +50,8 @@ namespace RoR2.ContentManagement
         {
             dest.identifier = src.identifier;
             dest.bodyPrefabs.CopyFrom(src.bodyPrefabs); dest.masterPrefabs.CopyFrom(src.masterPrefabs);
-            dest.projectilePrefabs.CopyFrom(src.projectilePrefabs); dest.networkedObjectPrefabs.CopyFrom(src.networkedObjectPrefabs);
-            dest.effectDefs.CopyFrom(src.effectDefs); dest.survivorDefs.CopyFrom(src.survivorDefs);
+            dest.projectilePrefabs.CopyFrom(src.projectilePrefabs); dest.effectDefs.CopyFrom(src.effectDefs);
+            dest.survivorDefs.CopyFrom(src.survivorDefs);
             dest.buffDefs.CopyFrom(src.buffDefs); dest.skillDefs.CopyFrom(src.skillDefs);
             dest.skillFamilies.CopyFrom(src.skillFamilies); dest.entityStateTypes.CopyFrom(src.entityStateTypes);
             dest.networkSoundEventDefs.CopyFrom(src.networkSoundEventDefs); dest.unlockableDefs.CopyFrom(src.unlockableDefs);
@@ -74,23 +68,18 @@ namespace RoR2.ContentManagement
 
     public class LoadStaticContentAsyncArgs
     {
-        public float progress { get; private set; }
-        public void ReportProgress(float value) => progress = value;
+        public void ReportProgress(float value) { }
     }
 
     public class GetContentPackAsyncArgs
     {
         public ContentPack output { get; } = new ContentPack();
-        public int retriesRemaining { get; } = 0;
-        public float progress { get; private set; }
-        public void ReportProgress(float value) => progress = value;
+        public void ReportProgress(float value) { }
     }
 
     public class FinalizeAsyncArgs
     {
-        public ContentPack finalContentPack { get; internal set; }
-        public float progress { get; private set; }
-        public void ReportProgress(float value) => progress = value;
+        public void ReportProgress(float value) { }
     }
 
     public static class ContentManager
@@ -99,11 +88,6 @@ namespace RoR2.ContentManagement
         public static event Action<AddContentPackProviderDelegate> collectContentPackProviders;
 
         private static readonly List<ContentPack> loaded = new List<ContentPack>();
-        public static IEnumerable<ContentPack> allLoadedContentPacks => loaded;
-        public static GameObject[] bodyPrefabs { get; private set; } = Array.Empty<GameObject>();
-        public static GameObject[] masterPrefabs { get; private set; } = Array.Empty<GameObject>();
-        public static GameObject[] projectilePrefabs { get; private set; } = Array.Empty<GameObject>();
-        public static GameObject[] networkedObjectPrefabs { get; private set; } = Array.Empty<GameObject>();
 
         private static void Drain(IEnumerator routine)
         {
@@ -130,7 +114,7 @@ namespace RoR2.ContentManagement
                 if (string.IsNullOrEmpty(args.output.identifier)) args.output.identifier = p.identifier;
                 loaded.Add(args.output);
             }
-            foreach (IContentPackProvider p in providers) Drain(p.FinalizeAsync(new FinalizeAsyncArgs { finalContentPack = loaded[providers.IndexOf(p)] }));
+            foreach (IContentPackProvider p in providers) Drain(p.FinalizeAsync(new FinalizeAsyncArgs()));
             FillCatalogs();
         }
 
@@ -151,18 +135,11 @@ namespace RoR2.ContentManagement
 
         internal static void FillCatalogs()
         {
-            bodyPrefabs = All(p => p.bodyPrefabs);
-            masterPrefabs = All(p => p.masterPrefabs);
-            projectilePrefabs = All(p => p.projectilePrefabs);
-            networkedObjectPrefabs = All(p => p.networkedObjectPrefabs);
-            GameHost.RegisterContentBodies(bodyPrefabs);
-            MasterCatalog.SetMasterPrefabs(masterPrefabs);
-            ProjectileCatalog.SetProjectilePrefabs(projectilePrefabs);
+            GameHost.RegisterContentBodies(All(p => p.bodyPrefabs));
+            MasterCatalog.SetMasterPrefabs(All(p => p.masterPrefabs));
             var buffs = new List<BuffDef>(StockStatics<BuffDef>("Buffs"));
             foreach (BuffDef b in All(p => p.buffDefs)) if (!buffs.Contains(b)) buffs.Add(b);
             BuffCatalog.SetBuffDefs(buffs.ToArray());
-            EffectCatalog.SetEffectDefs(All(p => p.effectDefs));
-            SkillCatalog.SetSkillDefs(All(p => p.skillDefs), All(p => p.skillFamilies));
             var states = new List<Type> { typeof(Uninitialized), typeof(Idle), typeof(SpawnTeleporterState) };
             states.AddRange(All(p => p.entityStateTypes));
             EntityStateCatalog.SetStateTypes(states);

@@ -1,7 +1,6 @@
 // Stand-in for RoR2's skills (RoR2.Skills.SkillDef/SteppedSkillDef/SkillFamily/SkillCatalog, GenericSkill, SkillLocator):
 // stocks, recharge and execution on the machine the def names, as the game does.
 using System;
-using System.Collections.Generic;
 using EntityStates;
 using RoR2.Skills;
 using UnityEngine;
@@ -15,7 +14,6 @@ namespace RoR2.Skills
         public string skillName;
         public string skillNameToken;
         public string skillDescriptionToken;
-        public string[] keywordTokens = Array.Empty<string>();
         public Sprite icon;
         public SerializableEntityStateType activationState;
         public string activationStateMachineName;
@@ -25,22 +23,13 @@ namespace RoR2.Skills
         public int rechargeStock = 1;
         public int requiredStock = 1;
         public int stockToConsume = 1;
-        public bool attackSpeedBuffsRestockSpeed;
-        public bool resetCooldownTimerOnUse;
         public bool fullRestockOnAssign = true;
-        public bool dontAllowPastMaxStocks;
-        public bool beginSkillCooldownOnSkillEnd;
         public bool cancelSprintingOnActivation = true;
-        public bool forceSprintDuringState;
         public bool canceledFromSprinting;
         public bool isCombatSkill = true;
         public bool mustKeyPress;
-        public bool hideStockCount;
-        public int skillIndex { get; set; } = -1;
 
         public virtual BaseSkillInstanceData OnAssigned(GenericSkill skillSlot) => null;
-        public virtual void OnUnassigned(GenericSkill skillSlot) { }
-        public virtual Sprite GetCurrentIcon(GenericSkill skillSlot) => icon;
         public virtual bool IsReady(GenericSkill skillSlot) => skillSlot.stock >= requiredStock;
         public virtual bool CanExecute(GenericSkill skillSlot) =>
             IsReady(skillSlot) && skillSlot.stateMachine && !skillSlot.stateMachine.HasPendingState()
@@ -58,7 +47,6 @@ namespace RoR2.Skills
             skillSlot.stateMachine.SetInterruptState(InstantiateNextState(skillSlot), interruptPriority);
             if (cancelSprintingOnActivation && skillSlot.characterBody) skillSlot.characterBody.isSprinting = false;
             skillSlot.stock -= stockToConsume;
-            if (resetCooldownTimerOnUse) skillSlot.rechargeStopwatch = 0f;
             if (skillSlot.characterBody) skillSlot.characterBody.OnSkillActivated(skillSlot);
         }
 
@@ -107,38 +95,16 @@ namespace RoR2.Skills
         }
     }
 
-    public enum SkillFamilyIndex { Invalid = -1 }
-
     public class SkillFamily : ScriptableObject
     {
         [Serializable]
         public struct Variant
         {
             public SkillDef skillDef;
-            public UnlockableDef unlockableDef;
-            public ViewablesCatalog.Node viewableNode;
         }
 
         public Variant[] variants = Array.Empty<Variant>();
-        public uint defaultVariantIndex;
-        public SkillFamilyIndex catalogIndex { get; set; } = SkillFamilyIndex.Invalid;
-        public SkillDef defaultSkillDef => variants != null && defaultVariantIndex < variants.Length ? variants[defaultVariantIndex].skillDef : null;
-    }
-
-    public static class SkillCatalog
-    {
-        private static SkillDef[] skillDefs = Array.Empty<SkillDef>();
-        private static SkillFamily[] skillFamilies = Array.Empty<SkillFamily>();
-
-        internal static void SetSkillDefs(SkillDef[] defs, SkillFamily[] families)
-        {
-            skillDefs = defs; skillFamilies = families;
-            for (int i = 0; i < defs.Length; i++) defs[i].skillIndex = i;
-            for (int i = 0; i < families.Length; i++) families[i].catalogIndex = (SkillFamilyIndex)i;
-        }
-        public static SkillDef GetSkillDef(int skillDefIndex) => skillDefIndex >= 0 && skillDefIndex < skillDefs.Length ? skillDefs[skillDefIndex] : null;
-        public static int FindSkillIndexByName(string skillName) => Array.FindIndex(skillDefs, d => d.skillName == skillName);
-        public static SkillFamily GetSkillFamily(SkillFamilyIndex index) => (int)index >= 0 && (int)index < skillFamilies.Length ? skillFamilies[(int)index] : null;
+        public SkillDef defaultSkillDef => variants != null && variants.Length > 0 ? variants[0].skillDef : null;
     }
 }
 
@@ -146,45 +112,26 @@ namespace RoR2
 {
     public enum SkillSlot { None = -1, Primary, Secondary, Utility, Special }
 
-    public static class ViewablesCatalog
-    {
-        public class Node
-        {
-            public readonly string name;
-            public readonly bool isFolder;
-            public Node parent { get; private set; }
-            public readonly List<Node> children = new List<Node>();
-            public Node(string name, bool isFolder, Node parent = null)
-            {
-                this.name = name; this.isFolder = isFolder; this.parent = parent;
-                parent?.children.Add(this);
-            }
-        }
-    }
-
     public class GenericSkill : MonoBehaviour
     {
         public SkillFamily _skillFamily;
         public string skillName;
         public bool hideInCharacterSelect;
         public SkillFamily skillFamily => _skillFamily;
-        public SkillDef baseSkill { get; private set; }
         public SkillDef skillDef { get; private set; }
         public SkillDef.BaseSkillInstanceData skillInstanceData { get; set; }
         public CharacterBody characterBody { get; private set; }
         public EntityStateMachine stateMachine { get; private set; }
         public int maxStock { get; set; } = 1;
         public int stock { get; set; }
-        public int bonusStockFromBody { get; set; }
         public float rechargeStopwatch { get; set; }
         public float cooldownScale { get; set; } = 1f;
         public float flatCooldownReduction { get; set; }
-        public float temporaryCooldownPenalty { get; set; }
 
         public float baseRechargeInterval => skillDef ? skillDef.baseRechargeInterval : 0f;
         public float finalRechargeInterval => CalculateFinalRechargeInterval();
         public float cooldownRemaining => stock >= maxStock ? 0f : Mathf.Max(0f, finalRechargeInterval - rechargeStopwatch);
-        public Sprite icon => skillDef ? skillDef.GetCurrentIcon(this) : null;
+        public Sprite icon => skillDef ? skillDef.icon : null;
         public bool mustKeyPress => skillDef && skillDef.mustKeyPress;
         public bool isCombatSkill => skillDef && skillDef.isCombatSkill;
         public string skillNameToken => skillDef ? skillDef.skillNameToken : "";
@@ -200,22 +147,12 @@ namespace RoR2
         {
             SkillDef def = skillFamily ? skillFamily.defaultSkillDef : null;
             if (!def || skillDef) return;
-            baseSkill = def;
-            SetSkillInternal(def);
-        }
-
-        private void SetSkillInternal(SkillDef def)
-        {
-            if (skillDef) skillDef.OnUnassigned(this);
             skillDef = def;
             stateMachine = EntityStateMachine.FindByCustomName(gameObject, def.activationStateMachineName);
             skillInstanceData = def.OnAssigned(this);
-            RecalculateMaxStock();
+            maxStock = def.baseMaxStock;
             if (def.fullRestockOnAssign) stock = maxStock;
-            if (def.dontAllowPastMaxStocks) stock = Mathf.Min(stock, maxStock);
         }
-
-        public void RecalculateMaxStock() => maxStock = (skillDef ? skillDef.baseMaxStock : 1) + bonusStockFromBody;
 
         private void FixedUpdate()
         {
@@ -224,14 +161,12 @@ namespace RoR2
         }
 
         public float CalculateFinalRechargeInterval() =>
-            Mathf.Min(baseRechargeInterval, Mathf.Max(0.5f, baseRechargeInterval * cooldownScale - flatCooldownReduction)) + temporaryCooldownPenalty;
+            Mathf.Min(baseRechargeInterval, Mathf.Max(0.5f, baseRechargeInterval * cooldownScale - flatCooldownReduction));
 
         public void RunRecharge(float dt)
         {
             if (!skillDef || stock >= maxStock) return;
-            bool held = skillDef.beginSkillCooldownOnSkillEnd && stateMachine && stateMachine.state != null
-                        && stateMachine.state.GetType() == skillDef.activationState.stateType;
-            if (!held) rechargeStopwatch += dt;
+            rechargeStopwatch += dt;
             if (rechargeStopwatch >= finalRechargeInterval) RestockSteplike();
         }
 
@@ -263,31 +198,11 @@ namespace RoR2
             public bool enabled;
             public string skillNameToken;
             public string skillDescriptionToken;
-            public string keywordToken;
             public Sprite icon;
         }
 
         public GenericSkill primary, secondary, utility, special;
         public PassiveSkill passiveSkill;
-        private GenericSkill[] _allSkills;
-        public GenericSkill[] allSkills
-        {
-            get => _allSkills != null && _allSkills.Length > 0 ? _allSkills : (_allSkills = GetComponents<GenericSkill>());
-            set => _allSkills = value;
-        }
-
-        private void Awake() => _allSkills = GetComponents<GenericSkill>();
-
-        public GenericSkill FindSkill(string skillName)
-        {
-            foreach (GenericSkill s in allSkills) if (s && s.skillName == skillName) return s;
-            return null;
-        }
-        public GenericSkill FindSkillByFamilyName(string familyName)
-        {
-            foreach (GenericSkill s in allSkills) if (s && s.skillFamily && s.skillFamily.name == familyName) return s;
-            return null;
-        }
         public GenericSkill GetSkill(SkillSlot skillSlot)
         {
             switch (skillSlot)

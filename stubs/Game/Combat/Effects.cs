@@ -7,21 +7,10 @@ using UnityEngine.Networking;
 
 namespace RoR2
 {
-    public enum EffectIndex { Invalid = -1 }
-
     public class EffectDef
     {
-        public EffectIndex index = EffectIndex.Invalid;
         public GameObject prefab;
-        public string prefabName;
-        public EffectComponent prefabEffectComponent;
-        public EffectDef() { }
-        public EffectDef(GameObject effectPrefab)
-        {
-            prefab = effectPrefab;
-            prefabName = effectPrefab ? effectPrefab.name : null;
-            prefabEffectComponent = effectPrefab ? effectPrefab.GetComponent<EffectComponent>() : null;
-        }
+        public EffectDef(GameObject effectPrefab) { prefab = effectPrefab; }
     }
 
     public class EffectData
@@ -31,8 +20,8 @@ namespace RoR2
         public float scale = 1f, genericFloat;
         public uint genericUInt;
         public short modelChildIndex = -1;
-        private GameObject _rootObject, networkedObject;
-        public GameObject rootObject { get => _rootObject; set => _rootObject = value; }
+        private GameObject networkedObject;
+        public GameObject rootObject { get; set; }
 
         public void SetNetworkedObjectReference(GameObject networkedObject) => this.networkedObject = networkedObject;
         public GameObject ResolveNetworkedObjectReference() => networkedObject;
@@ -52,7 +41,6 @@ namespace RoR2
 
     public class EffectComponent : MonoBehaviour
     {
-        public EffectIndex effectIndex = EffectIndex.Invalid;
         public EffectData effectData;
         public bool positionAtReferencedTransform, parentToReferencedTransform, applyScale;
         public string soundName;
@@ -84,7 +72,6 @@ namespace RoR2
     public class DestroyOnTimer : MonoBehaviour
     {
         public float duration;
-        public bool resetAgeOnDisable;
         private float age;
 
         private void FixedUpdate()
@@ -92,8 +79,6 @@ namespace RoR2
             age += Time.fixedDeltaTime;
             if (age > duration) Destroy(gameObject);
         }
-
-        private void OnDisable() { if (resetAgeOnDisable) age = 0f; }
     }
 
     public static class EffectManager
