@@ -1,4 +1,4 @@
-// Stand-in for RoR2's attacks and queries (BlastAttack, BulletAttack, OverlapAttack/HitBox/HitBoxGroup, BullseyeSearch,
+// Stand-in for RoR2's attacks and queries (BlastAttack, BulletAttack, BullseyeSearch,
 // Util): they act on the HurtBoxes of spawned bodies by plain geometry through the engine's physics queries.
 using System;
 using System.Collections.Generic;
@@ -9,15 +9,14 @@ using UnityEngine.Networking;
 
 namespace RoR2
 {
-    public enum AttackerFiltering { Default, AlwaysHit, NeverHitSelf, AlwaysHitSelf }
+    public enum AttackerFiltering { NeverHitSelf }
 
     internal static class AttackHelper
     {
-        internal static bool Allowed(HealthComponent victim, GameObject attacker, TeamIndex team, AttackerFiltering filtering)
+        internal static bool Allowed(HealthComponent victim, GameObject attacker, TeamIndex team)
         {
             if (!victim || !victim.alive) return false;
-            bool self = attacker && victim.gameObject == attacker;
-            if (self) return filtering == AttackerFiltering.AlwaysHit || filtering == AttackerFiltering.AlwaysHitSelf;
+            if (attacker && victim.gameObject == attacker) return false;
             return FriendlyFireManager.ShouldSplashHitProceed(victim, team);
         }
 
@@ -33,9 +32,9 @@ namespace RoR2
 
     public class BlastAttack
     {
-        public enum FalloffModel { None, Linear, SweetSpot }
-        public struct HitPoint { public HurtBox hurtBox; public Vector3 hitPosition, hitNormal; public float distanceSqr; }
-        public struct Result { public int hitCount; public HitPoint[] hitPoints; }
+        public enum FalloffModel { None, Linear }
+        public struct HitPoint { public HurtBox hurtBox; public Vector3 hitPosition; public float distanceSqr; }
+        public struct Result { public HitPoint[] hitPoints; }
 
         public GameObject attacker, inflictor;
         public TeamIndex teamIndex;
@@ -43,7 +42,7 @@ namespace RoR2
         public Vector3 position, bonusForce;
         public float radius = 1f, baseDamage, baseForce, procCoefficient = 1f;
         public FalloffModel falloffModel = FalloffModel.Linear;
-        public bool crit, canRejectForce = true;
+        public bool crit;
         public DamageTypeCombo damageType = DamageTypeCombo.Generic;
         public DamageColorIndex damageColorIndex;
         public ProcChainMask procChainMask;
@@ -56,33 +55,32 @@ namespace RoR2
                 HurtBox box = c.GetComponent<HurtBox>();
                 if (!box || !box.healthComponent) continue;
                 Vector3 point = c.ClosestPoint(position);
-                var hit = new HitPoint { hurtBox = box, hitPosition = point, hitNormal = (point - position).normalized, distanceSqr = (point - position).sqrMagnitude };
+                var hit = new HitPoint { hurtBox = box, hitPosition = point, distanceSqr = (point - position).sqrMagnitude };
                 if (!best.TryGetValue(box.healthComponent, out HitPoint old) || hit.distanceSqr < old.distanceSqr) best[box.healthComponent] = hit;
             }
-            HitPoint[] hits = best.Values.Where(h => AttackHelper.Allowed(h.hurtBox.healthComponent, attacker, teamIndex, attackerFiltering))
+            HitPoint[] hits = best.Values.Where(h => AttackHelper.Allowed(h.hurtBox.healthComponent, attacker, teamIndex))
                 .OrderBy(h => h.distanceSqr).ToArray();
             if (NetworkServer.active)
                 foreach (HitPoint hit in hits)
                 {
                     float distance = Mathf.Sqrt(hit.distanceSqr);
-                    float falloff = falloffModel == FalloffModel.Linear ? 1f - Mathf.Clamp01(distance / radius)
-                        : falloffModel == FalloffModel.SweetSpot ? (distance > radius * 0.25f ? 0.25f : 1f) : 1f;
+                    float falloff = falloffModel == FalloffModel.Linear ? 1f - Mathf.Clamp01(distance / radius) : 1f;
                     Vector3 push = hit.hitPosition - position;
                     push = push.sqrMagnitude > 0f ? push.normalized : Vector3.up;
                     AttackHelper.Deal(new DamageInfo
                     {
                         attacker = attacker, inflictor = inflictor, damage = baseDamage * falloff, crit = crit, procCoefficient = procCoefficient,
                         position = hit.hitPosition, force = push * baseForce * falloff + bonusForce, damageType = damageType | DamageType.AOE,
-                        damageColorIndex = damageColorIndex, procChainMask = procChainMask, canRejectForce = canRejectForce,
+                        damageColorIndex = damageColorIndex, procChainMask = procChainMask,
                     }, hit.hurtBox, this);
                 }
-            return new Result { hitCount = hits.Length, hitPoints = hits };
+            return new Result { hitPoints = hits };
         }
     }
 
     public class BulletAttack
     {
-        public enum FalloffModel { None, DefaultBullet, Buckshot }
+        public enum FalloffModel { None, DefaultBullet }
         public class BulletHit
         {
             public Vector3 direction, point, surfaceNormal;
@@ -90,17 +88,14 @@ namespace RoR2
             public Collider collider;
             public HurtBox hitHurtBox;
             public GameObject entityObject;
-            public HurtBox.DamageModifier damageModifier;
         }
         public delegate bool HitCallback(BulletAttack bulletAttack, ref BulletHit hitInfo);
-        public delegate bool FilterCallback(BulletAttack bulletAttack, ref BulletHit hitInfo);
 
         public static readonly HitCallback defaultHitCallback = DefaultHitCallbackImplementation;
-        public static readonly FilterCallback defaultFilterCallback = DefaultFilterCallbackImplementation;
 
         public GameObject owner, weapon, hitEffectPrefab, tracerEffectPrefab;
         public Vector3 origin, aimVector;
-        public float minSpread, maxSpread, damage = 1f, force, procCoefficient = 1f, maxDistance = 200f, radius, spreadPitchScale = 1f, spreadYawScale = 1f;
+        public float minSpread, maxSpread, damage = 1f, force, procCoefficient = 1f, maxDistance = 200f, radius;
         public uint bulletCount = 1;
         public bool isCrit, smartCollision;
         public string muzzleName = "";
@@ -108,26 +103,22 @@ namespace RoR2
         public DamageTypeCombo damageType = DamageTypeCombo.Generic;
         public DamageColorIndex damageColorIndex;
         public ProcChainMask procChainMask;
-        public LayerMask hitMask = LayerIndex.CommonMasks.bullet, stopperMask = LayerIndex.CommonMasks.bullet;
-        public QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal;
         public HitCallback hitCallback = defaultHitCallback;
-        public FilterCallback filterCallback = defaultFilterCallback;
 
-        public float CalcFalloffFactor(float distance) => falloffModel == FalloffModel.DefaultBullet ? 0.5f + Mathf.Clamp01(Mathf.InverseLerp(60f, 25f, distance)) * 0.5f
-            : falloffModel == FalloffModel.Buckshot ? 0.25f + Mathf.Clamp01(Mathf.InverseLerp(25f, 7f, distance)) * 0.75f : 1f;
+        public float CalcFalloffFactor(float distance) => falloffModel == FalloffModel.DefaultBullet ? 0.5f + Mathf.Clamp01(Mathf.InverseLerp(60f, 25f, distance)) * 0.5f : 1f;
 
         public void Fire()
         {
             for (uint i = 0; i < bulletCount; i++)
-                FireSingle(Util.ApplySpread(aimVector, minSpread, maxSpread, spreadYawScale, spreadPitchScale));
+                FireSingle(Util.ApplySpread(aimVector, minSpread, maxSpread, 1f, 1f));
         }
 
         private void FireSingle(Vector3 direction)
         {
             direction = direction.sqrMagnitude > 0f ? direction.normalized : Vector3.forward;
             RaycastHit[] raw = radius > 0f
-                ? Physics.SphereCastAll(origin, radius, direction, maxDistance, hitMask, queryTriggerInteraction)
-                : Physics.RaycastAll(origin, direction, maxDistance, hitMask, queryTriggerInteraction);
+                ? Physics.SphereCastAll(origin, radius, direction, maxDistance, LayerIndex.CommonMasks.bullet, QueryTriggerInteraction.UseGlobal)
+                : Physics.RaycastAll(origin, direction, maxDistance, LayerIndex.CommonMasks.bullet, QueryTriggerInteraction.UseGlobal);
             var seen = new HashSet<GameObject>();
             Vector3 end = origin + direction * maxDistance;
             foreach (RaycastHit r in raw.OrderBy(r => r.distance))
@@ -137,10 +128,9 @@ namespace RoR2
                 {
                     direction = direction, point = r.distance > 0f ? r.point : origin, surfaceNormal = r.normal, distance = r.distance, collider = r.collider,
                     hitHurtBox = box, entityObject = box && box.healthComponent ? box.healthComponent.gameObject : r.collider ? r.collider.gameObject : null,
-                    damageModifier = box ? box.damageModifier : HurtBox.DamageModifier.Normal,
                 };
                 if (hit.entityObject && !seen.Add(hit.entityObject)) continue;
-                if (filterCallback != null && !filterCallback(this, ref hit)) continue;
+                if (box && box.healthComponent && box.healthComponent.gameObject == owner) continue;
                 end = hit.point;
                 if (!hitCallback(this, ref hit)) break;
             }
@@ -148,15 +138,9 @@ namespace RoR2
                 EffectManager.SpawnEffect(tracerEffectPrefab, new EffectData { origin = end, start = origin }, true);
         }
 
-        private static bool DefaultFilterCallbackImplementation(BulletAttack bulletAttack, ref BulletHit hitInfo)
-        {
-            HurtBox box = hitInfo.hitHurtBox;
-            return !(box && box.healthComponent && box.healthComponent.gameObject == bulletAttack.owner);
-        }
-
         private static bool DefaultHitCallbackImplementation(BulletAttack bulletAttack, ref BulletHit hitInfo)
         {
-            bool keepGoing = hitInfo.collider && ((1 << hitInfo.collider.gameObject.layer) & bulletAttack.stopperMask) == 0;
+            bool keepGoing = hitInfo.collider && ((1 << hitInfo.collider.gameObject.layer) & LayerIndex.CommonMasks.bullet) == 0;
             if (bulletAttack.hitEffectPrefab)
                 EffectManager.SpawnEffect(bulletAttack.hitEffectPrefab, new EffectData
                 {
@@ -172,68 +156,6 @@ namespace RoR2
                 damageType = bulletAttack.damageType, damageColorIndex = bulletAttack.damageColorIndex, procChainMask = bulletAttack.procChainMask,
             }, box, bulletAttack);
             return keepGoing;
-        }
-    }
-
-    public class HitBox : MonoBehaviour
-    {
-        // The box is the transform's unit cube: centred on its position, its lossy scale as the size.
-        internal bool Contains(Vector3 point)
-        {
-            Vector3 local = transform.InverseTransformPoint(point);
-            return Mathf.Abs(local.x) <= 0.5f && Mathf.Abs(local.y) <= 0.5f && Mathf.Abs(local.z) <= 0.5f;
-        }
-    }
-
-    public class HitBoxGroup : MonoBehaviour
-    {
-        public string groupName;
-        public HitBox[] hitBoxes = Array.Empty<HitBox>();
-    }
-
-    public class OverlapAttack
-    {
-        public GameObject attacker, inflictor, hitEffectPrefab;
-        public TeamIndex teamIndex;
-        public AttackerFiltering attackerFiltering = AttackerFiltering.NeverHitSelf;
-        public Vector3 forceVector;
-        public float pushAwayForce, damage = 1f, procCoefficient = 1f;
-        public bool isCrit;
-        public HitBoxGroup hitBoxGroup;
-        public DamageTypeCombo damageType = DamageTypeCombo.Generic;
-        public DamageColorIndex damageColorIndex;
-        public ProcChainMask procChainMask;
-        private readonly List<HealthComponent> ignoreList = new List<HealthComponent>();
-
-        public bool Fire(List<HurtBox> hitResults = null)
-        {
-            if (!hitBoxGroup) return false;
-            bool any = false;
-            foreach (HitBox hitBox in hitBoxGroup.hitBoxes)
-            {
-                if (!hitBox || !hitBox.isActiveAndEnabled) continue;
-                float reach = hitBox.transform.lossyScale.magnitude * 0.5f + 2f;
-                foreach (Collider c in Physics.OverlapSphere(hitBox.transform.position, reach, LayerIndex.entityPrecise.mask, QueryTriggerInteraction.Collide))
-                {
-                    HurtBox box = c.GetComponent<HurtBox>();
-                    HealthComponent victim = box ? box.healthComponent : null;
-                    if (!victim || ignoreList.Contains(victim) || !hitBox.Contains(c.ClosestPoint(hitBox.transform.position))) continue;
-                    if (!AttackHelper.Allowed(victim, attacker, teamIndex, attackerFiltering)) continue;
-                    ignoreList.Add(victim);
-                    hitResults?.Add(box);
-                    any = true;
-                    if (hitEffectPrefab) EffectManager.SpawnEffect(hitEffectPrefab, new EffectData { origin = box.transform.position }, true);
-                    if (!NetworkServer.active) continue;
-                    Vector3 away = victim.transform.position - hitBox.transform.position;
-                    AttackHelper.Deal(new DamageInfo
-                    {
-                        attacker = attacker, inflictor = inflictor, damage = damage, crit = isCrit, procCoefficient = procCoefficient, position = box.transform.position,
-                        force = forceVector + (away.sqrMagnitude > 0f ? away.normalized * pushAwayForce : Vector3.zero), damageType = damageType,
-                        damageColorIndex = damageColorIndex, procChainMask = procChainMask,
-                    }, box, this);
-                }
-            }
-            return any;
         }
     }
 

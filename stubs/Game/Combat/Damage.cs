@@ -47,7 +47,7 @@ namespace RoR2
     {
         public GameObject attacker, inflictor;
         public float damage, procCoefficient = 1f;
-        public bool crit, rejected, canRejectForce = true;
+        public bool crit, rejected;
         public Vector3 position, force;
         public DamageTypeCombo damageType = DamageTypeCombo.Generic;
         public DamageColorIndex damageColorIndex;

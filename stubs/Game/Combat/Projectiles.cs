@@ -77,8 +77,6 @@ namespace RoR2.Projectile
                 attacker = owner, inflictor = gameObject, damage = damage.damage, crit = damage.crit, force = transform.forward * damage.force, position = transform.position,
                 procCoefficient = procCoefficient, damageType = damage.damageType, damageColorIndex = damage.damageColorIndex, procChainMask = procChainMask, inflictedHurtbox = box,
             };
-            DamageAPI.ModdedDamageTypeHolderComponent holder = GetComponent<DamageAPI.ModdedDamageTypeHolderComponent>();
-            if (holder) holder.CopyTo(info);
             victim.TakeDamage(info);
             GlobalEventManager.instance.OnHitEnemy(info, victim.gameObject);
             GlobalEventManager.instance.OnHitAll(info, victim.gameObject);
@@ -176,8 +174,6 @@ namespace RoR2.Projectile
                 baseForce = damage ? damage.force : 0f, crit = damage && damage.crit, procCoefficient = blastProcCoefficient,
                 damageType = damage ? damage.damageType : DamageTypeCombo.Generic,
             };
-            DamageAPI.ModdedDamageTypeHolderComponent holder = GetComponent<DamageAPI.ModdedDamageTypeHolderComponent>();
-            if (holder) holder.CopyTo(blast);
             blast.Fire();
             if (impactEffect) EffectManager.SpawnEffect(impactEffect, new EffectData { origin = transform.position, scale = blastRadius }, true);
             Destroy(gameObject);

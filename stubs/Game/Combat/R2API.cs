@@ -31,29 +31,14 @@ namespace R2API
         public static void AddModdedDamageType(this DamageInfo damageInfo, ModdedDamageType type) => Add(damageInfo, type);
         public static void AddModdedDamageType(this BlastAttack blastAttack, ModdedDamageType type) => Add(blastAttack, type);
         public static void AddModdedDamageType(this BulletAttack bulletAttack, ModdedDamageType type) => Add(bulletAttack, type);
-        public static void AddModdedDamageType(this OverlapAttack overlapAttack, ModdedDamageType type) => Add(overlapAttack, type);
         public static bool HasModdedDamageType(this DamageInfo damageInfo, ModdedDamageType type) => Has(damageInfo, type);
-        public static bool HasModdedDamageType(this BlastAttack blastAttack, ModdedDamageType type) => Has(blastAttack, type);
-        public static bool HasModdedDamageType(this BulletAttack bulletAttack, ModdedDamageType type) => Has(bulletAttack, type);
-        public static bool HasModdedDamageType(this OverlapAttack overlapAttack, ModdedDamageType type) => Has(overlapAttack, type);
-
-        public class ModdedDamageTypeHolderComponent : MonoBehaviour
-        {
-            [SerializeField] private List<ModdedDamageType> types = new List<ModdedDamageType>();
-            public void Add(ModdedDamageType type) { if (!types.Contains(type)) types.Add(type); }
-            public bool Remove(ModdedDamageType type) => types.Remove(type);
-            public bool Has(ModdedDamageType type) => types.Contains(type);
-            public void CopyTo(DamageInfo damageInfo) { foreach (ModdedDamageType t in types) damageInfo.AddModdedDamageType(t); }
-            public void CopyTo(BlastAttack blastAttack) { foreach (ModdedDamageType t in types) blastAttack.AddModdedDamageType(t); }
-        }
     }
 
     public static class RecalculateStatsAPI
     {
         public class StatHookEventArgs
         {
-            public float baseHealthAdd, healthMultAdd, baseRegenAdd, regenMultAdd, baseMoveSpeedAdd, moveSpeedMultAdd,
-                moveSpeedReductionMultAdd, baseDamageAdd, damageMultAdd, baseAttackSpeedAdd, attackSpeedMultAdd, critAdd, armorAdd;
+            public float moveSpeedReductionMultAdd, damageMultAdd;
         }
         public delegate void StatHookEventHandler(CharacterBody sender, StatHookEventArgs args);
         public static event StatHookEventHandler GetStatCoefficients;
