@@ -9,7 +9,7 @@ namespace RoR2.CharacterAI
     public class AISkillDriver : MonoBehaviour
     {
         public enum TargetType { CurrentEnemy }
-        public enum AimType { AtMoveTarget, AtCurrentEnemy }
+        public enum AimType { AtMoveTarget }
         public enum MovementType { ChaseMoveTarget, StrafeMovetarget, FleeMoveTarget }
         public enum ButtonPressType { Hold, TapContinuous }
 
@@ -165,14 +165,7 @@ namespace RoR2.CharacterAI
             }
 
             Vector3 desiredAim = bank.aimDirection;
-            if (driver)
-            {
-                switch (driver.aimType)
-                {
-                    case AISkillDriver.AimType.AtMoveTarget: if (hasTarget) desiredAim = toTarget; break;
-                    case AISkillDriver.AimType.AtCurrentEnemy: if (currentEnemy.alive) desiredAim = currentEnemy.position - eyes; break;
-                }
-            }
+            if (hasTarget) desiredAim = toTarget;
             if (desiredAim.sqrMagnitude < 0.0001f) desiredAim = bank.aimDirection;
             desiredAim.Normalize();
             float t = Mathf.Clamp01(dt / Mathf.Max(aimVectorDampTime, dt));

@@ -1,11 +1,10 @@
 // Stand-in for the game's own content that mods clone or load (LegacyResourcesAPI paths and Addressables keys):
-// a stock survivor body "CommandoBody", its master, crosshairs, the POI position indicator, Bandit2ShivProjectile, and
+// a stock survivor body "CommandoBody", crosshairs, the POI position indicator, Bandit2ShivProjectile, and
 // RoR2Content.Buffs. Each is a minimal prefab built in code under Object.PrefabRoot with the components code reads.
 using System;
 using System.Collections.Generic;
 using EntityStates;
 using KinematicCharacterController;
-using RoR2.CharacterAI;
 using RoR2.Projectile;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
@@ -60,7 +59,6 @@ namespace RoR2
             if (name.EndsWith(".prefab")) name = name.Substring(0, name.Length - 7);
             if (made.TryGetValue(name, out Object found) && found) return found;
             Object built = name == "CommandoBody" ? Body()
-                : name == "CommandoMonsterMaster" ? Master()
                 : name == "Bandit2ShivProjectile" ? Shiv()
                 : name == "PoiPositionIndicator" ? Indicator()
                 : name.EndsWith("Crosshair") && name.Length > 9 ? Prefab(name)
@@ -140,24 +138,6 @@ namespace RoR2
             locator.modelBaseTransform = modelBase.transform;
             direction.targetTransform = modelBase.transform;
             direction.modelAnimator = animator;
-            return go;
-        }
-
-        private static GameObject Master()
-        {
-            GameObject go = Prefab("CommandoMonsterMaster");
-            go.AddComponent<NetworkIdentity>();
-            var master = go.AddComponent<CharacterMaster>();
-            master.bodyPrefab = Find("Prefabs/CharacterBodies/CommandoBody") as GameObject;
-            master.teamIndex = TeamIndex.Monster;
-            go.AddComponent<MinionOwnership>();
-            go.AddComponent<BaseAI>();
-            var shoot = go.AddComponent<AISkillDriver>();
-            shoot.customName = "FirePistol"; shoot.skillSlot = SkillSlot.Primary; shoot.maxDistance = 40f;
-            shoot.moveTargetType = AISkillDriver.TargetType.CurrentEnemy; shoot.movementType = AISkillDriver.MovementType.StrafeMovetarget;
-            shoot.aimType = AISkillDriver.AimType.AtCurrentEnemy; shoot.selectionRequiresTargetLoS = true;
-            var chase = go.AddComponent<AISkillDriver>();
-            chase.customName = "Chase"; chase.moveTargetType = AISkillDriver.TargetType.CurrentEnemy; chase.movementType = AISkillDriver.MovementType.ChaseMoveTarget;
             return go;
         }
 
