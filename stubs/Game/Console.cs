@@ -2,7 +2,6 @@
 // methods of opted-in assemblies are found at boot and run by name from a submitted command line.
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Reflection;
 using System.Text;
 using HG.Reflection;
@@ -11,7 +10,7 @@ using UnityEngine;
 namespace RoR2
 {
     [Flags]
-    public enum ConVarFlags { None = 0, ExecuteOnServer = 1, SenderMustBeServer = 2, Cheat = 4, Engine = 8, Archive = 16 }
+    public enum ConVarFlags { None = 0, ExecuteOnServer = 1 }
 
     [AttributeUsage(AttributeTargets.Method, AllowMultiple = true)]
     public class ConCommandAttribute : SearchableAttribute
@@ -35,18 +34,12 @@ namespace RoR2
         public string this[int i] => userArgs[i];
         public int Count => userArgs.Count;
         public GameObject senderMasterObject => sender ? sender.masterObject : null;
-        public CharacterMaster senderMaster => sender ? sender.master : null;
-        public CharacterBody senderBody => sender ? sender.GetCurrentBody() : null;
 
         public void CheckArgumentCount(int count)
         {
             if (Count < count) throw new ConCommandException($"{count} argument(s) required, {Count} argument(s) provided.");
         }
         public string GetArgString(int index) { CheckArgumentCount(index + 1); return this[index]; }
-        public int GetArgInt(int index) =>
-            int.TryParse(GetArgString(index), NumberStyles.Integer, CultureInfo.InvariantCulture, out int v) ? v : throw new ConCommandException($"Argument {index} must be an integer.");
-        public float GetArgFloat(int index) =>
-            float.TryParse(GetArgString(index), NumberStyles.Float, CultureInfo.InvariantCulture, out float v) ? v : throw new ConCommandException($"Argument {index} must be a number.");
     }
 
     public class Console : MonoBehaviour

@@ -19,7 +19,6 @@ namespace RoR2
             public bool wasDown;
             public bool hasPressBeenClaimed;
             public bool justPressed => down && !wasDown;
-            public bool justReleased => !down && wasDown;
             public void PushState(bool newState)
             {
                 hasPressBeenClaimed &= newState;
@@ -116,9 +115,7 @@ namespace RoR2
         public MPEventSystem eventSystem;
         public PlayerCharacterMasterController cachedMasterController { get; set; }
         public CharacterMaster cachedMaster => cachedMasterController ? cachedMasterController.master : null;
-        public GameObject cachedMasterObject => cachedMaster ? cachedMaster.gameObject : null;
         public CharacterBody cachedBody { get; private set; }
-        public GameObject cachedBodyObject => cachedBody ? cachedBody.gameObject : null;
         public event Action onBodyChanged;
         public event Action onMasterChanged;
 
@@ -144,7 +141,6 @@ namespace RoR2
     {
         private static readonly List<LocalUser> localUsersList = new List<LocalUser>();
         public static readonly ReadOnlyCollection<LocalUser> readOnlyLocalUsersList = localUsersList.AsReadOnly();
-        public static LocalUser GetFirstLocalUser() => localUsersList.Count > 0 ? localUsersList[0] : null;
 
         internal static LocalUser AddUser(UserProfile profile)
         {
@@ -247,7 +243,6 @@ namespace RoR2
 
     public class InteractionDriver : MonoBehaviour
     {
-        public bool highlightInteractor;
         public Interactor interactor { get; private set; }
         public GameObject currentInteractable { get; private set; }
         private InputBankTest inputBank;

@@ -33,17 +33,7 @@ namespace RoR2
         public static Language FindLanguageByName(string languageName) =>
             languageName != null && languagesByName.TryGetValue(languageName, out Language l) ? l : null;
 
-        public static void SetCurrentLanguage(string newCurrentLanguageName)
-        {
-            Language l = FindLanguageByName(newCurrentLanguageName);
-            if (l == null || l == currentLanguage) return;
-            currentLanguage = l;
-            onCurrentLanguageChanged?.Invoke();
-        }
-
         public static string GetString(string token) => currentLanguage != null ? currentLanguage.GetLocalizedStringByToken(token) : token;
-        public static string GetStringFormatted(string token, params object[] args) =>
-            currentLanguage != null ? currentLanguage.GetLocalizedFormattedStringByToken(token, args) : token;
 
         public string GetLocalizedStringByToken(string token)
         {
@@ -60,6 +50,5 @@ namespace RoR2
         }
 
         public void SetStringByToken(string token, string localizedString) => stringsByToken[token] = localizedString;
-        public bool TokenIsRegistered(string token) => token != null && stringsByToken.ContainsKey(token);
     }
 }

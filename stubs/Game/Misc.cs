@@ -95,7 +95,6 @@ namespace RoR2
     public class SkinDef : ScriptableObject
     {
         [Serializable] public struct GameObjectActivation { public GameObject gameObject; public bool shouldActivate; }
-        [Serializable] public struct MeshReplacement { public Renderer renderer; public Mesh mesh; }
 
         public SkinDef[] baseSkins = Array.Empty<SkinDef>();
         public Sprite icon;
@@ -104,7 +103,6 @@ namespace RoR2
         public GameObject rootObject;
         public CharacterModel.RendererInfo[] rendererInfos = Array.Empty<CharacterModel.RendererInfo>();
         public GameObjectActivation[] gameObjectActivations = Array.Empty<GameObjectActivation>();
-        public MeshReplacement[] meshReplacements = Array.Empty<MeshReplacement>();
 
         private Transform Resolve(GameObject model, Transform original)
         {

@@ -47,7 +47,6 @@ namespace RoR2
         public string cachedName;
         public string endingTextToken;
         public bool isWin;
-        public bool showCredits;
         public uint lunarCoinReward;
     }
 
@@ -92,7 +91,6 @@ namespace RoR2
             if (instance == this) instance = null;
         }
 
-        public float GetRunStopwatch() => runStopwatch;
 
         public void RecalculateDifficultyCoefficent()
         {
@@ -132,7 +130,6 @@ namespace RoR2
         public static RoR2Application instance { get; private set; }
         public static event Action onUpdate;
         public static event Action onFixedUpdate;
-        public static bool isInSinglePlayer => true;
 
         private void Awake()
         {
@@ -154,6 +151,5 @@ namespace RoR2
 
     public static class Chat
     {
-        public static void AddMessage(string message) => GameHost.Print($"chat {message}");
     }
 }

@@ -6,27 +6,19 @@ using System.IO;
 using RoR2;
 using UnityEngine;
 
-public enum AKRESULT { AK_NotImplemented = 0, AK_Success = 1, AK_Fail = 2, AK_BankAlreadyLoaded = 68, AK_FileNotFound = 66 }
+public enum AKRESULT { AK_Success = 1, AK_Fail = 2, AK_BankAlreadyLoaded = 68, AK_FileNotFound = 66 }
 
 public static class AkSoundEngine
 {
     public const uint AK_INVALID_PLAYING_ID = 0u;
-    private static readonly List<string> basePaths = new List<string>();
     private static readonly Dictionary<string, uint> loadedBanks = new Dictionary<string, uint>(StringComparer.OrdinalIgnoreCase);
     private static readonly HashSet<string> stockBanks = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "Init", "Music", "char_Merc", "char_Mage", "char_bandit2", "char_Commando", "char_Huntress" };
     private static uint nextPlayingId = 1;
 
-    public static AKRESULT AddBasePath(string in_pszBasePath)
-    {
-        if (string.IsNullOrEmpty(in_pszBasePath) || !Directory.Exists(in_pszBasePath)) return AKRESULT.AK_Fail;
-        if (!basePaths.Contains(in_pszBasePath)) basePaths.Add(in_pszBasePath);
-        return AKRESULT.AK_Success;
-    }
-
     private static bool BankExists(string name)
     {
         if (stockBanks.Contains(Path.GetFileNameWithoutExtension(name)) || File.Exists(name)) return true;
-        var folders = new List<string>(basePaths);
+        var folders = new List<string>();
         if (!string.IsNullOrEmpty(BepInEx.Paths.PluginPath)) folders.Add(BepInEx.Paths.PluginPath);
         foreach (BepInEx.PluginInfo info in BepInEx.Bootstrap.Chainloader.PluginInfos.Values)
             if (!string.IsNullOrEmpty(info.Location)) folders.Add(Path.GetDirectoryName(info.Location));
@@ -69,7 +61,6 @@ namespace RoR2.WwiseUtils
     public class SoundbankLoader : MonoBehaviour
     {
         public string[] soundbankStrings = Array.Empty<string>();
-        public bool decodeBank;
 
         private void Start()
         {

@@ -314,7 +314,6 @@ namespace RoR2
         public string customName;
         public SerializableEntityStateType initialStateType;
         public SerializableEntityStateType mainStateType;
-        public NetworkStateMachine networker;
         public bool ShouldStateTransitionOnUpdate;
         public CommonComponentLocator commonComponents;
         public EntityState state { get; private set; }

@@ -130,7 +130,6 @@ namespace RoR2.UI
 
         public GameObject mainContainer;
         public GameObject mainUIPanel;
-        public GameObject gameModeUiInstance;
         public SkillIcon[] skillIcons = Array.Empty<SkillIcon>();
         public ContextManager contextManager;
         public LocalUser localUser;

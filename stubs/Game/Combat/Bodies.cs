@@ -17,7 +17,7 @@ namespace RoR2
     public class CharacterBody : NetworkBehaviour
     {
         [Flags]
-        public enum BodyFlags : uint { None = 0, IgnoreFallDamage = 1, Mechanical = 2, Masterless = 4, ImmuneToGoo = 8, IsSummon = 16, SprintAnyDirection = 32 }
+        public enum BodyFlags : uint { None = 0, IgnoreFallDamage = 1 }
 
         public class TimedBuff { public BuffIndex buffIndex; public float timer, totalDuration; internal BuffDef def; }
 
@@ -28,8 +28,6 @@ namespace RoR2
         public Texture portraitIcon;
         public Color bodyColor = Color.clear;
         public GameObject _defaultCrosshairPrefab, preferredPodPrefab;
-        public GameObject defaultCrosshairPrefab => _defaultCrosshairPrefab;
-        public bool hideCrosshair;
         public SerializableEntityStateType preferredInitialStateType;
         public BodyFlags bodyFlags;
         public BodyIndex bodyIndex = BodyIndex.None;
@@ -64,7 +62,6 @@ namespace RoR2
 
         public GameObject masterObject { get => _masterObject; set => _masterObject = value; }
         public CharacterMaster master => _masterObject ? _masterObject.GetComponent<CharacterMaster>() : null;
-        public bool isPlayerControlled { get { CharacterMaster m = master; return m && m.playerCharacterMasterController; } }
         public bool hasEffectiveAuthority => Util.HasEffectiveAuthority(gameObject);
         public HealthComponent healthComponent => _health ? _health : (_health = GetComponent<HealthComponent>());
         public TeamComponent teamComponent => _team ? _team : (_team = GetComponent<TeamComponent>());
@@ -92,7 +89,6 @@ namespace RoR2
         public bool isSprinting { get => _isSprinting; set { if (_isSprinting != value) { _isSprinting = value; statsDirty = true; } } }
         public bool shouldAim => aimTimer > 0f && !isSprinting;
         public bool outOfCombat => outOfCombatStopwatch >= 5f;
-        public bool outOfDanger => outOfDangerStopwatch >= 7f;
 
         private void Awake()
         {
@@ -234,8 +230,6 @@ namespace RoR2
 
         public MinionOwnership minionOwnership => GetComponent<MinionOwnership>();
         public PlayerCharacterMasterController playerCharacterMasterController => GetComponent<PlayerCharacterMasterController>();
-        public bool hasBody => bodyInstanceObject;
-        public GameObject GetBodyObject() => bodyInstanceObject;
         public CharacterBody GetBody() => bodyInstanceObject ? bodyInstanceObject.GetComponent<CharacterBody>() : null;
 
         private void OnEnable() => instancesList.Add(this);
@@ -268,7 +262,6 @@ namespace RoR2
     public class MinionOwnership : NetworkBehaviour
     {
         public CharacterMaster ownerMaster { get; private set; }
-        public void SetOwner(CharacterMaster newOwnerMaster) => ownerMaster = newOwnerMaster;
     }
 
     public static class BodyCatalog
@@ -301,7 +294,6 @@ namespace RoR2
         public static readonly TeamMask all = new TeamMask { a = 31 };
         public static readonly TeamMask allButNeutral = new TeamMask { a = 30 };
         public bool HasTeam(TeamIndex teamIndex) => teamIndex >= 0 && (a & (1 << (int)teamIndex)) != 0;
-        public void AddTeam(TeamIndex teamIndex) { if (teamIndex >= 0) a |= (byte)(1 << (int)teamIndex); }
         public void RemoveTeam(TeamIndex teamIndex) { if (teamIndex >= 0) a &= (byte)~(1 << (int)teamIndex); }
         public static TeamMask GetEnemyTeams(TeamIndex teamIndex) { TeamMask m = allButNeutral; m.RemoveTeam(teamIndex); return m; }
     }
@@ -349,7 +341,7 @@ namespace RoR2
 
     public class HurtBox : MonoBehaviour
     {
-        public enum DamageModifier { Normal, SniperTarget, Weak, Barrier }
+        public enum DamageModifier { Normal }
         private static readonly List<HurtBox> bullseyes = new List<HurtBox>();
         public static readonly ReadOnlyCollection<HurtBox> readOnlyBullseyesList = bullseyes.AsReadOnly();
 
@@ -473,8 +465,7 @@ namespace RoR2
     {
         public EntityStateMachine targetStateMachine;
         public EntityStateMachine[] idleStateMachine = Array.Empty<EntityStateMachine>();
-        public SerializableEntityStateType hurtState;
-        public bool canBeHitStunned = true, canBeStunned = true, canBeFrozen = true;
+        public bool canBeStunned = true, canBeFrozen = true;
 
         public void OnTakeDamageServer(DamageReport damageReport)
         {

@@ -124,7 +124,6 @@ namespace RoR2
         public Transform targetTransform;
         public Animator modelAnimator;
         public float turnSpeed = 720f, yaw;
-        public bool driveFromRootRotation;
         public Vector3 targetVector { get; private set; } = Vector3.forward;
 
         public Vector3 forward
@@ -185,11 +184,6 @@ namespace KinematicCharacterController
     {
         public BaseCharacterController CharacterController;
         internal float unground;
-        public Vector3 BaseVelocity
-        {
-            get => CharacterController is RoR2.CharacterMotor m ? m.velocity : Vector3.zero;
-            set { if (CharacterController is RoR2.CharacterMotor m) m.velocity = value; }
-        }
         public void SetPosition(Vector3 position, bool bypassInterpolation = true) => transform.position = position;
         public void ForceUnground(float time = 0.1f) => unground = Mathf.Max(unground, time);
     }

@@ -59,7 +59,6 @@ namespace RoR2.Projectile
         public LoopSoundDef flightSoundLoop;
         public bool allowPrediction = true;
         public ProcChainMask procChainMask;
-        public TeamFilter teamFilter => GetComponent<TeamFilter>();
 
         private void Start()
         {
