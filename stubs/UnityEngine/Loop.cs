@@ -394,74 +394,37 @@ namespace UnityEngine
         public static double timeAsDouble => fixedStep ? ft : t;
         public static float fixedTime => (float)ft;
         public static float unscaledTime => (float)ut;
-        public static float realtimeSinceStartup => (float)ut;
-        public static float timeSinceLevelLoad => (float)(t - levelLoadTime);
         public static float deltaTime => fixedStep ? fixedDeltaTime : frameDelta;
-        public static float smoothDeltaTime => deltaTime;
         public static float unscaledDeltaTime => frameCount > 0 ? EngineLoop.FrameLength : 0;
-        public static float fixedUnscaledDeltaTime => fixedDeltaTime;
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float maximumDeltaTime { get; set; } = 0.3333333f;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
-        public static bool inFixedTimeStep => fixedStep;
     }
 
-    public enum LogType { Error, Assert, Warning, Log, Exception }
+    public enum LogType { Error, Warning = 2, Log }
 
     public static class Debug
     {
-        public static bool isDebugBuild => true;
         static void Write(LogType type, object message, bool trace)
             => Application.CallLog(message?.ToString() ?? "Null", trace ? new System.Diagnostics.StackTrace(2, false).ToString() : "", type);
         public static void Log(object message) => Write(LogType.Log, message, false);
-        public static void Log(object message, Object context) => Write(LogType.Log, message, false);
-        public static void LogFormat(string format, params object[] args) => Write(LogType.Log, string.Format(format, args), false);
-        public static void LogFormat(Object context, string format, params object[] args) => Write(LogType.Log, string.Format(format, args), false);
         public static void LogWarning(object message) => Write(LogType.Warning, message, false);
-        public static void LogWarning(object message, Object context) => Write(LogType.Warning, message, false);
-        public static void LogWarningFormat(string format, params object[] args) => Write(LogType.Warning, string.Format(format, args), false);
         public static void LogError(object message) => Write(LogType.Error, message, true);
-        public static void LogError(object message, Object context) => Write(LogType.Error, message, true);
-        public static void LogErrorFormat(string format, params object[] args) => Write(LogType.Error, string.Format(format, args), true);
-        public static void LogException(Exception e) => Application.CallLog($"{e.GetType().Name}: {e.Message}", e.StackTrace ?? "", LogType.Exception);
-        public static void LogException(Exception e, Object context) => LogException(e);
-        public static void Assert(bool condition) { if (!condition) Write(LogType.Assert, "Assertion failed", true); }
-        public static void Assert(bool condition, object message) { if (!condition) Write(LogType.Assert, message, true); }
-        public static void DrawLine(Vector3 start, Vector3 end) { }
-        public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration = 0f, bool depthTest = true) { }
-        public static void DrawRay(Vector3 start, Vector3 dir) { }
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration = 0f, bool depthTest = true) { }
     }
 
     public static class Application
     {
         public delegate void LogCallback(string condition, string stackTrace, LogType type);
         public static event LogCallback logMessageReceived;
-        public static event LogCallback logMessageReceivedThreaded;
-        public static event Action quitting;
         [ThreadStatic] static bool inLog;
         internal static void CallLog(string condition, string stackTrace, LogType type)
         {
             if (inLog) return;
             inLog = true;
-            try { logMessageReceived?.Invoke(condition, stackTrace, type); logMessageReceivedThreaded?.Invoke(condition, stackTrace, type); }
+            try { logMessageReceived?.Invoke(condition, stackTrace, type); }
             catch (Exception) { }
             finally { inLog = false; }
         }
-        public static bool isPlaying => true;
-        public static bool isEditor => false;
-        public static bool isBatchMode => false;
-        public static bool isFocused => true;
-        public static string dataPath => AppContext.BaseDirectory;
-        public static string streamingAssetsPath => System.IO.Path.Combine(AppContext.BaseDirectory, "StreamingAssets");
-        public static string persistentDataPath => System.IO.Path.Combine(System.IO.Path.GetTempPath(), "unity-standin");
-        public static string unityVersion => "2021.3.33f1";
-        public static string version => "1.0";
-        public static int targetFrameRate { get; set; } = -1;
-        public static bool runInBackground { get; set; } = true;
-        public static void Quit() => quitting?.Invoke();
-        public static void Quit(int exitCode) => Quit();
     }
 
     public enum KeyCode
@@ -496,26 +459,5 @@ namespace UnityEngine
         public static bool GetKey(KeyCode key) => held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => held.Contains(key) && downFrame.TryGetValue(key, out int f) && f == Time.frameCount;
         public static bool GetKeyUp(KeyCode key) => !held.Contains(key) && upFrame.TryGetValue(key, out int f) && f == Time.frameCount;
-        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
-        public static bool anyKey => held.Count > 0;
-        public static bool anyKeyDown => held.Any(GetKeyDown);
-    }
-
-    public static class Screen
-    {
-        public static int width { get; private set; } = 1920;
-        public static int height { get; private set; } = 1080;
-        public static float dpi => 96f;
-        public static bool fullScreen { get; set; }
-        public static void SetResolution(int w, int h, bool fullscreen) { width = w; height = h; fullScreen = fullscreen; }
-    }
-
-    public enum CursorLockMode { None, Locked, Confined }
-    public static class Cursor
-    {
-        public static CursorLockMode lockState { get; set; }
-        public static bool visible { get; set; } = true;
     }
 }

@@ -6,10 +6,8 @@ using System.Linq;
 namespace UnityEngine
 {
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
-    public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
-    public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
-    public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic, ContinuousSpeculative }
-    [Flags] public enum RigidbodyConstraints { None = 0, FreezePositionX = 2, FreezePositionY = 4, FreezePositionZ = 8, FreezeRotationX = 16, FreezeRotationY = 32, FreezeRotationZ = 64, FreezePosition = 14, FreezeRotation = 112, FreezeAll = 126 }
+    public enum ForceMode { Force = 0, Impulse = 1, Acceleration = 5 }
+    [Flags] public enum RigidbodyConstraints { FreezePositionX = 2, FreezePositionY = 4, FreezePositionZ = 8, FreezeRotation = 112 }
 
     public struct RaycastHit
     {
@@ -18,33 +16,20 @@ namespace UnityEngine
         public Vector3 normal { get; set; }
         public float distance { get; set; }
         public Collider collider => col;
-        public Transform transform => col ? col.transform : null;
-        public Rigidbody rigidbody => col ? col.attachedRigidbody : null;
-    }
-
-    public class PhysicMaterial : Object
-    {
-        public float dynamicFriction = 0.6f, staticFriction = 0.6f, bounciness;
     }
 
     public class Collider : Component
     {
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
-        public PhysicMaterial sharedMaterial { get; set; }
-        public PhysicMaterial material { get => sharedMaterial; set => sharedMaterial = value; }
-        public float contactOffset { get; set; } = 0.01f;
         [NonSerialized] internal bool isGround;
         internal override void Attached() => Physics.colliders.Add(this);
         internal bool Live => enabled && !destroyed && go != null && go.activeInHierarchy;
         internal virtual bool HasShape => true;
         internal virtual bool Closest(Vector3 p, out Vector3 q) { q = p; return false; }
         internal virtual Bounds WorldBounds() => new Bounds(transform.position, Vector3.zero);
-        public Rigidbody attachedRigidbody => go.GetComponentsInParent<Rigidbody>(true).FirstOrDefault();
         public Bounds bounds => WorldBounds();
         public Vector3 ClosestPoint(Vector3 position) => Closest(position, out var q) ? position : q;
-        public Vector3 ClosestPointOnBounds(Vector3 position) => bounds.ClosestPoint(position);
-        public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance) => Physics.Cast(this, ray.origin, ray.direction, 0, maxDistance, out hitInfo);
         internal static float MaxAbs(Vector3 v) => Math.Max(Math.Abs(v.x), Math.Max(Math.Abs(v.y), Math.Abs(v.z)));
         internal static Bounds BoundsOf(Transform t, Vector3 center, Vector3 size)
         {
@@ -124,7 +109,6 @@ namespace UnityEngine
     public class MeshCollider : Collider
     {
         public Mesh sharedMesh { get; set; }
-        public bool convex { get; set; }
         internal override bool HasShape => isGround || sharedMesh != null && sharedMesh.vertexCount > 0;
         internal override bool Closest(Vector3 p, out Vector3 q)
         {
@@ -145,32 +129,13 @@ namespace UnityEngine
         public float drag { get; set; }
         public float angularDrag { get; set; } = 0.05f;
         public bool detectCollisions { get; set; } = true;
-        public RigidbodyInterpolation interpolation { get; set; }
-        public CollisionDetectionMode collisionDetectionMode { get; set; }
         public RigidbodyConstraints constraints { get; set; }
-        public bool freezeRotation { get => (constraints & RigidbodyConstraints.FreezeRotation) == RigidbodyConstraints.FreezeRotation; set => constraints = value ? constraints | RigidbodyConstraints.FreezeRotation : constraints & ~RigidbodyConstraints.FreezeRotation; }
-        public Vector3 centerOfMass { get; set; }
-        public Vector3 worldCenterOfMass => transform.TransformPoint(centerOfMass);
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
         internal override void Attached() => Physics.bodies.Add(this);
-        public void MovePosition(Vector3 p) => position = p;
-        public void MoveRotation(Quaternion q) => rotation = q;
         static Vector3 Delta(Vector3 f, ForceMode mode, float mass)
             => mode == ForceMode.Force ? f / mass * Time.fixedDeltaTime : mode == ForceMode.Acceleration ? f * Time.fixedDeltaTime : mode == ForceMode.Impulse ? f / mass : f;
         public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force) => velocity += Delta(force, mode, mass);
-        public void AddForce(float x, float y, float z, ForceMode mode = ForceMode.Force) => AddForce(new Vector3(x, y, z), mode);
-        public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force) => angularVelocity += Delta(torque, mode, mass);
-        public void AddExplosionForce(float force, Vector3 position, float radius, float upwardsModifier = 0, ForceMode mode = ForceMode.Force)
-        {
-            var d = worldCenterOfMass - (position - Vector3.up * upwardsModifier);
-            float m = d.magnitude;
-            if (radius > 0 && m > radius) return;
-            AddForce(d.normalized * force * (radius > 0 ? 1 - m / radius : 1), mode);
-        }
-        public void Sleep() { velocity = Vector3.zero; angularVelocity = Vector3.zero; }
-        public void WakeUp() { }
-        public bool IsSleeping() => false;
 
         internal void Step(float dt)
         {
@@ -203,12 +168,10 @@ namespace UnityEngine
     {
         internal static readonly List<Collider> colliders = new List<Collider>();
         internal static readonly List<Rigidbody> bodies = new List<Rigidbody>();
-        static readonly HashSet<long> ignoredPairs = new HashSet<long>();
         static readonly HashSet<int> ignoredLayers = new HashSet<int>();
         public const int IgnoreRaycastLayer = 4, DefaultRaycastLayers = -5, AllLayers = -1;
         public static Vector3 gravity { get; set; } = new Vector3(0, -9.81f, 0);
         public static bool queriesHitTriggers { get; set; } = true;
-        public static bool autoSyncTransforms { get; set; }
         static int groundLayerValue = 11;
         static MeshCollider groundCollider;
         public static int groundLayer { get => groundLayerValue; set { groundLayerValue = value; if (groundCollider) groundCollider.gameObject.layer = value; } }
@@ -220,13 +183,7 @@ namespace UnityEngine
             groundCollider = g.AddComponent<MeshCollider>();
             groundCollider.isGround = true;
         }
-
-        public static void SyncTransforms() { }
-        public static void IgnoreCollision(Collider a, Collider b, bool ignore = true) { long k = PairKey(a.GetInstanceID(), b.GetInstanceID()); if (ignore) ignoredPairs.Add(k); else ignoredPairs.Remove(k); }
-        public static bool GetIgnoreCollision(Collider a, Collider b) => ignoredPairs.Contains(PairKey(a.GetInstanceID(), b.GetInstanceID()));
-        public static void IgnoreLayerCollision(int a, int b, bool ignore = true) { int k = Math.Min(a, b) * 32 + Math.Max(a, b); if (ignore) ignoredLayers.Add(k); else ignoredLayers.Remove(k); }
         public static bool GetIgnoreLayerCollision(int a, int b) => ignoredLayers.Contains(Math.Min(a, b) * 32 + Math.Max(a, b));
-        static long PairKey(int a, int b) => ((long)Math.Min(a, b) << 32) ^ (uint)Math.Max(a, b);
 
         internal static void Simulate(float dt)
         {
@@ -289,40 +246,19 @@ namespace UnityEngine
 
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => CastFirst(origin, direction, 0, maxDistance, layerMask, queryTriggerInteraction, out hitInfo);
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => CastFirst(origin, direction, 0, maxDistance, layerMask, queryTriggerInteraction, out _);
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => CastFirst(ray.origin, ray.direction, 0, maxDistance, layerMask, queryTriggerInteraction, out hitInfo);
-        public static bool Raycast(Ray ray, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => CastFirst(ray.origin, ray.direction, 0, maxDistance, layerMask, queryTriggerInteraction, out _);
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => CastAll(origin, direction, 0, maxDistance, layerMask, queryTriggerInteraction);
         public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => CastAll(ray.origin, ray.direction, 0, maxDistance, layerMask, queryTriggerInteraction);
-        public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Fill(CastAll(ray.origin, ray.direction, 0, maxDistance, layerMask, queryTriggerInteraction), results);
         public static bool Linecast(Vector3 start, Vector3 end, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => Linecast(start, end, out _, layerMask, queryTriggerInteraction);
         public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => CastFirst(start, end - start, 0, (end - start).magnitude, layerMask, queryTriggerInteraction, out hitInfo);
         public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => CastFirst(origin, direction, radius, maxDistance, layerMask, queryTriggerInteraction, out hitInfo);
-        public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => CastFirst(ray.origin, ray.direction, radius, maxDistance, layerMask, queryTriggerInteraction, out hitInfo);
-        public static bool SphereCast(Ray ray, float radius, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => CastFirst(ray.origin, ray.direction, radius, maxDistance, layerMask, queryTriggerInteraction, out _);
         public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => CastAll(origin, direction, radius, maxDistance, layerMask, queryTriggerInteraction);
-        public static RaycastHit[] SphereCastAll(Ray ray, float radius, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => CastAll(ray.origin, ray.direction, radius, maxDistance, layerMask, queryTriggerInteraction);
-        public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Fill(CastAll(origin, direction, radius, maxDistance, layerMask, queryTriggerInteraction), results);
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => Candidates(layerMask, queryTriggerInteraction).Where(c => c.Closest(position, out var q) || (q - position).sqrMagnitude <= radius * radius).ToArray();
-        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Fill(OverlapSphere(position, radius, layerMask, queryTriggerInteraction), results);
-        public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => OverlapSphere(position, radius, layerMask, queryTriggerInteraction).Length > 0;
-        static int Fill<T>(T[] all, T[] results) { int n = Math.Min(all.Length, results.Length); Array.Copy(all, results, n); return n; }
     }
 }
