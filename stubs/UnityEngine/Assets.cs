@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine (assets and rendering components): textures with real pixels, materials with real properties, renderers, lights, particle systems, an Animator state store, Camera, the plain-text placeholder AssetBundle and Addressables.
+// Stand-in for the Unity engine (assets and rendering components): textures, materials with real properties, renderers, lights, particle systems, an Animator state store, Camera, the plain-text placeholder AssetBundle and Addressables.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -24,20 +24,12 @@ namespace UnityEngine
 
     public sealed class Texture2D : Texture
     {
-        Color[] pixels;
-        public TextureFormat format { get; }
-        public int mipmapCount { get; }
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
-        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
-        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
-        {
-            base.width = width; base.height = height; format = textureFormat; mipmapCount = mipChain ? 1 + (int)Math.Log(Math.Max(1, Math.Max(width, height)), 2) : 1;
-            pixels = new Color[width * height];
-        }
-        static Texture2D white, black;
-        public static Texture2D whiteTexture => white ?? (white = Filled("UnityWhite", Color.white));
-        static Texture2D Filled(string n, Color c) { var t = new Texture2D(4, 4) { name = n }; for (int i = 0; i < 16; i++) t.pixels[i] = c; return t; }
-        public void SetPixel(int x, int y, Color color) { if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = color; }
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) { base.width = width; base.height = height; }
+        static Texture2D white;
+        public static Texture2D whiteTexture => white ?? (white = new Texture2D(4, 4) { name = "UnityWhite" });
+        // nothing reads pixels back
+        public void SetPixel(int x, int y, Color color) { }
         public void Apply() { }
     }
 
@@ -70,13 +62,11 @@ namespace UnityEngine
         readonly Dictionary<string, float> floats = new Dictionary<string, float>();
         readonly Dictionary<string, Vector4> vectors = new Dictionary<string, Vector4>();
         readonly Dictionary<string, Texture> textures = new Dictionary<string, Texture>();
-        readonly List<string> keywords = new List<string>();
         public Shader shader { get; set; }
-        public int renderQueue { get; set; } = 2000;
         public Material(Shader shader) { this.shader = shader; name = shader ? shader.name : ""; }
         public Material(Material source)
         {
-            shader = source.shader; name = source.name; renderQueue = source.renderQueue;
+            shader = source.shader; name = source.name;
             CopyPropertiesFromMaterial(source);
         }
         public void CopyPropertiesFromMaterial(Material m)
@@ -84,7 +74,6 @@ namespace UnityEngine
             foreach (var kv in m.floats) floats[kv.Key] = kv.Value;
             foreach (var kv in m.vectors) vectors[kv.Key] = kv.Value;
             foreach (var kv in m.textures) textures[kv.Key] = kv.Value;
-            keywords.Clear(); keywords.AddRange(m.keywords);
         }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
         public bool HasProperty(string name) => floats.ContainsKey(name) || vectors.ContainsKey(name) || textures.ContainsKey(name) || shader != null && shader.declaredProperties.Contains(name);
@@ -93,7 +82,7 @@ namespace UnityEngine
         public Color GetColor(string name) => vectors.TryGetValue(name, out var v) ? (Color)v : default;
         public void SetTexture(string name, Texture t) => textures[name] = t;
         public Texture GetTexture(string name) => textures.TryGetValue(name, out var t) ? t : null;
-        public void EnableKeyword(string k) { if (!keywords.Contains(k)) keywords.Add(k); }
+        public void EnableKeyword(string k) { }
     }
 
     public sealed class MaterialPropertyBlock
@@ -115,13 +104,11 @@ namespace UnityEngine
     public class Renderer : Component
     {
         Material[] mats = new Material[0];
-        [NonSerialized] bool[] instanced = new bool[0];
         [NonSerialized] MaterialPropertyBlock block;
         public bool enabled { get; set; } = true;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
-        public Material sharedMaterial { get => mats.Length > 0 ? mats[0] : null; set { if (mats.Length == 0) sharedMaterials = new[] { value }; else { mats[0] = value; Instanced[0] = false; } } }
-        public Material[] sharedMaterials { get => (Material[])mats.Clone(); set { mats = (Material[])(value ?? new Material[0]).Clone(); instanced = new bool[mats.Length]; } }
-        bool[] Instanced => instanced != null && instanced.Length == mats.Length ? instanced : (instanced = new bool[mats.Length]);
+        public Material sharedMaterial { get => mats.Length > 0 ? mats[0] : null; set { if (mats.Length == 0) sharedMaterials = new[] { value }; else mats[0] = value; } }
+        public Material[] sharedMaterials { get => (Material[])mats.Clone(); set => mats = (Material[])(value ?? new Material[0]).Clone(); }
         public void GetPropertyBlock(MaterialPropertyBlock properties) { if (block != null) properties.CopyFrom(block); else properties.Clear(); }
         public void SetPropertyBlock(MaterialPropertyBlock properties) { if (properties == null) block = null; else (block ?? (block = new MaterialPropertyBlock())).CopyFrom(properties); }
     }
@@ -150,22 +137,20 @@ namespace UnityEngine
     }
 
     public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
-    public enum ParticleSystemCurveMode { Constant }
     public struct MinMaxCurve
     {
-        public ParticleSystemCurveMode mode; public float constantMin, constantMax, curveMultiplier; public AnimationCurve curve;
-        public MinMaxCurve(float constant) { mode = ParticleSystemCurveMode.Constant; constantMin = constantMax = constant; curveMultiplier = 1; curve = null; }
+        public float constantMin, constantMax;
+        public MinMaxCurve(float constant) { constantMin = constantMax = constant; }
         public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
     }
 
     public sealed class ParticleSystem : Component
     {
-        internal float duration = 5f, simulationSpeed = 1f, rateOverTime = 10f, shapeRadius = 1f;
-        internal bool loop = true, playOnAwake = true, emissionEnabled = true, shapeEnabled = true;
-        internal MinMaxCurve startLifetime = 5f, startSpeed = 5f, startSize = 1f;
+        internal float duration = 5f, simulationSpeed = 1f;
+        internal bool loop = true, playOnAwake = true, emissionEnabled = true;
+        internal MinMaxCurve startLifetime = 5f;
         [NonSerialized] bool playing, emittingFlag;
         [NonSerialized] double playStart = double.NaN, stopTime = double.NaN;
-        [NonSerialized] int emitted;
         public struct EmissionModule
         {
             readonly ParticleSystem ps; internal EmissionModule(ParticleSystem p) { ps = p; }
@@ -180,7 +165,7 @@ namespace UnityEngine
         {
             if (!playing) return;
             if (emittingFlag && !loop && Now - playStart >= duration / Math.Max(simulationSpeed, 1e-6f)) { emittingFlag = false; stopTime = playStart + duration; }
-            if (!emittingFlag && Now - stopTime >= Life) { playing = false; emitted = 0; }
+            if (!emittingFlag && Now - stopTime >= Life) playing = false;
         }
         public bool isPlaying { get { Refresh(); return playing; } }
         IEnumerable<ParticleSystem> Targets(bool withChildren) => withChildren ? GetComponentsInChildren<ParticleSystem>(true) : new[] { this };
@@ -190,33 +175,28 @@ namespace UnityEngine
         {
             foreach (var p in Targets(withChildren))
             {
-                if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) { p.playing = p.emittingFlag = false; p.emitted = 0; }
+                if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) p.playing = p.emittingFlag = false;
                 else if (p.emittingFlag) { p.emittingFlag = false; p.stopTime = p.Now; }
             }
         }
         public void Clear() => Clear(true);
-        public void Clear(bool withChildren) { foreach (var p in Targets(withChildren)) { p.emitted = 0; if (p.playing) p.playStart = p.Now; } }
+        public void Clear(bool withChildren) { foreach (var p in Targets(withChildren)) if (p.playing) p.playStart = p.Now; }
     }
 
     public enum AnimatorCullingMode { AlwaysAnimate }
-    public enum AnimatorControllerParameterType { Float = 1, Int = 3, Bool = 4 }
     public sealed class AnimatorControllerParameter
     {
         public string name { get; set; }
-        public AnimatorControllerParameterType type { get; set; }
-        public float defaultFloat { get; set; }
-        public int defaultInt { get; set; }
-        public bool defaultBool { get; set; }
     }
     public struct AnimatorStateInfo
     {
-        internal int hash, fullHash; internal float norm, len, spd;
+        internal int hash, fullHash; internal float norm;
         public float normalizedTime => norm;
         public bool IsName(string name) { int h = Animator.StringToHash(name); return h == hash || h == fullHash; }
     }
     public struct AnimatorTransitionInfo
     {
-        internal float norm, dur; internal int hash;
+        internal float norm;
         public float normalizedTime => norm;
     }
 
@@ -227,7 +207,6 @@ namespace UnityEngine
         public List<string> stateNames = new List<string>();
         public float stateLength = 1f;
         [NonSerialized] readonly Dictionary<int, LayerState> layers = new Dictionary<int, LayerState>();
-        [NonSerialized] readonly Dictionary<int, float> weights = new Dictionary<int, float>();
         List<AnimatorControllerParameter> declared = new List<AnimatorControllerParameter>();
         [NonSerialized] readonly Dictionary<string, object> values = new Dictionary<string, object>();
         public AnimatorCullingMode cullingMode { get; set; }
@@ -241,7 +220,7 @@ namespace UnityEngine
         public int GetLayerIndex(string layerName) => layerNames.IndexOf(layerName);
         public string GetLayerName(int layerIndex) => layerIndex >= 0 && layerIndex < layerNames.Count ? layerNames[layerIndex] : null;
         // the placeholder controller's layers start at full weight
-        public float GetLayerWeight(int layerIndex) => weights.TryGetValue(layerIndex, out var w) ? w : layerIndex >= 0 && layerIndex < layerNames.Count ? 1f : 0f;
+        public float GetLayerWeight(int layerIndex) => layerIndex >= 0 && layerIndex < layerNames.Count ? 1f : 0f;
         public bool HasState(int layerIndex, int stateID)
             => layerIndex >= 0 && layerIndex < layerNames.Count && (stateNames.Any(n => StringToHash(n) == stateID || StringToHash(layerNames[layerIndex] + "." + n) == stateID)
                || layers.TryGetValue(layerIndex, out var l) && (StringToHash(l.current) == stateID || StringToHash(l.next) == stateID));
@@ -270,7 +249,7 @@ namespace UnityEngine
         {
             if (state == null) return default;
             string ln = GetLayerName(layer < 0 ? 0 : layer) ?? "";
-            return new AnimatorStateInfo { hash = StringToHash(state), fullHash = StringToHash(ln + "." + state), len = stateLength, spd = speed, norm = (float)((Time.timeAsDouble - start) * speed / stateLength) };
+            return new AnimatorStateInfo { hash = StringToHash(state), fullHash = StringToHash(ln + "." + state), norm = (float)((Time.timeAsDouble - start) * speed / stateLength) };
         }
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) { var l = Layer(layerIndex); return Info(l.current, l.start, layerIndex); }
         public AnimatorStateInfo GetNextAnimatorStateInfo(int layerIndex) { var l = Layer(layerIndex); return Info(l.next, l.nextStart, layerIndex); }
@@ -278,27 +257,20 @@ namespace UnityEngine
         public AnimatorTransitionInfo GetAnimatorTransitionInfo(int layerIndex)
         {
             var l = Layer(layerIndex);
-            return l.next == null ? default : new AnimatorTransitionInfo { dur = l.transition, hash = StringToHash(l.next), norm = (float)((Time.timeAsDouble - l.nextStart) / l.transition) };
+            return l.next == null ? default : new AnimatorTransitionInfo { norm = (float)((Time.timeAsDouble - l.nextStart) / l.transition) };
         }
         // a placeholder controller holds no clips
         public int GetCurrentAnimatorClipInfoCount(int layerIndex) => 0;
         public int GetNextAnimatorClipInfoCount(int layerIndex) => 0;
 
-        void Set(string name, object v, AnimatorControllerParameterType type)
+        void Set(string name, object v)
         {
-            if (!declared.Any(p => p.name == name)) declared.Add(new AnimatorControllerParameter { name = name, type = type });
+            if (!declared.Any(p => p.name == name)) declared.Add(new AnimatorControllerParameter { name = name });
             values[name] = v;
         }
-        T Get<T>(string name)
-        {
-            if (values.TryGetValue(name, out var v) && v is T t) return t;
-            var p = declared.FirstOrDefault(d => d.name == name);
-            object def = p == null ? null : p.type == AnimatorControllerParameterType.Float ? p.defaultFloat : p.type == AnimatorControllerParameterType.Int ? p.defaultInt : (object)p.defaultBool;
-            return def is T d2 ? d2 : default;
-        }
-        public void SetFloat(string name, float value) => Set(name, value, AnimatorControllerParameterType.Float);
-        public void SetBool(string name, bool value) => Set(name, value, AnimatorControllerParameterType.Bool);
-        public bool GetBool(string name) => Get<bool>(name);
+        public void SetFloat(string name, float value) => Set(name, value);
+        public void SetBool(string name, bool value) => Set(name, value);
+        public bool GetBool(string name) => values.TryGetValue(name, out var v) && v is bool b && b;
     }
     public sealed class Camera : Behaviour
     {

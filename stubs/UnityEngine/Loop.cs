@@ -17,7 +17,6 @@ namespace UnityEngine
         static readonly List<Object> pending = new List<Object>();
         static readonly List<KeyValuePair<Object, double>> timed = new List<KeyValuePair<Object, double>>();
         internal static Transform prefabRootTransform;
-        static int seq;
         static double fixedAccumulator;
         internal const float FrameLength = 0.02f;
 
@@ -80,7 +79,6 @@ namespace UnityEngine
             pending.RemoveAll(o => o.destroyed);
             objects.RemoveAll(o => o.destroyed);
             behaviours.RemoveAll(o => o.destroyed);
-            Time.levelLoadTime = Time.t;
         }
 
         static void Starts(MonoBehaviour[] snap)
@@ -119,7 +117,6 @@ namespace UnityEngine
         static int OrderOf(Type t) => t.GetCustomAttribute<DefaultExecutionOrder>(true)?.order ?? 0;
         internal static void Register(MonoBehaviour b)
         {
-            b.seq = ++seq;
             b.order = OrderOf(b.GetType());
             int lo = 0, hi = behaviours.Count;
             while (lo < hi) { int mid = (lo + hi) / 2; if (behaviours[mid].order <= b.order) lo = mid + 1; else hi = mid; }
@@ -147,8 +144,7 @@ namespace UnityEngine
                 return null;
             }
             foreach (var req in type.GetCustomAttributes<RequireComponent>(true))
-                foreach (var r in new[] { req.m_Type0, req.m_Type1, req.m_Type2 })
-                    if (r != null && !r.IsAbstract && go.GetComponent(r) == null) AddComponent(go, r);
+                if (req.m_Type0 != null && !req.m_Type0.IsAbstract && go.GetComponent(req.m_Type0) == null) AddComponent(go, req.m_Type0);
             var c = (Component)Create(type);
             go.Attach(c);
             if (go.activeInHierarchy) ActivateComponent(c);
@@ -297,7 +293,7 @@ namespace UnityEngine
         GameObject CloneGo(GameObject s, Transform parentClone)
         {
             var t = (Transform)EngineLoop.Create(s.transform.GetType());
-            var g = new GameObject(s.name, t) { layer = s.layer, tag = s.tag, hideFlags = s.hideFlags };
+            var g = new GameObject(s.name, t) { layer = s.layer, tag = s.tag };
             g.SetActiveRaw(s.activeSelf);
             map[s] = g; map[s.transform] = t;
             pairs.Add(new KeyValuePair<Component, Component>(s.transform, t));
@@ -387,7 +383,7 @@ namespace UnityEngine
 
     public static class Time
     {
-        internal static double t, ft, ut, levelLoadTime;
+        internal static double t, ft, ut;
         internal static float frameDelta;
         internal static bool fixedStep;
         public static float time => (float)(fixedStep ? ft : t);

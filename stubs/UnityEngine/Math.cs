@@ -1,6 +1,5 @@
 // Stand-in for the Unity engine (UnityEngine.CoreModule maths): vectors, quaternions, Mathf, colours, Random and geometry with Unity's conventions (left-handed, Y up, degrees, Euler order ZXY).
 using System;
-using System.Collections.Generic;
 
 namespace UnityEngine
 {
@@ -304,10 +303,5 @@ namespace UnityEngine
         public static implicit operator int(LayerMask m) => m.mask;
         public static implicit operator LayerMask(int i) => new LayerMask { mask = i };
         public override string ToString() => mask.ToString();
-    }
-
-    [Serializable]
-    public class AnimationCurve
-    {
     }
 }

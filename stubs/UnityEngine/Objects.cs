@@ -6,7 +6,6 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public enum HideFlags { }
 
     public class Object
     {
@@ -14,7 +13,6 @@ namespace UnityEngine
         [NonSerialized] internal int id = ++nextId;
         [NonSerialized] internal bool destroyed;
         [NonSerialized] string objectName = "";
-        public HideFlags hideFlags;
 
         public string name { get => GetName(); set => SetName(value ?? ""); }
         internal virtual string GetName() => objectName;
@@ -145,7 +143,7 @@ namespace UnityEngine
     public class Behaviour : Component
     {
         [NonSerialized] internal bool awoken, enableCalled, started;
-        [NonSerialized] internal int order, seq;
+        [NonSerialized] internal int order;
         bool isEnabled = true;
         public bool enabled
         {
@@ -263,7 +261,7 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class RequireComponent : Attribute
     {
-        public Type m_Type0, m_Type1, m_Type2;
+        public Type m_Type0;
         public RequireComponent(Type requiredComponent) { m_Type0 = requiredComponent; }
     }
     [AttributeUsage(AttributeTargets.Class)] public class DefaultExecutionOrder : Attribute { public int order { get; } public DefaultExecutionOrder(int order) { this.order = order; } }

@@ -7,7 +7,6 @@ namespace UnityEngine
 {
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
     public enum ForceMode { Force = 0, Impulse = 1, Acceleration = 5 }
-    [Flags] public enum RigidbodyConstraints { FreezePositionX = 2, FreezePositionY = 4, FreezePositionZ = 8, FreezeRotation = 112 }
 
     public struct RaycastHit
     {
@@ -122,16 +121,10 @@ namespace UnityEngine
     public sealed class Rigidbody : Component
     {
         public Vector3 velocity { get; set; }
-        public Vector3 angularVelocity { get; set; }
         public bool isKinematic { get; set; }
         public bool useGravity { get; set; } = true;
         public float mass { get; set; } = 1f;
-        public float drag { get; set; }
-        public float angularDrag { get; set; } = 0.05f;
-        public bool detectCollisions { get; set; } = true;
-        public RigidbodyConstraints constraints { get; set; }
         public Vector3 position { get => transform.position; set => transform.position = value; }
-        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
         internal override void Attached() => Physics.bodies.Add(this);
         static Vector3 Delta(Vector3 f, ForceMode mode, float mass)
             => mode == ForceMode.Force ? f / mass * Time.fixedDeltaTime : mode == ForceMode.Acceleration ? f * Time.fixedDeltaTime : mode == ForceMode.Impulse ? f / mass : f;
@@ -141,25 +134,12 @@ namespace UnityEngine
         {
             var v = velocity;
             if (useGravity) v += Physics.gravity * dt;
-            if (drag > 0) v *= Mathf.Clamp01(1 - drag * dt);
-            var c = constraints;
-            if ((c & RigidbodyConstraints.FreezePositionX) != 0) v.x = 0;
-            if ((c & RigidbodyConstraints.FreezePositionY) != 0) v.y = 0;
-            if ((c & RigidbodyConstraints.FreezePositionZ) != 0) v.z = 0;
             var p = position + v * dt;
-            var w = angularVelocity;
-            if (angularDrag > 0) w *= Mathf.Clamp01(1 - angularDrag * dt);
-            angularVelocity = w;
-            if (w.sqrMagnitude > 1e-12f && (c & RigidbodyConstraints.FreezeRotation) != RigidbodyConstraints.FreezeRotation)
-                rotation = Quaternion.AngleAxis(w.magnitude * dt * Mathf.Rad2Deg, w) * rotation;
             position = p;
-            if (detectCollisions && !Physics.GetIgnoreLayerCollision(go.layer, Physics.groundLayer))
-            {
-                float low = p.y;
-                foreach (var col in go.GetComponentsInChildren<Collider>())
-                    if (col.Live && !col.isTrigger && col.HasShape) low = Math.Min(low, col.bounds.min.y);
-                if (low < 0) { position = p + Vector3.up * -low; if (v.y < 0) v.y = 0; }
-            }
+            float low = p.y;
+            foreach (var col in go.GetComponentsInChildren<Collider>())
+                if (col.Live && !col.isTrigger && col.HasShape) low = Math.Min(low, col.bounds.min.y);
+            if (low < 0) { position = p + Vector3.up * -low; if (v.y < 0) v.y = 0; }
             velocity = v;
         }
     }
@@ -168,13 +148,11 @@ namespace UnityEngine
     {
         internal static readonly List<Collider> colliders = new List<Collider>();
         internal static readonly List<Rigidbody> bodies = new List<Rigidbody>();
-        static readonly HashSet<int> ignoredLayers = new HashSet<int>();
-        public const int IgnoreRaycastLayer = 4, DefaultRaycastLayers = -5, AllLayers = -1;
+        public const int DefaultRaycastLayers = -5, AllLayers = -1;
         public static Vector3 gravity { get; set; } = new Vector3(0, -9.81f, 0);
         public static bool queriesHitTriggers { get; set; } = true;
         static int groundLayerValue = 11;
         static MeshCollider groundCollider;
-        public static int groundLayer { get => groundLayerValue; set { groundLayerValue = value; if (groundCollider) groundCollider.gameObject.layer = value; } }
         static void EnsureGround()
         {
             if (groundCollider) return;
@@ -183,7 +161,6 @@ namespace UnityEngine
             groundCollider = g.AddComponent<MeshCollider>();
             groundCollider.isGround = true;
         }
-        public static bool GetIgnoreLayerCollision(int a, int b) => ignoredLayers.Contains(Math.Min(a, b) * 32 + Math.Max(a, b));
 
         internal static void Simulate(float dt)
         {

@@ -1,5 +1,4 @@
 // Stand-in for the Unity engine (uGUI, EventSystems, TextMeshPro): RectTransform layout maths and plain UI components that hold their state; nothing is drawn.
-using System;
 using UnityEngine.EventSystems;
 
 namespace UnityEngine
@@ -75,13 +74,11 @@ namespace UnityEngine.UI
     public class Image : MaskableGraphic
     {
         public Sprite sprite { get; set; }
-        public Sprite overrideSprite { get; set; }
         public bool preserveAspect { get; set; }
     }
 
     public class RawImage : MaskableGraphic
     {
-        public Texture texture { get; set; }
     }
 
     public class LayoutElement : UIBehaviour
