@@ -25,6 +25,9 @@ namespace HakuMod.Modules.Characters
         public abstract GameObject characterModelObject { get; protected set; }
         public abstract CharacterModel prefabCharacterModel { get; protected set; }
 
+        protected BodyInfo info;
+        protected CustomRendererInfo[] renderers;
+
         public virtual void Initialize()
         {
             instance = this as T;
@@ -39,12 +42,14 @@ namespace HakuMod.Modules.Characters
             assetBundle = AssetBundle.LoadFromFile(path);
             if (!assetBundle) throw new FileNotFoundException($"asset bundle {assetBundleName} not found", path);
 
-            BodyInfo info = bodyInfo;
+            // Both getters build anew (materials, crosshair) on each read, so each is read once here.
+            info = bodyInfo;
+            renderers = customRendererInfos;
             bodyPrefab = CreateBodyPrefab(info);
             prefabCharacterBody = bodyPrefab.GetComponent<CharacterBody>();
 
             characterModelObject = CreateModel(bodyPrefab, assetBundle.LoadAsset<GameObject>(modelPrefabName));
-            prefabCharacterModel = SetupCharacterModel(characterModelObject, prefabCharacterBody, customRendererInfos);
+            prefabCharacterModel = SetupCharacterModel(characterModelObject, prefabCharacterBody, renderers);
             SetupHurtBoxes(characterModelObject, bodyPrefab);
 
             Content.AddBody(bodyPrefab);
@@ -187,13 +192,12 @@ namespace HakuMod.Modules.Characters
                 return null;
             }
             GameObject display = PrefabAPI.InstantiateClone(asset, displayPrefabName, false);
-            SetupCharacterModel(display, null, customRendererInfos);
+            SetupCharacterModel(display, null, renderers);
             return display;
         }
 
         private void RegisterSurvivor()
         {
-            BodyInfo info = bodyInfo;
             SurvivorDef survivor = ScriptableObject.CreateInstance<SurvivorDef>();
             survivor.cachedName = bodyName.Replace("Body", "");
             survivor.bodyPrefab = bodyPrefab;
