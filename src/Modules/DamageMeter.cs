@@ -24,6 +24,8 @@ namespace HakuMod.Modules
         {
             GlobalEventManager.onServerDamageDealt += OnServerDamageDealt;
             Stage.onServerStageBegin += OnServerStageBegin;
+            // each run counts its stages from one, with only its own hits; calling the note drops its counts
+            Run.onRunStartGlobal += _ => { stage = hits = 0; byTag.Clear(); lastNote = ""; stageNote?.Invoke(); };
             DamageMeter.label = label;
             DamageMeter.isMine = isMine;
         }

@@ -141,6 +141,17 @@ namespace HakuMod.Tests
             var report = Game.Lines.Single(l => l.Contains("[Haku] stage"));
             Assert.Contains("ice needles 1", report);
             Assert.Contains("untagged", report);
+
+            // A new run counts its stages from one again, with none of the last run's hits.
+            Game.Primary();
+            GameHost.Wait(0.5f);
+            Assert.Equal(2, IceNeedles.Count(haku));
+            Game.Start();
+            new GameObject("Stage").AddComponent<Stage>();
+            GameHost.Wait(0.02f);
+            report = Game.Lines.Single(l => l.Contains("[Haku] stage"));
+            Assert.Contains("[Haku] stage 1: 0 damage in 0 hits", report);
+            Assert.Contains("needles earned 0", report);
         }
 
         // Job 17: hurt (once per 4 s), skill lines, dome ready, the lobby line, one death line; sounds by name.
