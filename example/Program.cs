@@ -108,6 +108,10 @@ static class Program
                 // the texts the player's HUD shows now
                 foreach (var text in RoR2.UI.HUD.readOnlyInstanceList.SelectMany(h => h.GetComponentsInChildren<TMPro.TextMeshProUGUI>()))
                     if (!string.IsNullOrEmpty(text.text)) GameHost.Print($"hud {text.transform.parent.name}/{text.name}: {text.text}");
+                // and the tooltips of its skill slots, in the current language
+                foreach (var tip in RoR2.UI.HUD.readOnlyInstanceList.SelectMany(h => h.GetComponentsInChildren<RoR2.UI.TooltipProvider>()))
+                    if (!string.IsNullOrEmpty(tip.titleToken))
+                        GameHost.Print($"hud {tip.name} tooltip: {Language.GetString(tip.titleToken)}: {(tip.overrideBodyText != "" ? tip.overrideBodyText : Language.GetString(tip.bodyToken))}");
                 break;
             case "combo":
                 KizunaCombos.Run(w[1], player, Find(w[2]), V(w, 3));

@@ -1,6 +1,8 @@
-// Stand-in for RoR2.Language: a token table per language; lookups fall back to English, then to the token itself.
+// Stand-in for RoR2.Language: a token table per language; lookups fall back to English, then to the token itself;
+// the console command `language <name>` switches the current language.
 using System;
 using System.Collections.Generic;
+using UnityEngine;
 
 namespace RoR2
 {
@@ -50,5 +52,19 @@ namespace RoR2
         }
 
         public void SetStringByToken(string token, string localizedString) => stringsByToken[token] = localizedString;
+
+        [ConCommand(commandName = "language", helpText = "Switches the game's language: language <name>.")]
+        private static void CCLanguage(ConCommandArgs args)
+        {
+            string name = args.Count > 0 ? args[0] : "";
+            Language language = FindLanguageByName(name);
+            if (language == null)
+            {
+                Debug.Log($"No language named \"{name}\"; the language stays {currentLanguageName}.");
+                return;
+            }
+            currentLanguage = language;
+            onCurrentLanguageChanged?.Invoke();
+        }
     }
 }

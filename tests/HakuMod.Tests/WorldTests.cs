@@ -154,6 +154,29 @@ namespace HakuMod.Tests
             Assert.Contains("needles earned 0", report);
         }
 
+        // The game's language switched from its console: the prompt and the dome's tooltip follow, with the
+        // mod's texts written again into the game's table.
+        [Fact]
+        public void SwitchingTheLanguageSwitchesTheHudTexts()
+        {
+            var haku = Game.Ready();
+            Game.Mirror(haku, new Vector3(0f, 0f, 3f));
+            var hud = HUD.readOnlyInstanceList.Single();
+            var tooltip = hud.GetComponentsInChildren<TooltipProvider>(true).Single(t => t.name == "HakuDomeSlot");
+            Language.FindLanguageByName("es-419").SetStringByToken("QUANENIA_HAKU_MIRROR_ENTER", "");
+            try
+            {
+                GameHost.RunCommand("language es-419");
+                GameHost.Wait(0.1f);
+                Assert.Equal("Entrar en el espejo", hud.contextManager.descriptionTMP.text);
+                Assert.Contains("Maestría", tooltip.overrideBodyText);
+            }
+            finally { GameHost.RunCommand("language en"); }
+            GameHost.Wait(0.1f);
+            Assert.Equal("Go into the mirror", hud.contextManager.descriptionTMP.text);
+            Assert.Contains("Mastery", tooltip.overrideBodyText);
+        }
+
         // Job 17: hurt (once per 4 s), skill lines, dome ready, the lobby line, one death line; sounds by name.
         [Fact]
         public void TheVoiceSpeaksAndSoundsPlayByName()
