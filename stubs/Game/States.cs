@@ -269,11 +269,10 @@ namespace EntityStates
 
 namespace EntityStates.FalseSonBoss
 {
-    public class SkyJumpDeathState : BaseState
+    public class SkyJumpDeathState : GenericCharacterDeath
     {
         public static event Action falseSonDeathEvent;
         public override void OnEnter() { base.OnEnter(); falseSonDeathEvent?.Invoke(); }
-        public override InterruptPriority GetMinimumInterruptPriority() => InterruptPriority.Death;
     }
 }
 

@@ -1,5 +1,4 @@
 using System.Linq;
-using EntityStates.FalseSonBoss;
 using HakuMod.Survivors.Haku.Components;
 using KizunaMod;
 using RoR2;
@@ -72,9 +71,8 @@ namespace HakuMod.Tests
 
             foreach (string body in new[] { "CommandoBody", "HakuBody" })
             {
-                Game.Start(body);
-                var falseSon = Game.Enemy(new Vector3(0f, 0f, 20f));
-                EntityStateMachine.FindByCustomName(falseSon.gameObject, "Body").SetNextState(new SkyJumpDeathState());
+                var player = Game.Start(body);
+                Game.Hit(player, GameHost.Spawn("FalseSonBossBody", new Vector3(0f, 0f, 20f), TeamIndex.Monster), 1000f);
                 GameHost.Wait(0.1f);
                 Assert.Equal(body == "HakuBody", Game.Saw("unlock Skins.Quanenia.Haku.FalseSon"));
             }

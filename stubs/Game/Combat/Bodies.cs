@@ -270,7 +270,8 @@ namespace RoR2
 
         public static void SetBodyPrefabs(GameObject[] newBodyPrefabs)
         {
-            var all = new List<GameObject> { StockContent.Find("Prefabs/CharacterBodies/CommandoBody") as GameObject };
+            var all = new List<GameObject> { StockContent.Find("Prefabs/CharacterBodies/CommandoBody") as GameObject,
+                StockContent.Find("Prefabs/CharacterBodies/FalseSonBossBody") as GameObject };
             foreach (GameObject prefab in newBodyPrefabs ?? Array.Empty<GameObject>()) if (prefab && !all.Exists(p => p.name == prefab.name)) all.Add(prefab);
             bodyPrefabs = all.ToArray();
             for (int i = 0; i < bodyPrefabs.Length; i++)

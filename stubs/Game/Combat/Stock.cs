@@ -1,5 +1,5 @@
 // Stand-in for the game's own content that mods clone or load (LegacyResourcesAPI paths and Addressables keys):
-// a stock survivor body "CommandoBody", crosshairs, the POI position indicator, Bandit2ShivProjectile, and
+// a stock survivor body "CommandoBody", the False Son boss as a plain body "FalseSonBossBody", crosshairs, the POI position indicator, Bandit2ShivProjectile, and
 // RoR2Content.Buffs. Each is a minimal prefab built in code under Object.PrefabRoot with the components code reads.
 using System;
 using System.Collections.Generic;
@@ -59,6 +59,7 @@ namespace RoR2
             if (name.EndsWith(".prefab")) name = name.Substring(0, name.Length - 7);
             if (made.TryGetValue(name, out Object found) && found) return found;
             Object built = name == "CommandoBody" ? Body()
+                : name == "FalseSonBossBody" ? FalseSon()
                 : name == "Bandit2ShivProjectile" ? Shiv()
                 : name == "PoiPositionIndicator" ? Indicator()
                 : name.EndsWith("Crosshair") && name.Length > 9 ? Prefab(name)
@@ -75,9 +76,9 @@ namespace RoR2
             return go;
         }
 
-        private static GameObject Body()
+        private static GameObject Body(string bodyName = "CommandoBody")
         {
-            GameObject go = Prefab("CommandoBody");
+            GameObject go = Prefab(bodyName);
             go.layer = LayerIndex.playerBody.intVal;
             go.AddComponent<NetworkIdentity>().localPlayerAuthority = true;
             var capsule = go.AddComponent<CapsuleCollider>();
@@ -138,6 +139,16 @@ namespace RoR2
             locator.modelBaseTransform = modelBase.transform;
             direction.targetTransform = modelBase.transform;
             direction.modelAnimator = animator;
+            return go;
+        }
+
+        // The False Son boss: the plain stock body with his name, dying into his sky-jump death state.
+        private static GameObject FalseSon()
+        {
+            GameObject go = Body("FalseSonBossBody");
+            var body = go.GetComponent<CharacterBody>();
+            body.baseNameToken = "FALSESONBOSS_BODY_NAME"; body.subtitleNameToken = "FALSESONBOSS_BODY_SUBTITLE";
+            go.GetComponent<CharacterDeathBehavior>().deathState = new SerializableEntityStateType(typeof(EntityStates.FalseSonBoss.SkyJumpDeathState));
             return go;
         }
 
