@@ -58,6 +58,7 @@ static class Program
             case "hold": Button(w[1], true); break;
             case "release": Button(w[1], false); break;
             case "dome": Key(KeyCode.X); break;
+            case "pad": GameHost.SetDPadUp(true); GameHost.Wait(0.02f); GameHost.SetDPadUp(false); break;
             case "key": Key((KeyCode)Enum.Parse(typeof(KeyCode), w[1], true)); break;
             case "aim": input.aim = V(w, 1).normalized; break;
             case "aimat": input.aim = (V(w, 1) - player.inputBank.aimOrigin).normalized; break;

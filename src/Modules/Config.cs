@@ -1,5 +1,6 @@
 using BepInEx.Configuration;
 using RoR2;
+using Rewired;
 
 namespace HakuMod.Modules
 {
@@ -20,18 +21,23 @@ namespace HakuMod.Modules
             return shortcut.IsDown();
         }
 
-        // The pad's D-pad would count too; it is read through Rewired, which this process lacks (no
-        // gamepad), so only the key casts.
+        // The pad's binding is the D-pad's up, read from the local user's pads through their Rewired
+        // player, as the game reads its input.
         public static bool DPadPressed(LocalUser user, bool justPressed)
         {
+            if (user == null || user.inputPlayer == null) return false;
+            foreach (Joystick joystick in user.inputPlayer.controllers.Joysticks)
+            {
+                IGamepadTemplate pad = joystick.GetTemplate<IGamepadTemplate>();
+                if (pad != null && (justPressed ? pad.dPad.up.justPressed : pad.dPad.up.value)) return true;
+            }
             return false;
         }
 
-        // The key's name for the HUD; with a pad the D-pad's glyph would join it, but no pad is bound
-        // here (see DPadPressed).
+        // The key's name for the HUD, with the pad's direction joined to it.
         public static string KeyLabel(string keyName, bool withPad)
         {
-            return keyName;
+            return withPad ? keyName + " / D-Pad Up" : keyName;
         }
     }
 }

@@ -143,6 +143,9 @@ namespace RoR2
 
         public static void Wait(float seconds) => EngineLoop.Run(seconds);
 
+        // the local user's gamepad: its D-pad up held or let go
+        public static void SetDPadUp(bool down) => localUser.inputPlayer.controllers.Joysticks[0].SetDPadUp(down);
+
         public static void RunCommand(string line)
         {
             if (Console.instance) Console.instance.SubmitCmd(networkUser, line);

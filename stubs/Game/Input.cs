@@ -2,6 +2,7 @@
 // NetworkUser, UserProfile) and interaction (Interactor, InteractionDriver, IInteractable): the local player's buttons
 // (GameHost.input) reach the body's input bank each fixed step; the current interactable is the usable one (not disabled) whose
 // trigger collider the aim ray meets first, else the nearest within reach of the aim origin; interacting needs it available.
+// Also Rewired, the game's input library, as far as a local user's pad: one gamepad whose D-pad up the host presses.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -113,6 +114,7 @@ namespace RoR2
         public UserProfile userProfile;
         public NetworkUser currentNetworkUser;
         public MPEventSystem eventSystem;
+        public Rewired.Player inputPlayer = new Rewired.Player();
         public PlayerCharacterMasterController cachedMasterController { get; set; }
         public CharacterMaster cachedMaster => cachedMasterController ? cachedMasterController.master : null;
         public CharacterBody cachedBody { get; private set; }
@@ -273,6 +275,43 @@ namespace RoR2
                 interactableCooldown = 0.25f;
                 interactor.AttemptInteraction(currentInteractable);
             }
+        }
+    }
+}
+
+namespace Rewired
+{
+    public class Player
+    {
+        public readonly ControllerHelper controllers = new ControllerHelper();
+
+        public class ControllerHelper
+        {
+            public IList<Joystick> Joysticks { get; } = new List<Joystick> { new Joystick() };
+        }
+    }
+
+    public interface IControllerTemplate { }
+    public interface IGamepadTemplate : IControllerTemplate { IControllerTemplateDPad dPad { get; } }
+    public interface IControllerTemplateDPad { IControllerTemplateButton up { get; } }
+    public interface IControllerTemplateButton { bool value { get; } bool justPressed { get; } }
+
+    // A standard gamepad, of which only the D-pad's up is read; a press counts from the next frame, as a key's does.
+    public class Joystick : IGamepadTemplate, IControllerTemplateDPad, IControllerTemplateButton
+    {
+        private bool held;
+        private int downFrame = -1;
+
+        public T GetTemplate<T>() where T : IControllerTemplate => this is T template ? template : default;
+        public IControllerTemplateDPad dPad => this;
+        public IControllerTemplateButton up => this;
+        public bool value => held;
+        public bool justPressed => held && downFrame == Time.frameCount;
+
+        internal void SetDPadUp(bool down)
+        {
+            if (down && !held) downFrame = Time.frameCount + 1;
+            held = down;
         }
     }
 }

@@ -54,7 +54,12 @@ namespace HakuMod.Tests
         {
             var p = Game.Ready();
             var e = Game.Foe(new Vector3(0, 0, 10));
-            var dome = Raise(p, e.corePosition, three);
+            // raised here by the pad's D-pad binding; the other tests raise it by the key
+            foreach (var point in three) Game.Mirror(p, point);
+            Game.AimAt(p, e.corePosition);
+            Game.Pad();
+            GameHost.Wait(0.1f);
+            var dome = MirrorDome.Of(p.gameObject);
             Assert.NotNull(dome);
             Assert.Empty(IceMirror.Of(p.gameObject));
             Assert.True(e.HasBuff(HakuBuffs.chillBuff));
@@ -158,7 +163,7 @@ namespace HakuMod.Tests
             Assert.Equal(25f, DomeMastery.Of(p).experience, 3);
             Assert.Equal(12f * 1.04f, p.damage, 3);
             Assert.Equal("  Lv1", DomeMastery.HudSuffix(p));
-            Assert.Equal("X  Lv1", HudText("SkillKeyText"));
+            Assert.Equal("X / D-Pad Up  Lv1", HudText("SkillKeyText"));
 
             var big = Game.Foe(new Vector3(0, 0, -10), 1e8f);
             Game.Hit(p, big, 1e7f);                            // far past the 63500 that 40 levels cost

@@ -88,6 +88,7 @@ namespace HakuMod.Tests
         public static void Jump() => Press((i, d) => i.jump = d);
 
         public static void Key(KeyCode key) => Press((_, down) => Input.SetKey(key, down));
+        public static void Pad() => Press((_, down) => GameHost.SetDPadUp(down));
 
         public static string Tag(DamageReport r) => Modules.DamageMeter.tag?.Invoke(r.damageInfo);
 

@@ -117,7 +117,7 @@ namespace HakuMod.Tests
 
             var entry = KizunaSkillList.Entries("HakuBody").Single();
             Assert.Equal("QUANENIA_HAKU_DOME_NAME", entry.nameToken);
-            Assert.Equal("X", entry.keyLabel);
+            Assert.Equal("X / D-Pad Up", entry.keyLabel);
 
             var haku = Game.Ready();
             var animator = haku.modelLocator.modelTransform.GetComponent<Animator>();
