@@ -2,6 +2,7 @@
 // program's folder, a run starts on a flat stage with the local player as HakuBody, and each line of
 // standard input is one action; the program prints what the game would show.
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using Console = System.Console;
@@ -12,6 +13,9 @@ using UnityEngine;
 static class Program
 {
     static CharacterBody player;
+    // what the partners' mods keep: each Minato's kunai lying about, each Naruto's clones
+    static readonly Dictionary<CharacterBody, List<Vector3>> kunai = new Dictionary<CharacterBody, List<Vector3>>();
+    static readonly HashSet<CharacterBody> clones = new HashSet<CharacterBody>();
 
     static void Main()
     {
@@ -73,7 +77,22 @@ static class Program
             case "partner":
                 GameHost.CreatePartnerBody(w[1]);
                 Kizuna.RegisterCharacter(w[1]);
-                GameHost.Print($"spawned {Name(GameHost.Spawn(w[1], V(w, 2), TeamIndex.Player))}");
+                GameHost.Print($"spawned {Name(GameHost.SpawnWithMaster(w[1], V(w, 2), TeamIndex.Player))}");
+                break;
+            case "kunai":
+                // the partner's mod shares a kunai lying at a point, as its place Minato.Kunai
+                var thrower = Find(w[1]);
+                if (!kunai.TryGetValue(thrower, out var lying)) kunai[thrower] = lying = new List<Vector3>();
+                lying.Add(V(w, 2));
+                Kizuna.RegisterPlaces("Minato.Kunai", body => kunai.TryGetValue(body, out var points) ? points : null);
+                break;
+            case "clone":
+                // the partner's mod raises a clone, a minion of the partner's master, and marks it through its check
+                var original = Find(w[1]);
+                var clone = GameHost.SpawnWithMaster(w[1], V(w, 2), original.teamComponent.teamIndex, original.master);
+                clones.Add(clone);
+                Kizuna.RegisterCheck("NarutoShippuden.Clone", body => clones.Contains(body));
+                GameHost.Print($"spawned a clone of {Name(original)}");
                 break;
             case "signal":
                 Kizuna.Raise(w[1], Find(w[2]), V(w, 3), w.Length > 6 ? Find(w[6]) : null);

@@ -141,6 +141,16 @@ namespace RoR2
             return bodyObject.GetComponent<CharacterBody>();
         }
 
+        // A character played by a master of its own; with an owner, that master is the owner's minion.
+        public static CharacterBody SpawnWithMaster(string bodyName, Vector3 position, TeamIndex team, CharacterMaster owner = null)
+        {
+            CharacterMaster master = new GameObject(bodyName + "Master").AddComponent<CharacterMaster>();
+            master.bodyPrefab = BodyCatalog.FindBodyPrefab(bodyName);
+            master.teamIndex = team;
+            if (owner) master.gameObject.AddComponent<MinionOwnership>().ownerMaster = owner;
+            return master.SpawnBody(position, Quaternion.identity);
+        }
+
         public static void Wait(float seconds) => EngineLoop.Run(seconds);
 
         // the local user's gamepad: its D-pad up held or let go

@@ -18,7 +18,7 @@ namespace HakuMod.Tests
         {
             GameHost.CreatePartnerBody(body);
             Kizuna.RegisterCharacter(body);
-            return GameHost.Spawn(body, at, TeamIndex.Player);
+            return GameHost.SpawnWithMaster(body, at, TeamIndex.Player);
         }
 
         // In through the mirror beside her, then one primary: MirrorVolley.
@@ -196,6 +196,50 @@ namespace HakuMod.Tests
             // three icicles from the mirror and three from the orb
             Assert.Equal(6, Game.On(enemy).Count(h => By(h, haku) && DamageAPI.HasModdedDamageType(h.damageInfo, HakuDamage.mirror)));
             Assert.True(Game.Saw("log Kizuna thread NarutoSixPathsBody -> HakuBody"));
+        }
+
+        // A kunai a bonded Minato shares is a stop: from inside a mirror the utility passes her there, with no
+        // stock spent and no mirror placed, and she comes out from there.
+        [Fact]
+        public void MinatoKunaiIsAStopFromInsideAMirror()
+        {
+            var haku = Game.Ready();
+            var minato = Partner("MinatoBody", new Vector3(3, 0, 0));
+            var kunai = new Vector3(0, 0, 15);
+            Kizuna.RegisterPlaces("Minato.Kunai", b => b == minato ? new List<Vector3> { kunai } : null);
+            Game.Mirror(haku, new Vector3(0, 0, 2));
+            Game.Interact();
+            GameHost.Wait(1f);
+            int stock = haku.skillLocator.utility.stock;
+            Game.AimAt(haku, kunai);
+            Game.Utility();
+            GameHost.Wait(0.5f);
+            Assert.Equal(kunai.z, haku.corePosition.z, 2);
+            Assert.Equal(stock, haku.skillLocator.utility.stock);
+            Assert.Single(IceMirror.Of(haku.gameObject));
+            Game.Jump();
+            GameHost.Wait(0.1f);
+            Assert.Equal("ExitMirror", Game.State(haku));
+            Assert.InRange(haku.corePosition.z, kunai.z, kunai.z + 3f);
+        }
+
+        // A clone of her bonded Naruto, a minion of his master, is a volley source within 30 u of her only.
+        [Fact]
+        public void NarutoClonesNearHerAreVolleySources()
+        {
+            var haku = Game.Ready();
+            var naruto = Partner("NarutoShippudenBody", new Vector3(3, 0, 0));
+            var near = GameHost.SpawnWithMaster("NarutoShippudenBody", new Vector3(2, 0, 12), TeamIndex.Player, naruto.master);
+            var far = GameHost.SpawnWithMaster("NarutoShippudenBody", new Vector3(0, 0, -38), TeamIndex.Player, naruto.master);
+            Kizuna.RegisterCheck("NarutoShippuden.Clone", b => b == near || b == far);
+            Game.Mirror(haku, new Vector3(0, 0, 2));
+            var enemy = Game.Enemy(new Vector3(0, 0, 14));
+            var farEnemy = Game.Enemy(new Vector3(0, 0, -44));
+            VolleyFromInside();
+            // three icicles from the mirror and three from the near clone; none from the one 40 u off
+            Assert.Equal(6, Game.On(enemy).Count(h => By(h, haku) && DamageAPI.HasModdedDamageType(h.damageInfo, HakuDamage.mirror)));
+            Assert.Empty(Game.On(farEnemy));
+            Assert.True(Game.Saw("log Kizuna thread NarutoShippudenBody -> HakuBody"));
         }
 
         // Issue 8 and each combo half: Haku plays her part and its final (long-stunning) blast damages the target.

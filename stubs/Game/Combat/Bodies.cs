@@ -261,7 +261,7 @@ namespace RoR2
 
     public class MinionOwnership : NetworkBehaviour
     {
-        public CharacterMaster ownerMaster { get; private set; }
+        public CharacterMaster ownerMaster { get; internal set; }
     }
 
     public static class BodyCatalog
