@@ -335,10 +335,20 @@ namespace UnityEngine
                             int colon = e.IndexOf(':');
                             var childPath = colon < 0 ? e : e.Substring(0, colon);
                             var t = go.transform;
-                            foreach (var seg in childPath.Split('/').Select(s => s.Trim()).Where(s => s.Length > 0))
+                            foreach (var part in childPath.Split('/'))
                             {
+                                // a child may give its local position after '@': "name@x y z"
+                                int at = part.IndexOf('@');
+                                var seg = (at < 0 ? part : part.Substring(0, at)).Trim();
+                                if (seg.Length == 0) continue;
                                 var c = t.Find(seg);
                                 if (c == null) { c = new GameObject(seg).transform; c.SetParent(t, false); }
+                                if (at >= 0)
+                                {
+                                    var xyz = part.Substring(at + 1).Split(' ', StringSplitOptions.RemoveEmptyEntries)
+                                        .Select(n => float.Parse(n, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
+                                    c.localPosition = new Vector3(xyz[0], xyz[1], xyz[2]);
+                                }
                                 t = c;
                             }
                             if (colon >= 0) AddComponents(t.gameObject, e.Substring(colon + 1).Split('+'));

@@ -209,14 +209,34 @@ namespace HakuMod.Tests
             Assert.Equal(1, Count("sound Play_Haku_Death_0"));
         }
 
-        // Job 18: swaying cloth on the model and the display.
+        // Job 18: the cloth on the model and the display: each chain gets its DynamicBone, the eight pleats are
+        // steered by their thighs and capped, and the obi is turned to hang.
         [Fact]
-        public void ClothSwaysOnTheModelAndTheDisplay()
+        public void ClothHangsTheObiAndItsPleatsFollowTheThighs()
         {
             var haku = Game.Start();
-            var display = Display();
-            Assert.Equal(15, haku.modelLocator.modelTransform.GetComponentsInChildren<DynamicBone>(true).Length);
-            Assert.Equal(15, display.GetComponentsInChildren<DynamicBone>(true).Length);
+            var model = haku.modelLocator.modelTransform;
+            foreach (var root in new[] { model.gameObject, Display() })
+            {
+                Assert.Equal(15, root.GetComponentsInChildren<DynamicBone>(true).Length);
+                var follow = root.GetComponent<KimonoFollowLegs>();
+                Assert.Equal(8, follow.chains.Length);
+                Assert.Same(follow.chains, root.GetComponent<KimonoLimit>().chains);
+                Assert.NotNull(root.GetComponent<ObiHang>());
+            }
+            GameHost.Wait(0.1f);
+            // the obi hangs body-down, tilted back 12 degrees
+            var obi = model.GetComponent<ObiHang>();
+            Assert.InRange(Vector3.Angle(obi.end.position - obi.top.position, Quaternion.AngleAxis(12f, model.right) * Vector3.down), 0f, 2f);
+
+            // the left thigh raised turns the four pleats that follow it, and not the right four
+            var chains = model.GetComponent<KimonoFollowLegs>().chains;
+            var before = chains.Select(c => c.targetLocal).ToArray();
+            chains[0].thigh.localRotation = Quaternion.Euler(-40f, 0f, 0f);
+            GameHost.Wait(0.02f);
+            var turned = chains.Select((c, i) => Quaternion.Angle(before[i], c.targetLocal)).ToArray();
+            Assert.All(turned.Take(4), a => Assert.True(a > 4f, $"{a}"));
+            Assert.True(turned.Skip(4).Max() < turned.Take(4).Min(), string.Join(" ", turned));
         }
 
         // Job 18: during a throw the chest and head turn toward the aim, and let go after it.
