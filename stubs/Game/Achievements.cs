@@ -96,12 +96,6 @@ namespace RoR2
             InstallEligible();
         }
 
-        public void OnUninstall()
-        {
-            foreach (BaseAchievement a in achievementsList.ToArray()) Uninstall(a);
-            localUser = null; userProfile = null;
-        }
-
         private void InstallEligible()
         {
             for (int i = 0; i < AchievementManager.achievementCount; i++)

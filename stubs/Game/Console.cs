@@ -20,11 +20,6 @@ namespace RoR2
         public string helpText = "";
     }
 
-    public class ConCommandException : Exception
-    {
-        public ConCommandException(string message) : base(message) { }
-    }
-
     public struct ConCommandArgs
     {
         public List<string> userArgs;
@@ -34,12 +29,6 @@ namespace RoR2
         public string this[int i] => userArgs[i];
         public int Count => userArgs.Count;
         public GameObject senderMasterObject => sender ? sender.masterObject : null;
-
-        public void CheckArgumentCount(int count)
-        {
-            if (Count < count) throw new ConCommandException($"{count} argument(s) required, {Count} argument(s) provided.");
-        }
-        public string GetArgString(int index) { CheckArgumentCount(index + 1); return this[index]; }
     }
 
     public class Console : MonoBehaviour
@@ -81,8 +70,7 @@ namespace RoR2
                     continue;
                 }
                 var args = new ConCommandArgs { userArgs = tokens, sender = sender, localUserSender = sender ? sender.localUser : null, commandName = name };
-                try { command.action(args); }
-                catch (ConCommandException e) { Debug.Log($"Command \"{name}\" failed: {e.Message}"); }
+                command.action(args);
             }
         }
 

@@ -140,9 +140,6 @@ namespace RoR2.ContentManagement
             var buffs = new List<BuffDef>(StockStatics<BuffDef>("Buffs"));
             foreach (BuffDef b in All(p => p.buffDefs)) if (!buffs.Contains(b)) buffs.Add(b);
             BuffCatalog.SetBuffDefs(buffs.ToArray());
-            var states = new List<Type> { typeof(Uninitialized), typeof(Idle), typeof(SpawnTeleporterState) };
-            states.AddRange(All(p => p.entityStateTypes));
-            EntityStateCatalog.SetStateTypes(states);
             NetworkSoundEventCatalog.SetNetworkSoundEventDefs(All(p => p.networkSoundEventDefs));
             UnlockableCatalog.SetUnlockableDefs(All(p => p.unlockableDefs));
             SurvivorCatalog.SetSurvivorDefs(All(p => p.survivorDefs));

@@ -89,8 +89,6 @@ namespace RoR2
         private readonly HashSet<string> unlockables = new HashSet<string>();
 
         public bool HasAchievement(string achievementName) => achievementName != null && achievements.Contains(achievementName);
-        public bool HasUnlockable(string unlockableName) => unlockableName != null && unlockables.Contains(unlockableName);
-        public bool HasUnlockable(UnlockableDef unlockableDef) => !unlockableDef || HasUnlockable(unlockableDef.cachedName);
 
         public void AddAchievement(string achievementName, bool isExternal)
         {

@@ -44,13 +44,6 @@ namespace RoR2
             return this != english ? english.GetLocalizedStringByToken(token) : token;
         }
 
-        public string GetLocalizedFormattedStringByToken(string token, params object[] args)
-        {
-            string format = GetLocalizedStringByToken(token);
-            try { return string.Format(format, args); }
-            catch (FormatException) { return format; }
-        }
-
         public void SetStringByToken(string token, string localizedString) => stringsByToken[token] = localizedString;
 
         [ConCommand(commandName = "language", helpText = "Switches the game's language: language <name>.")]

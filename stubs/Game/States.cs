@@ -17,8 +17,6 @@ namespace EntityStates
         [SerializeField] private string _typeName;
         private Type _type;
         public SerializableEntityStateType(Type stateType) { _type = null; _typeName = ""; this.stateType = stateType; }
-        public SerializableEntityStateType(string typeName) { _type = null; _typeName = ""; this.typeName = typeName; }
-        public string typeName { get => _typeName ?? ""; set => stateType = string.IsNullOrEmpty(value) ? null : Type.GetType(value); }
         public Type stateType
         {
             get => _type ?? (string.IsNullOrEmpty(_typeName) ? null : _type = Type.GetType(_typeName));
@@ -129,18 +127,6 @@ namespace EntityStates
     public class BaseSkillState : BaseState, ISkillState
     {
         public GenericSkill activatorSkillSlot { get; set; }
-        public bool IsKeyDownAuthority()
-        {
-            if (!skillLocator || !inputBank || !activatorSkillSlot) return false;
-            switch (skillLocator.FindSkillSlot(activatorSkillSlot))
-            {
-                case SkillSlot.Primary: return inputBank.skill1.down;
-                case SkillSlot.Secondary: return inputBank.skill2.down;
-                case SkillSlot.Utility: return inputBank.skill3.down;
-                case SkillSlot.Special: return inputBank.skill4.down;
-                default: return false;
-            }
-        }
     }
 
     public class BaseCharacterMain : BaseState
@@ -402,27 +388,8 @@ namespace RoR2
         public EntityStateMachine[] stateMachines = Array.Empty<EntityStateMachine>();
     }
 
-    public enum EntityStateIndex { Invalid = -1 }
-
     public static class EntityStateCatalog
     {
-        private static readonly List<Type> stateTypes = new List<Type>();
-        private static readonly Dictionary<Type, EntityStateIndex> indexByType = new Dictionary<Type, EntityStateIndex>();
-
-        internal static void SetStateTypes(IEnumerable<Type> types)
-        {
-            stateTypes.Clear(); indexByType.Clear();
-            foreach (Type t in types)
-                if (t != null && t.IsSubclassOf(typeof(EntityState)) && !indexByType.ContainsKey(t))
-                {
-                    indexByType[t] = (EntityStateIndex)stateTypes.Count;
-                    stateTypes.Add(t);
-                }
-        }
-
-        public static EntityStateIndex GetStateIndex(Type stateType) =>
-            stateType != null && indexByType.TryGetValue(stateType, out EntityStateIndex i) ? i : EntityStateIndex.Invalid;
-
         public static EntityState InstantiateState(Type stateType)
         {
             if (stateType != null && stateType.IsSubclassOf(typeof(EntityState)) && !stateType.IsAbstract)

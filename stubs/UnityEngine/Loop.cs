@@ -445,15 +445,14 @@ namespace UnityEngine
     public static class Input
     {
         static readonly HashSet<KeyCode> held = new HashSet<KeyCode>();
-        static readonly Dictionary<KeyCode, int> downFrame = new Dictionary<KeyCode, int>(), upFrame = new Dictionary<KeyCode, int>();
+        static readonly Dictionary<KeyCode, int> downFrame = new Dictionary<KeyCode, int>();
         static int NextFrame => Time.frameCount + 1;
         public static void SetKey(KeyCode key, bool down)
         {
             if (down && held.Add(key)) downFrame[key] = NextFrame;
-            else if (!down && held.Remove(key)) upFrame[key] = NextFrame;
+            else if (!down) held.Remove(key);
         }
         public static bool GetKey(KeyCode key) => held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => held.Contains(key) && downFrame.TryGetValue(key, out int f) && f == Time.frameCount;
-        public static bool GetKeyUp(KeyCode key) => !held.Contains(key) && upFrame.TryGetValue(key, out int f) && f == Time.frameCount;
     }
 }

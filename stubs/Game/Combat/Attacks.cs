@@ -214,12 +214,6 @@ namespace RoR2
         public static bool CheckRoll(float percentChance, CharacterMaster effectOriginMaster = null) =>
             percentChance > 0f && UnityEngine.Random.Range(0f, 100f) < percentChance;
 
-        public static Vector3 GetCorePosition(GameObject bodyObject)
-        {
-            CharacterBody body = bodyObject ? bodyObject.GetComponent<CharacterBody>() : null;
-            return body ? body.corePosition : bodyObject ? bodyObject.transform.position : Vector3.zero;
-        }
-
         public static Vector3 ApplySpread(Vector3 aimDirection, float minSpread, float maxSpread, float spreadYawScale, float spreadPitchScale, float bonusYaw = 0f, float bonusPitch = 0f)
         {
             Vector3 up = Vector3.up, axis = Vector3.Cross(up, aimDirection);

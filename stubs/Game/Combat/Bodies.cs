@@ -163,13 +163,9 @@ namespace RoR2
         }
 
         public int GetBuffCount(BuffDef buffDef) => buffDef && buffCounts.TryGetValue(buffDef, out int n) ? n : 0;
-        public int GetBuffCount(BuffIndex buffType) => GetBuffCount(BuffCatalog.GetBuffDef(buffType));
         public bool HasBuff(BuffDef buffDef) => GetBuffCount(buffDef) > 0;
-        public bool HasBuff(BuffIndex buffType) => GetBuffCount(buffType) > 0;
         public void AddBuff(BuffDef buffDef) { if (buffDef) SetBuffCount(buffDef, GetBuffCount(buffDef) + 1); }
-        public void AddBuff(BuffIndex buffType) => AddBuff(BuffCatalog.GetBuffDef(buffType));
         public void RemoveBuff(BuffDef buffDef) { if (GetBuffCount(buffDef) > 0) SetBuffCount(buffDef, GetBuffCount(buffDef) - 1); }
-        public void RemoveBuff(BuffIndex buffType) => RemoveBuff(BuffCatalog.GetBuffDef(buffType));
         public void SetBuffCount(BuffIndex buffType, int newCount) => SetBuffCount(BuffCatalog.GetBuffDef(buffType), newCount);
 
         private void SetBuffCount(BuffDef buffDef, int newCount)
@@ -183,15 +179,6 @@ namespace RoR2
             if (newCount > old) GameHost.Print($"buff {gameObject.name} {buffDef.name} x{newCount}");
         }
 
-        public void AddTimedBuff(BuffIndex buffType, float duration) => AddTimedBuff(BuffCatalog.GetBuffDef(buffType), duration);
-
-        public void AddTimedBuff(BuffDef buffDef, float duration, int maxStacks)
-        {
-            if (!buffDef || !NetworkServer.active) return;
-            if (buffDef.canStack) while (maxStacks > 0 && timedBuffs.FindAll(t => t.def == buffDef).Count >= maxStacks) RemoveOldestTimedBuff(buffDef);
-            AddTimedBuff(buffDef, duration);
-        }
-
         public void AddTimedBuff(BuffDef buffDef, float duration)
         {
             if (!buffDef || !NetworkServer.active) return;
@@ -199,15 +186,6 @@ namespace RoR2
             if (existing != null) { existing.timer = Mathf.Max(existing.timer, duration); existing.totalDuration = Mathf.Max(existing.totalDuration, duration); return; }
             timedBuffs.Add(new TimedBuff { buffIndex = buffDef.buffIndex, timer = duration, totalDuration = duration, def = buffDef });
             AddBuff(buffDef);
-        }
-
-        public void RemoveOldestTimedBuff(BuffDef buffDef)
-        {
-            TimedBuff oldest = null;
-            foreach (TimedBuff t in timedBuffs) if (t.def == buffDef && (oldest == null || t.timer < oldest.timer)) oldest = t;
-            if (oldest == null) return;
-            timedBuffs.Remove(oldest);
-            RemoveBuff(buffDef);
         }
 
         public void ClearTimedBuffs(BuffDef buffDef)

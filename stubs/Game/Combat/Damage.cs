@@ -35,9 +35,6 @@ namespace RoR2
         public static DamageTypeCombo GenericSpecial => new DamageTypeCombo(DamageType.Generic, DamageTypeExtended.Generic, DamageSource.Special);
         public static implicit operator DamageTypeCombo(DamageType type) => new DamageTypeCombo(type, DamageTypeExtended.Generic, DamageSource.NoneSpecified);
         public static DamageTypeCombo operator |(DamageTypeCombo a, DamageType b) { a.damageType |= b; return a; }
-        public static DamageTypeCombo operator |(DamageTypeCombo a, DamageTypeCombo b) =>
-            new DamageTypeCombo(a.damageType | b.damageType, a.damageTypeExtended | b.damageTypeExtended, a.damageSource | b.damageSource);
-        public static DamageTypeCombo operator &(DamageTypeCombo a, DamageType b) { a.damageType &= b; return a; }
     }
 
     public class DamageInfo
@@ -93,14 +90,6 @@ namespace RoR2
         {
             if (NetworkServer.active && alive && body && body.regen > 0f && health < fullHealth)
                 health = Mathf.Min(fullHealth, health + body.regen * Time.fixedDeltaTime);
-        }
-
-        public float Heal(float amount, ProcChainMask procChainMask, bool nonRegen = true)
-        {
-            if (!NetworkServer.active || !alive || amount <= 0f) return 0f;
-            float before = health;
-            health = Mathf.Min(fullHealth, health + amount);
-            return health - before;
         }
 
         public void TakeDamage(DamageInfo damageInfo)

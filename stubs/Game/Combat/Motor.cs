@@ -41,14 +41,6 @@ namespace RoR2
             SetupCharacterMotor(motor ? motor : gameObject.AddComponent<KinematicCharacterMotor>());
         }
 
-        public void Jump(float horizontalMultiplier, float verticalMultiplier, bool vault = false)
-        {
-            Vector3 v = moveDirection * (body ? body.moveSpeed : 7f) * horizontalMultiplier;
-            v.y = (body ? body.jumpPower : 15f) * verticalMultiplier;
-            velocity = v;
-            Motor.ForceUnground();
-        }
-
         public void ApplyForce(Vector3 force, bool alwaysApply = false, bool disableAirControlUntilCollision = false)
         {
             if (mass <= 0f) return;

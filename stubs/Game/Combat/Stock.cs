@@ -164,8 +164,7 @@ namespace RoR2
             go.AddComponent<ProjectileController>().ghostPrefab = Prefab("Bandit2ShivGhost");
             go.AddComponent<ProjectileNetworkTransform>();
             go.AddComponent<TeamFilter>();
-            go.AddComponent<ProjectileDamage>();
-            go.AddComponent<ProjectileSimple>().desiredForwardSpeed = 80f;
+            go.AddComponent<ProjectileSimple>();
             go.AddComponent<ProjectileSingleTargetImpact>();
             go.AddComponent<ProjectileStickOnImpact>();
             Prefab("Knife", go.transform).AddComponent<TrailRenderer>();
