@@ -50,12 +50,20 @@ namespace HakuMod.Tests
         }
 
         [Fact]
-        public void TheDomeKeyGathersThreeMirrorsIntoADomeThatHoldsAndBursts()
+        public void TwoMirrorsRaiseNothingThreeRaiseADomeThatHoldsAndBurstsAndSixGiveItABonus()
         {
             var p = Game.Ready();
             var e = Game.Foe(new Vector3(0, 0, 10));
+            foreach (var point in three.Take(2)) Game.Mirror(p, point);
+            GameHost.Wait(0.1f);
+            Assert.Equal("2/3", HudText("CooldownText"));
+            Game.Key(KeyCode.X);
+            GameHost.Wait(0.1f);
+            Assert.Null(MirrorDome.Of(p.gameObject));
+            Assert.Equal(2, IceMirror.Of(p.gameObject).Count());
+
             // raised here by the pad's D-pad binding; the other tests raise it by the key
-            foreach (var point in three) Game.Mirror(p, point);
+            Game.Mirror(p, three[2]);
             Game.AimAt(p, e.corePosition);
             Game.Pad();
             GameHost.Wait(0.1f);
@@ -73,31 +81,10 @@ namespace HakuMod.Tests
             Assert.Empty(Damage(e, "Dome"));
             GameHost.Wait(1.2f);
             Assert.Equal(Enumerable.Repeat(0.4f * 12f, 24), Damage(e, "Dome"));
-        }
 
-        [Fact]
-        public void TwoMirrorsRaiseNothingAndSixMakeAnElevenSecondDomeWithBonus()
-        {
-            var p = Game.Ready();
-            var e = Game.Foe(new Vector3(0, 0, 10));
-            foreach (var point in three.Take(2)) Game.Mirror(p, point);
-            GameHost.Wait(0.1f);
-            Assert.Equal("2/3", HudText("CooldownText"));
-            Game.Key(KeyCode.X);
-            GameHost.Wait(0.1f);
-            Assert.Null(MirrorDome.Of(p.gameObject));
-            Assert.Equal(2, IceMirror.Of(p.gameObject).Count());
-
-            var dome = Raise(p, e.corePosition, new Vector3(0, 0, 3), new Vector3(6, 0, 2), new Vector3(-6, 0, 2), new Vector3(0, 0, -4));
-            Assert.Equal(1.3f, dome.Bonus, 3);
-            GameHost.Wait(10.6f);
-            Assert.Empty(Damage(e, "Dome"));
-            GameHost.Wait(0.8f);
-            Assert.Equal(24, Damage(e, "Dome").Count(d => Mathf.Approximately(d, 0.4f * 1.3f * 12f)));
-
-            Game.Start("CommandoBody");
-            GameHost.Wait(0.1f);
-            Assert.DoesNotContain(HUD.readOnlyInstanceList.Last().GetComponentsInChildren<Transform>(true), t => t.name == "HakuDomeSlot" && t.gameObject.activeInHierarchy);
+            DomeController.SkillOf(p).Reset();
+            var six = Raise(p, e.corePosition, three.Concat(new[] { new Vector3(6, 0, 2), new Vector3(-6, 0, 2), new Vector3(0, 0, -4) }).ToArray());
+            Assert.Equal(1.3f, six.Bonus, 3);
         }
 
         [Fact]

@@ -125,12 +125,16 @@ namespace HakuMod.Tests
         }
 
         [Fact]
-        public void SensatsuBlastsAndCashesTheNeedlesAsWaves()
+        public void SensatsuBlastsCutsTheOtherCooldownsAndCashesTheNeedlesAsWaves()
         {
             var haku = Game.Ready();
             var enemy = Game.Enemy(new Vector3(0f, 0f, 8f));
+            var special = haku.skillLocator.special;
+            special.stock = 0;
             IceNeedles.Add(haku, 10);
+            float before = special.cooldownRemaining;
             Game.Secondary();
+            Assert.Equal(1.02f, before - special.cooldownRemaining, 2);
             Assert.Equal(0, Needles(haku));
             GameHost.Wait(1.5f);
             var hits = Game.On(enemy);
@@ -141,24 +145,18 @@ namespace HakuMod.Tests
             Assert.Equal(1, Needles(haku));
         }
 
-        // Without needles: no cut and no waves.
         [Fact]
-        public void SensatsuCutsTheOtherCooldownsOnlyWhileHoldingNeedles()
+        public void SensatsuWithoutNeedlesCutsNoCooldownsAndCashesNoWaves()
         {
             var haku = Game.Ready();
             Game.Enemy(new Vector3(0f, 0f, 8f));
             var special = haku.skillLocator.special;
-            foreach (bool holding in new[] { false, true })
-            {
-                special.Reset();
-                special.stock = 0;
-                if (holding) IceNeedles.Add(haku, 1);
-                float before = special.cooldownRemaining;
-                Game.Secondary();
-                Assert.Equal(holding ? 1.02f : 0.02f, before - special.cooldownRemaining, 2);
-                GameHost.Wait(7f);
-                Assert.Equal(holding, Game.Hits.Any(h => Game.Tag(h) == "Ice needles"));
-            }
+            special.stock = 0;
+            float before = special.cooldownRemaining;
+            Game.Secondary();
+            Assert.Equal(0.02f, before - special.cooldownRemaining, 2);
+            GameHost.Wait(7f);
+            Assert.DoesNotContain(Game.Hits, h => Game.Tag(h) == "Ice needles");
         }
 
         [Fact]

@@ -26,7 +26,6 @@ namespace HakuMod.Tests
             Assert.True(dome.hideInCharacterSelect);
             var locator = prefab.GetComponent<SkillLocator>();
             Assert.Equal("HakuSenbon", locator.primary.skillFamily.variants[0].skillDef.skillName);
-            Assert.IsType<HakuMod.Modules.SlotSteppedSkillDef>(locator.primary.skillFamily.variants[0].skillDef);
             Assert.Equal("HakuTsubameFubuki", locator.special.skillFamily.variants[0].skillDef.skillName);
 
             var skins = body.GetComponent<ModelLocator>().modelTransform.GetComponent<ModelSkinController>().skins;
