@@ -93,9 +93,10 @@ namespace HakuMod.Survivors.Haku
                     time * 360)
                 ) / 360 < 0.04f)
                 return;
-            // The offset is in seconds, i.e. (index % segments) * duration. A shorter blend is
-            // used when the state was already playing.
-            animator.CrossFadeInFixedTime(state, wasPlaying ? 0.06f : 0.1f, layer, time * segments * duration);
+            // The offset is in the state's own seconds, which the playback rate does not scale:
+            // (index % segments) throws of 21/45 s each. A shorter blend is used when the state
+            // was already playing.
+            animator.CrossFadeInFixedTime(state, wasPlaying ? 0.06f : 0.1f, layer, time * segments * (swallowThrowFrames / 45));
         }
 
         /// <summary>

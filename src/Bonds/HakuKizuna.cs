@@ -271,6 +271,7 @@ namespace HakuMod.Survivors.Haku.Bonds
                 // A Haku with no needles, or one farther than 40 units from him, is skipped and
                 // the next partner is tried.
                 if (shards <= 0 || (haku.corePosition - source.corePosition).sqrMagnitude > 40f * 40f) continue;
+                for (int spent = 0; spent < shards; spent++) haku.RemoveOldestTimedBuff(HakuBuffs.needleBuff);
                 Vector3 aim = source.inputBank ? source.inputBank.aimDirection : source.transform.forward;
                 var search = new BullseyeSearch
                 {

@@ -97,6 +97,13 @@ namespace HakuMod.Survivors.Haku.Components
             if (effect && effect.effectData != null && effect.effectData.genericFloat > 0f) duration = effect.effectData.genericFloat;
         }
 
+        // A pooled instance is enabled again for each use, so it starts its clock over.
+        private void OnEnable()
+        {
+            age = 0f;
+            stopped = false;
+        }
+
         private void Update()
         {
             age += Time.deltaTime;

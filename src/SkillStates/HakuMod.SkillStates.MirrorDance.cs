@@ -48,6 +48,8 @@ namespace HakuMod.Survivors.Haku.SkillStates
 
             StormVoice.Say(gameObject, HakuVoiceLines.Dance, 1f, true);
 
+            // Without a dome or a slot she dives and comes out where she stands.
+            diveIn = characterBody.footPosition;
             // From the panel straight in.
             if (dome && entry >= 0 && entry < dome.slots.Length)
             {

@@ -77,6 +77,8 @@ namespace HakuMod.Tests
             var hits = Game.On(enemy).Where(h => By(h, sasuke)).ToList();
             Assert.Equal(10, hits.Count);
             Assert.All(hits, h => Assert.Equal(0.4f * sasuke.damage, h.damageInfo.damage, 2));
+            // the ten are spent: a second finisher has two left
+            Assert.Equal(2, IceNeedles.Count(haku));
         }
 
         [Fact]

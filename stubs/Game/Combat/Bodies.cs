@@ -193,6 +193,17 @@ namespace RoR2
             for (int i = timedBuffs.Count - 1; i >= 0; i--)
                 if (timedBuffs[i].def == buffDef) { timedBuffs.RemoveAt(i); RemoveBuff(buffDef); }
         }
+
+        // removes the stack of the buff with the least time left
+        public void RemoveOldestTimedBuff(BuffDef buffDef)
+        {
+            int oldest = -1;
+            for (int i = 0; i < timedBuffs.Count; i++)
+                if (timedBuffs[i].def == buffDef && (oldest < 0 || timedBuffs[i].timer < timedBuffs[oldest].timer)) oldest = i;
+            if (oldest < 0) return;
+            timedBuffs.RemoveAt(oldest);
+            RemoveBuff(buffDef);
+        }
     }
 
     public class CharacterMaster : NetworkBehaviour
