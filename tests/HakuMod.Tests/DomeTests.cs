@@ -139,12 +139,13 @@ namespace HakuMod.Tests
             Assert.Equal(48, Damage(e, "Dome").Length);
 
             // a dance with a slot out of range, or with no dome, sets her down where she stands
+            Assert.True(dome);
             foreach (var dance in new[] { new MirrorDance { domeObject = dome.gameObject, entry = -1 }, new MirrorDance() })
             {
                 TeleportHelper.TeleportBody(p, new Vector3(6, 0, 0));
                 GameHost.Wait(0.1f);
                 EntityStateMachine.FindByCustomName(p.gameObject, "Body").SetInterruptState(dance, EntityStates.InterruptPriority.Death);
-                GameHost.Wait(dome ? 2.8f : 0.06f);
+                GameHost.Wait(dance.domeObject ? 2.8f : 0.06f);
                 Assert.Equal(6f, p.footPosition.x, 0.5f);
             }
         }
