@@ -11,7 +11,7 @@ using Xunit;
 
 namespace HakuMod.Tests
 {
-    // Job 20 and issues 7/8: the bonds. Partners are other mods; the tests act for them through KizunaMod's calls.
+    // The bonds. Partners are other mods; the tests act for them through KizunaMod's calls.
     public class BondTests
     {
         static CharacterBody Partner(string body, Vector3 at)
@@ -244,7 +244,7 @@ namespace HakuMod.Tests
             Assert.True(Game.Saw("log Kizuna thread NarutoShippudenBody -> HakuBody"));
         }
 
-        // Issue 8 and each combo half: Haku plays her part and its final (long-stunning) blast damages the target.
+        // Each combo half: Haku plays her part and its final (long-stunning) blast damages the target.
         [Fact]
         public void EachComboHalfPlaysAndItsFinalBlastHits()
         {

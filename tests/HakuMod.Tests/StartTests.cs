@@ -5,7 +5,7 @@ using Xunit;
 
 namespace HakuMod.Tests
 {
-    // Job 1: the loader starts the plug-in, which registers the survivor and all its content.
+    // The loader starts the plug-in, which registers the survivor and all its content.
     public class StartTests
     {
         [Fact]

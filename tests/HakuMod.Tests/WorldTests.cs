@@ -18,7 +18,7 @@ namespace HakuMod.Tests
 
         static int Count(string start) => Game.Lines.Count(l => l.StartsWith(start));
 
-        // Job 13: hidden, invincible and filmed until the skip point; move input ends it from 1.65 s on.
+        // Hidden, invincible and filmed until the skip point; move input ends it from 1.65 s on.
         [Fact]
         public void TheIntroPlaysOnSpawnAndInputSkipsItFromItsSkipPoint()
         {
@@ -41,7 +41,7 @@ namespace HakuMod.Tests
             Assert.False(rig.hasOverride);
         }
 
-        // Job 14: an AI Haku on the player's team fights an enemy with its skills.
+        // An AI Haku on the player's team fights an enemy with its skills.
         [Fact]
         public void TheAiMasterFightsWithItsSkills()
         {
@@ -56,7 +56,7 @@ namespace HakuMod.Tests
             Assert.Contains(DamageSource.Special, sources);
         }
 
-        // Job 15: only a Monsoon win as Haku grants the masked skin; the False Son's death, seen as Haku, the kimono.
+        // Only a Monsoon win as Haku grants the masked skin; the False Son's death, seen as Haku, the kimono.
         [Fact]
         public void AchievementsGrantTheirSkins()
         {
@@ -78,7 +78,7 @@ namespace HakuMod.Tests
             }
         }
 
-        // Job 16: the dome slot counts mirrors, each mirror gets a pin, and inside one the prompt explains.
+        // The dome slot counts mirrors, each mirror gets a pin, and inside one the prompt explains.
         [Fact]
         public void TheHudCountsMirrorsPinsThemAndPromptsInside()
         {
@@ -106,7 +106,7 @@ namespace HakuMod.Tests
             Assert.NotEqual("", context.glyphTMP.text);
         }
 
-        // Job 16: needle points, the skill list entry, the stage report by tag, hit stop; none of it for another body.
+        // Needle points, the skill list entry, the stage report by tag, hit stop; none of it for another body.
         [Fact]
         public void TheHudShowsNeedlesTheMeterReportsTheStageAndHitsStop()
         {
@@ -175,7 +175,7 @@ namespace HakuMod.Tests
             Assert.Contains("Mastery", tooltip.overrideBodyText);
         }
 
-        // Job 17: hurt (once per 4 s), skill lines, dome ready, the lobby line, one death line; sounds by name.
+        // Hurt (once per 4 s), skill lines, dome ready, the lobby line, one death line; sounds by name.
         [Fact]
         public void TheVoiceSpeaksAndSoundsPlayByName()
         {
@@ -209,7 +209,7 @@ namespace HakuMod.Tests
             Assert.Equal(1, Count("sound Play_Haku_Death_0"));
         }
 
-        // Job 18: the cloth on the model and the display: each chain gets its DynamicBone, the eight pleats are
+        // The cloth on the model and the display: each chain gets its DynamicBone, the eight pleats are
         // steered by their thighs and capped, and the obi is turned to hang.
         [Fact]
         public void ClothHangsTheObiAndItsPleatsFollowTheThighs()
@@ -239,7 +239,7 @@ namespace HakuMod.Tests
             Assert.True(turned.Skip(4).Max() < turned.Take(4).Min(), string.Join(" ", turned));
         }
 
-        // Job 18: during a throw the chest and head turn toward the aim, and let go after it.
+        // During a throw the chest and head turn toward the aim, and let go after it.
         [Fact]
         public void ThrowPoseTurnsTheHeadToTheAimDuringAThrow()
         {
@@ -255,7 +255,7 @@ namespace HakuMod.Tests
             Assert.True(Quaternion.Angle(head.rotation, model.rotation) < 0.5f);
         }
 
-        // Job 19: death enters the Commando death state and the model goes limp.
+        // Death enters the Commando death state and the model goes limp.
         [Fact]
         public void DeathEntersTheDeathStateAndRagdolls()
         {
