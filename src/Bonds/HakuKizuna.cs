@@ -199,8 +199,8 @@ namespace HakuMod.Survivors.Haku.Bonds
                             scale = 1.5f,
                         }, true);
                     ShakeEmitter.CreateSimpleShakeEmitter(mirror.Center,
-                        new Wave { amplitude = 2f, frequency = senbonRange, cycleOffset = 0f },
-                        0.25f, senbonRange, true);
+                        new Wave { amplitude = 2f, frequency = 25f, cycleOffset = 0f },
+                        0.25f, 25f, true);
                     KizunaMod.Kizuna.Thread(haku, source);
                 }
             }
@@ -242,7 +242,7 @@ namespace HakuMod.Survivors.Haku.Bonds
                     // Clones of a non-partner, or clones whose owner has no body, are ignored.
                     if (naruto && narutos.Contains(naruto))
                     {
-                        sources.Add(clone.corePosition + Vector3.up * shareFraction);
+                        sources.Add(clone.corePosition + Vector3.up * 0.3f);
                         KizunaMod.Kizuna.Thread(naruto, haku);
                     }
                 }
@@ -270,7 +270,7 @@ namespace HakuMod.Survivors.Haku.Bonds
                 int shards = Mathf.Min(IceNeedles.Count(haku), senbonMost);
                 // A Haku with no needles, or one farther than 40 units from him, is skipped and
                 // the next partner is tried.
-                if (shards <= 0 || (haku.corePosition - source.corePosition).sqrMagnitude > 40f * 40f) continue;
+                if (shards <= 0 || (haku.corePosition - source.corePosition).sqrMagnitude > senbonPartnerRange * senbonPartnerRange) continue;
                 for (int spent = 0; spent < shards; spent++) haku.RemoveOldestTimedBuff(HakuBuffs.needleBuff);
                 Vector3 aim = source.inputBank ? source.inputBank.aimDirection : source.transform.forward;
                 var search = new BullseyeSearch
@@ -288,7 +288,7 @@ namespace HakuMod.Survivors.Haku.Bonds
                 var seen = new HashSet<HealthComponent>();
                 // The seen set keeps one hurtbox per health component, so a body with several
                 // hurtboxes counts once in the rotation.
-                List<HurtBox> hearts = search.GetResults().Where(h => h && h.healthComponent && h.healthComponent.alive && seen.Add(h.healthComponent)).ToList();
+                List<HurtBox> victims = search.GetResults().Where(h => h && h.healthComponent && h.healthComponent.alive && seen.Add(h.healthComponent)).ToList();
                 GameObject effect = KizunaMod.Kizuna.Shared("SasukeShippuden.Bolt");
                 Quaternion facing = Quaternion.LookRotation(aim);
                 // The results are sorted by angle, so the shards cycle through the targets
@@ -298,21 +298,21 @@ namespace HakuMod.Survivors.Haku.Bonds
                 {
                     // The sideways offset centres the row of shards on his aim. With 5 shards the
                     // offsets are -0.5, -0.25, 0, 0.25 and 0.5.
-                    Vector3 muzzle = source.corePosition + facing * new Vector3((i - (shards - 1) * 0.5f) * 0.25f, shareFraction, 0.6f);
-                    if (hearts.Count == 0)
+                    Vector3 muzzle = source.corePosition + facing * new Vector3((i - (shards - 1) * 0.5f) * 0.25f, 0.3f, 0.6f);
+                    if (victims.Count == 0)
                     {
                         // nothing in the cone: the shards still fly as a visual, without damage.
                         Vector3 far = muzzle + Quaternion.AngleAxis((i - (shards - 1) * 0.5f) * 6f, Vector3.up) * aim * senbonRange;
-                        HakuShots.Visual(HakuShots.Look.IceNeedle, muzzle, far, shareFraction);
+                        HakuShots.Visual(HakuShots.Look.IceNeedle, muzzle, far, 0.3f);
                         continue;
                     }
-                    var heart = hearts[i % hearts.Count];
-                    HakuShots.Fire(source, muzzle, heart, HakuShots.Look.IceNeedle,
+                    var victim = victims[i % victims.Count];
+                    HakuShots.Fire(source, muzzle, victim, HakuShots.Look.IceNeedle,
                         new HakuShots.Shot
                         {
                             damageCoefficient = senbonDamage,
                             crit = source.RollCrit(),
-                            procCoefficient = shareFraction,
+                            procCoefficient = 0.3f,
                             source = DamageSource.Primary,
                         }, 0.03f * i);
                     // Only the first four shards spawn the bolt effect, which caps that effect at
@@ -320,7 +320,7 @@ namespace HakuMod.Survivors.Haku.Bonds
                     if (effect && i < 4)
                         EffectManager.SpawnEffect(effect, new EffectData
                         {
-                            origin = heart.transform.position,
+                            origin = victim.transform.position,
                             start = muzzle,
                             scale = 0.6f,
                         }, true);
@@ -339,15 +339,15 @@ namespace HakuMod.Survivors.Haku.Bonds
             if (!NetworkServer.active || (report?.damageInfo) == null ||
                 !report.victimBody || !report.attackerBody) return;
             DamageInfo info = report.damageInfo;
-            CharacterBody sasuke = report.attackerBody;
+            CharacterBody sage = report.attackerBody;
             // Both teams are compared, so a wind hit on an ally never raises pillars or grants
             // needles.
-            if (((int)info.damageType.damageType & (1 << 26)) == 0 &&
+            if ((info.damageType.damageType & DamageType.DoT) == 0 &&
                 report.attackerTeamIndex != report.victimTeamIndex &&
                 KizunaMod.KizunaMarks.Has(info, KizunaMod.KizunaMarks.wind) &&
-                KizunaMod.Kizuna.Is(sasuke, "NarutoSageBody"))
+                KizunaMod.Kizuna.Is(sage, "NarutoSageBody"))
             {
-                List<CharacterBody> hakus = KizunaMod.Kizuna.Partners(sasuke, "HakuBody");
+                List<CharacterBody> hakus = KizunaMod.Kizuna.Partners(sage, "HakuBody");
                 // Leaving here skips the pillars as well as the needles when he has no Haku
                 // partner.
                 if (hakus.Count == 0) return;
@@ -355,25 +355,25 @@ namespace HakuMod.Survivors.Haku.Bonds
                 // The pillar debounce is keyed by the attacker alone, so several Hakus share one
                 // two-second gap, and the thread goes only to the first of them.
                 if (HakuBuffs.chillBuff && victimBody.HasBuff(HakuBuffs.chillBuff) &&
-                        (!lastPillars.TryGetValue(sasuke, out float pillarAt) || Time.fixedTime - pillarAt >= 2f))
+                        (!lastPillars.TryGetValue(sage, out float pillarAt) || Time.fixedTime - pillarAt >= 2f))
                 {
-                    lastPillars[sasuke] = Time.fixedTime;
-                    Pillars(sasuke, victimBody.footPosition);
-                    KizunaMod.Kizuna.Thread(hakus[0], sasuke);
+                    lastPillars[sage] = Time.fixedTime;
+                    Pillars(sage, victimBody.footPosition);
+                    KizunaMod.Kizuna.Thread(hakus[0], sage);
                 }
                 foreach (CharacterBody haku in hakus)
                 {
                     if ((victimBody.corePosition - haku.corePosition).sqrMagnitude > artNeedleRange * artNeedleRange) continue;
                     // a new window every artGap seconds lets the same victims give needles again.
-                    if (!artNeedles.TryGetValue((sasuke, haku), out ArtWindow window) || Time.fixedTime - window.start > artGap)
-                    { window = new ArtWindow { start = Time.fixedTime }; artNeedles[(sasuke, haku)] = window; }
+                    if (!artNeedles.TryGetValue((sage, haku), out ArtWindow window) || Time.fixedTime - window.start > artGap)
+                    { window = new ArtWindow { start = Time.fixedTime }; artNeedles[(sage, haku)] = window; }
                     // The count is checked before Add, so once a window holds six victims no
                     // further victim is recorded or given a needle until the next window. A victim
                     // already in the set gives nothing again in that window.
                     if (window.reached.Count >= artNeedlesMost || !window.reached.Add(victimBody.healthComponent)) continue;
                     IceNeedles.Add(haku, 1);
                     HakuShots.Visual(HakuShots.Look.IceNeedle, victimBody.corePosition, haku.corePosition, 0.35f, haku.gameObject);
-                    KizunaMod.Kizuna.Thread(sasuke, haku);
+                    KizunaMod.Kizuna.Thread(sage, haku);
                 }
             }
         }
