@@ -65,8 +65,8 @@ namespace HakuMod.Survivors.Haku.Bonds
 
                 // his own interactor: his mirror is the front one and may be just out of reach
                 var driver = body.GetComponent<InteractionDriver>();
-                var manager = body.GetComponent<Interactor>();
-                if (!driver || !manager) continue;
+                var interactor = body.GetComponent<Interactor>();
+                if (!driver || !interactor) continue;
 
                 var target = driver.currentInteractable;
                 var mirror = target ? target.GetComponent<IceMirror>() : null;
@@ -319,12 +319,12 @@ namespace HakuMod.Survivors.Haku.Bonds
 
             // The 0.25 s wait keeps the interact press that stepped him in from also counting as a
             // press inside.
-            bool left = fixedAge >= 0.25f && inputBank && inputBank.interact.justPressed;
+            bool interacted = fixedAge >= 0.25f && inputBank && inputBank.interact.justPressed;
             // Out when the mirror or its owner is gone, after 6 s (the length of the gift given on
             // entry), on jump, or on interact with no mirror aimed at.
-            if ((!alive || fixedAge >= 6f) || (inputBank && fixedAge >= 0.25f && inputBank.jump.justPressed) || (left && !aimed))
+            if ((!alive || fixedAge >= 6f) || (inputBank && fixedAge >= 0.25f && inputBank.jump.justPressed) || (interacted && !aimed))
                 Leave(alive ? "out" : "its mirror gone");
-            else if (aimed && (left || (inputBank && inputBank.skill3.justPressed)))
+            else if (aimed && (interacted || (inputBank && inputBank.skill3.justPressed)))
                 Travel(aimed);
         }
 
