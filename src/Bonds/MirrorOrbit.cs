@@ -82,14 +82,14 @@ namespace HakuMod.Survivors.Haku.Bonds {
         private void Volley() {
             // Only enemies within holdReach of the core are chosen; with none, no shot and no
             // ripple.
-            HurtBox h = Targets.Nearest(Targets.TeamOf(haku), core, holdReach);
-            if (!h) return;
+            HurtBox target = Targets.Nearest(Targets.TeamOf(haku), core, holdReach);
+            if (!target) return;
             // One crit roll covers all three needles.
             bool crit = haku.RollCrit();
             for (int i = 0; i < 3; i++)
-                HakuShots.Fire(haku, mirror.Center + mirror.Facing * 0.3f, h, HakuShots.Look.Senbon,
+                HakuShots.Fire(haku, mirror.Center + mirror.Facing * 0.3f, target, HakuShots.Look.Senbon,
                     new HakuShots.Shot {
-                        damageCoefficient = travel, crit = crit, procCoefficient = 0.6f,
+                        damageCoefficient = 0.4f, crit = crit, procCoefficient = 0.6f,
                         source = DamageSource.Primary, earnsNeedle = i == 0,
                         mark = HakuDamage.mirror, marked = true
                     }, 0.03f * i, -1f, (uint)i);
