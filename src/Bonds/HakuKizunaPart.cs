@@ -69,11 +69,11 @@ namespace HakuMod.Survivors.Haku.Bonds {
                 built.look = Object.Instantiate(HakuAssets.mirrorPrefab,
                     center - rotation * Vector3.up * (1.7f * scale), rotation);
                 built.look.transform.localScale = Vector3.one * scale;
-                Components.ScaleIn up2 = built.look.AddComponent<Components.ScaleIn>();
-                up2.duration = 0.3f;
-                up2.startScale = 0.02f;
+                Components.ScaleIn grow = built.look.AddComponent<Components.ScaleIn>();
+                grow.duration = 0.3f;
+                grow.startScale = 0.02f;
                 // Each mirror starts almost invisible and grows over 0.3 s after its own delay.
-                up2.delay = delay;
+                grow.delay = delay;
             }
             mirrors.Add(built);
             return built;
@@ -219,8 +219,7 @@ namespace HakuMod.Survivors.Haku.Bonds {
         protected void LastBurst(bool enton = false) {
             for (int i = 0; i < mirrors.Count; i++) {
                 Mirror m = mirrors[i];
-                Vector3 c = Center(m);
-                HakuShots.Visual(HakuShots.Look.IceNeedle, c, target + Vector3.up, 0.15f);
+                HakuShots.Visual(HakuShots.Look.IceNeedle, Center(m), target + Vector3.up, 0.15f);
                 // Only every third mirror and the first spawn a shatter effect, and only the first
                 // is loud; the rest vanish quietly.
                 if (i == 0 || i % 3 == 0)

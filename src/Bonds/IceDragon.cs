@@ -71,9 +71,9 @@ namespace HakuMod.Survivors.Haku.Bonds {
         private void RaiseDome() {
             float radius = combo["domeRadius"];
             // The pane size follows the dome radius. A radius of 16 gives a scale of 2.2, so
-            // glassTop is 1.7 × 2.2 = 3.74.
+            // middleHeight is 1.7 × 2.2 = 3.74.
             float mirrorScale = 2.2f * radius / 16f;
-            float glassTop = glassMiddle * mirrorScale;
+            float middleHeight = glassMiddle * mirrorScale;
             Quaternion axial = Quaternion.LookRotation(forward);
 
             int made = 0;
@@ -97,15 +97,15 @@ namespace HakuMod.Survivors.Haku.Bonds {
 
                     // the ground ring stands on the ground
                     Vector3 center = target + normal * radius;
-                    // Only ground-ring panes are snapped to the ground. Their middle sits glassTop
+                    // Only ground-ring panes are snapped to the ground. Their middle sits middleHeight
                     // above it, so the pane's base rests on the ground.
-                    if (elevation <= 0f) center.y = Kizuna.Ground(center, 4f, 8f).y + glassTop;
+                    if (elevation <= 0f) center.y = Kizuna.Ground(center, 4f, 8f).y + middleHeight;
                     var mirror = new Mirror { center = center, rotation = rotation };
 
                     if (HakuAssets.mirrorPrefab) {
-                        // The pane is placed at its base, one glassTop below the center along its
+                        // The pane is placed at its base, one middleHeight below the center along its
                         // own up.
-                        mirror.look = Instantiate(HakuAssets.mirrorPrefab, center - upper * glassTop, rotation);
+                        mirror.look = Instantiate(HakuAssets.mirrorPrefab, center - upper * middleHeight, rotation);
                         mirror.look.transform.localScale = Vector3.one * mirrorScale;
                         var riseUp = mirror.look.AddComponent<ScaleIn>();
                         // Each pane starts 0.025 s after the last. With 12+8+4 = 24 panes, the
@@ -214,9 +214,9 @@ namespace HakuMod.Survivors.Haku.Bonds {
             mirrors.Clear();
             if (floor) Destroy(floor);
             if (!isAuthority) return;
-            var damage = DamageTypeCombo.GenericSpecial;
-            damage.damageType |= DamageType.Stun1s;
-            var blast = FinalBlast(damage);
+            var type = DamageTypeCombo.GenericSpecial;
+            type.damageType |= DamageType.Stun1s;
+            var blast = FinalBlast(type);
             blast.baseForce = 1000f;
             KizunaMarks.Mark(blast, KizunaMarks.longStun);
             DamageAPI.AddModdedDamageType(blast, HakuDamage.dome);
@@ -267,7 +267,7 @@ namespace HakuMod.Survivors.Haku.Bonds {
 
         private readonly List<Transform> spine = new List<Transform>();
         private float age;
-        private int burst;
+        private int frozen;
         private static Material ice;
 
         private void Start() {
@@ -303,11 +303,11 @@ namespace HakuMod.Survivors.Haku.Bonds {
             if (spine.Count == 0 || !HakuAssets.shatterQuietEffect) return;
             // frames are covered in order as the freeze goes on, every other one with a puff
             int covered = Mathf.Min(spine.Count, Mathf.CeilToInt(spine.Count * Mathf.Clamp01(age / Mathf.Max(0.05f, freezeTime))));
-            while (burst < covered) {
+            while (frozen < covered) {
                 // Only even-numbered frames puff.
-                if (burst % 2 != 1 && spine[burst])
-                    EffectManager.SpawnEffect(HakuAssets.shatterQuietEffect, new EffectData { origin = spine[burst].position, scale = 1.1f }, false);
-                burst++;
+                if (frozen % 2 != 1 && spine[frozen])
+                    EffectManager.SpawnEffect(HakuAssets.shatterQuietEffect, new EffectData { origin = spine[frozen].position, scale = 1.1f }, false);
+                frozen++;
             }
         }
 
