@@ -76,10 +76,10 @@ namespace HakuMod.Survivors.Haku.Bonds
             float tower = combo["topHeight"];
             // This is the fraction of the way from dive to impact. The span is at least 0.05 s, so
             // it never divides by zero.
-            float remaining = Mathf.Clamp01((fixedAge - combo["dive"]) / Mathf.Max(0.05f, combo["impact"] - combo["dive"]));
+            float progress = Mathf.Clamp01((fixedAge - combo["dive"]) / Mathf.Max(0.05f, combo["impact"] - combo["dive"]));
             // The top falls as tower × (1 − t²), which is slow at first and fast near impact. At t
             // = 0.5 a 12 m tower's top stands at 9 m.
-            float top = tower * (1f - remaining * remaining);
+            float top = tower * (1f - progress * progress);
             // Mirrors are checked from the top down. A mirror breaks once its center height above
             // the target reaches or passes the falling top.
             for (int i = mirrors.Count - 1; i >= 0; i--)

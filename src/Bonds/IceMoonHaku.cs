@@ -73,14 +73,14 @@ namespace HakuMod.Survivors.Haku.Bonds {
         private void OnMoon(int i, out Vector3 at, out Quaternion rotation) {
             var moon = Moon;
             // Without a moon anchor, the position comes from KizunaCombos.MoonAt.
-            Vector3 s = moon ? moon.position : KizunaCombos.MoonAt(combo, target, age);
+            Vector3 center = moon ? moon.position : KizunaCombos.MoonAt(combo, target, age);
             Vector3 way = (moon ? moon.rotation : Quaternion.identity) * ways[i];
             float scale = mirrors[i].scale * setScale;
             rotation = Quaternion.LookRotation(way,
                 Vector3.ProjectOnPlane(Vector3.up, way).sqrMagnitude > 0.01f ? Vector3.up : forward);
             // The mirror is pulled back by its middle height, 1.7 × scale, so its middle sits on
             // the moon's surface.
-            at = s + way * combo["moonRadius"] - rotation * Vector3.up * (1.7f * scale);
+            at = center + way * combo["moonRadius"] - rotation * Vector3.up * (1.7f * scale);
         }
 
         public override void Update() {

@@ -25,13 +25,13 @@ namespace HakuMod.Survivors.Haku.Bonds {
             base.FixedUpdate();
             if (combo == null) return;
             // ripple each mirror the fireball has bounced off so far
-            int holders = KizunaCombos.HakuMirrorCount(combo);
-            // The check uses <= holders, so bounces 0 to holders are all seen.
-            while (bouncesSeen <= holders && fixedAge >= KizunaCombos.FireballBounce(combo, bouncesSeen)) {
-                int mirror = KizunaCombos.FireballMirror(combo, bouncesSeen++);
+            int mirrorCount = KizunaCombos.HakuMirrorCount(combo);
+            // The check uses <= mirrorCount, so bounces 0 to mirrorCount are all seen.
+            while (bouncesSeen <= mirrorCount && fixedAge >= KizunaCombos.FireballBounce(combo, bouncesSeen)) {
+                int index = KizunaCombos.FireballMirror(combo, bouncesSeen++);
                 // The bounce's mirror index may lie beyond the mirrors raised, so it is checked
                 // first.
-                if (mirror < mirrors.Count) Ripple(mirrors[mirror], 1.5f);
+                if (index < mirrors.Count) Ripple(mirrors[index], 1.5f);
             }
             if (Passed("close")) Seal();
             NeedleWaves();
