@@ -30,18 +30,18 @@ namespace HakuMod.Survivors.Haku.SkillStates
             if (!isAuthority) return;
 
             // Inside a mirror, the primary is a volley instead.
-            EntityStateMachine material = EntityStateMachine.FindByCustomName(gameObject, "Body");
+            EntityStateMachine bodyMachine = EntityStateMachine.FindByCustomName(gameObject, "Body");
 
             // The body machine is checked by name; inside a mirror it holds InMirror, so the
             // primary turns into the volley.
-            if (material && material.state is InMirror)
+            if (bodyMachine && bodyMachine.state is InMirror)
             {
                 outer.SetNextState(new MirrorVolley());
                 return;
             }
 
             // In the air, looking down, the first press of the chain is a dive kick.
-            if (!isGrounded && material)
+            if (!isGrounded && bodyMachine)
             {
                 AirChain chain = AirChain.Get(gameObject);
 
@@ -52,7 +52,7 @@ namespace HakuMod.Survivors.Haku.SkillStates
 
                     // The kick goes on the body machine at Skill priority, and this weapon state
                     // ends.
-                    material.SetInterruptState(new DiveKick(), InterruptPriority.Skill);
+                    bodyMachine.SetInterruptState(new DiveKick(), InterruptPriority.Skill);
                     outer.SetNextStateToMain();
                     return;
                 }

@@ -24,8 +24,8 @@ namespace HakuMod.Survivors.Haku.SkillStates
             {
                 reflect = MirrorDome.AimedBy(gameObject, GetAimRay(), 40f);
                 if (reflect) DomeHud.Struck(gameObject);
-                var m = EntityStateMachine.FindByCustomName(gameObject, "Body");
-                inside = m && m.state is InMirror;
+                var bodyMachine = EntityStateMachine.FindByCustomName(gameObject, "Body");
+                inside = bodyMachine && bodyMachine.state is InMirror;
             }
             StartAimMode(duration + 0.4f);
             PlayAnimation("Gesture, Override", isGrounded ? "SwallowThrow" : "SwallowAirThrow", "ThrowBomb.playbackRate", duration);
