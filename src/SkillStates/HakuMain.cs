@@ -196,7 +196,7 @@ namespace HakuMod.Survivors.Haku.SkillStates
                     // Lifts at least 9 units a second over the lip, with half move speed carrying
                     // us onto the top.
                     float rise = Mathf.Max(9f, ClimbSpeed());
-                    characterMotor.velocity = Vector3.up * rise + direction * characterBody.moveSpeed * 0.5f;
+                    characterMotor.velocity = Vector3.up * rise + direction * characterBody.moveSpeed * ledgeForwardCoefficient;
                 }
             }
         }
@@ -441,7 +441,7 @@ namespace HakuMod.Survivors.Haku.SkillStates
         private void UpdateWallAnimation()
         {
             Animator animator = modelAnimator;
-            bool moving = wallVelocity.magnitude > 0.5f;
+            bool moving = wallVelocity.magnitude > stillSpeed;
 
             string desired = null;
             if (climbing)
