@@ -35,10 +35,10 @@ namespace HakuMod.Survivors.Haku.SkillStates
             {
                 var forward = characterDirection ? characterDirection.forward : transform.forward;
                 forward.y = 0f;
-                // The flat forward is scaled by landDuration (0.45) before down is added. The path
+                // The flat forward is scaled by 0.45 before down is added. The path
                 // therefore drops more than it advances, about 66 degrees below the horizontal
                 // (atan(1/0.45)).
-                direction = (forward.normalized * landDuration + Vector3.down).normalized;
+                direction = (forward.normalized * 0.45f + Vector3.down).normalized;
 
                 // the dive ends any running combo.
                 SkillCancel.CancelCombo(gameObject);
@@ -182,7 +182,7 @@ namespace HakuMod.Survivors.Haku.SkillStates
             if (!landed)
             {
                 // interrupted before the ground: clear the dive pose.
-                PlayCrossfade("FullBody, Override", "BufferEmpty", minimumRecover);
+                PlayCrossfade("FullBody, Override", "BufferEmpty", 0.15f);
             }
             base.OnExit();
         }

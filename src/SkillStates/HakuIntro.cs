@@ -81,7 +81,7 @@ namespace HakuMod.Survivors.Haku.SkillStates
             introCamera = new IntroCamera(gameObject, feet, forward,
                 new IntroCamera.Shot(0f, 6f, 4.6f, 1.2f, 1.25f, 50f),
                 new IntroCamera.Shot(burstAt, 2f, 3.4f, 1.25f, 1.25f, 48f),
-                new IntroCamera.Shot(1.8f, 8f, 2.4f, burstAt, 1.3f, 44f),
+                new IntroCamera.Shot(1.8f, 8f, 2.4f, 1.35f, 1.3f, 44f),
                 new IntroCamera.Shot(maskGoneAt, 14f, 1.25f, 1.42f, 1.38f, 34f),
                 new IntroCamera.Shot(duration - 0.4f, 18f, 1.05f, 1.42f, 1.38f, 30f),
                 new IntroCamera.Shot(duration, -165f, 5.2f, 1.9f, 1.5f, 55f)

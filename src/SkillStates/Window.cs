@@ -89,7 +89,7 @@ namespace HakuMod.Survivors.Haku.SkillStates
             base.OnEnter();
             PlayAnimation("Gesture, Override", "Place", "ThrowBomb.playbackRate", 0.55f);
             Util.PlaySound(HakuSounds.flash, gameObject);
-            Modules.StormVoice.Say(gameObject, HakuVoiceLines.Mirror, duration);
+            Modules.StormVoice.Say(gameObject, HakuVoiceLines.Mirror, 0.25f);
             // Counted on the server, but the projectile is fired by the authority.
             if (NetworkServer.active) HakuStats.mirrorsPlaced++;
             if (!isAuthority || !HakuAssets.mirrorProjectile) return;
