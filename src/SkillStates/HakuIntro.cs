@@ -99,8 +99,7 @@ namespace HakuMod.Survivors.Haku.SkillStates
             base.Update();
             // Camera time uses the frame clock for smooth motion; it stays at zero while the show
             // waits.
-            float show = showing ? age - showStart : 0f;
-            introCamera.Update(show);
+            introCamera.Update(showing ? age - showStart : 0f);
         }
 
         public override void FixedUpdate()
