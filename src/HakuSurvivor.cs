@@ -139,7 +139,7 @@ namespace HakuMod.Survivors.Haku
 
             if (displayPrefab) displayPrefab.transform.localScale = Vector3.one * 1.17f;
 
-            StormVoice.Init(new[] { "Haku_Voices.bnk", "Haku_Sfx.bnk" });
+            StormVoice.Init(new[] { HakuVoiceLines.resource, HakuSfx.resource });
             HakuDamage.Init();
             HakuStates.Init();
             HakuTokens.Init();
