@@ -123,12 +123,12 @@ namespace HakuMod.Survivors.Haku
         /// </summary>
         public static bool Masked(CharacterBody body)
         {
-            return body && body.skinIndex == (uint)maskedIndex;
+            return body && body.skinIndex == maskedIndex;
         }
 
         public static bool InKimono(CharacterBody body)
         {
-            return body && body.skinIndex == (uint)kimonoIndex;
+            return body && body.skinIndex == kimonoIndex;
         }
 
         /// <summary>

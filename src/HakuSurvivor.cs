@@ -424,7 +424,7 @@ namespace HakuMod.Survivors.Haku
             if ((info.damageType.damageType & DamageType.DoT) != 0) return;
             // A hit counts as direct only when it came from one of the four skill slots. Item
             // procs and other sources carry none of these flags and never chill.
-            bool direct = (int)(info.damageType.damageSource & (DamageSource.Primary | DamageSource.Secondary | DamageSource.Utility | DamageSource.Special)) != 0;
+            bool direct = (info.damageType.damageSource & (DamageSource.Primary | DamageSource.Secondary | DamageSource.Utility | DamageSource.Special)) != 0;
             // Only needle damage adds a pip, and the cashed copies are excluded so a needle isn't
             // counted twice.
             if (HakuDamage.Is(info, HakuDamage.needle) && !HakuDamage.Is(info, HakuDamage.cashed)) Components.IceNeedles.Add(report.attackerBody, 1);
