@@ -127,8 +127,8 @@ namespace HakuMod.Survivors.Haku
         {
             // Clips without an entry release 30% of the way through. For example, "Kick" gives 0.6
             // * 0.3 = 0.18 s, and a clip with no length entry gives 0.3 s.
-            if (!releaseTimes.TryGetValue(clip, out float length)) return ClipLength(clip) * 0.3f;
-            return length;
+            if (!releaseTimes.TryGetValue(clip, out float time)) return ClipLength(clip) * 0.3f;
+            return time;
         }
 
         private static readonly Dictionary<string, float> releaseTimes = new()

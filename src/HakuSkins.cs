@@ -39,13 +39,13 @@ namespace HakuMod.Survivors.Haku
         /// </summary>
         public static void Init(CharacterModel model, GameObject display, Sprite defaultIcon)
         {
-            ChildLocator child = model.GetComponent<ChildLocator>();
+            ChildLocator children = model.GetComponent<ChildLocator>();
 
             // The mask is optional. Without it, maskParts is empty and the skins just have no mask
             // to show or hide.
-            Transform maskTransform = child ? child.FindChild("HakuMask") : null;
+            Transform maskTransform = children ? children.FindChild("HakuMask") : null;
             GameObject[] maskParts = maskTransform ? new GameObject[] { maskTransform.gameObject } : new GameObject[0];
-            GameObject bodyPart = child.FindChild("HakuBody").gameObject;
+            GameObject bodyPart = children.FindChild("HakuBody").gameObject;
 
             // This local array holds the objects, while the static kimonoParts holds their names;
             // the index links each object to its name.
@@ -53,7 +53,7 @@ namespace HakuMod.Survivors.Haku
 
             for (int i = 0; i < HakuSkins.kimonoParts.Length; i++)
             {
-                kimonoParts[i] = child.FindChild(HakuSkins.kimonoParts[i]).gameObject;
+                kimonoParts[i] = children.FindChild(HakuSkins.kimonoParts[i]).gameObject;
             }
 
             // The default skin shows only the body and hides the mask and every kimono part.
