@@ -64,7 +64,7 @@ namespace HakuMod.Survivors.Haku
             // Cached so that repeated calls do not register a second UnlockableDef or duplicate
             // text.
             if (unlockable != null) return unlockable;
-            unlockable = Modules.Content.CreateAndAddUnlockbleDef(unlockableIdentifier, skinNameToken, icon);
+            unlockable = Modules.Content.CreateAndAddUnlockableDef(unlockableIdentifier, skinNameToken, icon);
 
             string nameToken = $"ACHIEVEMENT_{identifier.ToUpperInvariant()}";
             Modules.Language.Add(nameToken + "_NAME", "Haku: First Encounter");

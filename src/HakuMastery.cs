@@ -27,7 +27,7 @@ namespace HakuMod.Survivors.Haku
             // Returns the cached def, so the unlock and its text are registered only once.
             if (unlockable != null) return unlockable;
 
-            unlockable = Modules.Content.CreateAndAddUnlockbleDef(unlockableIdentifier, skinNameToken, icon);
+            unlockable = Modules.Content.CreateAndAddUnlockableDef(unlockableIdentifier, skinNameToken, icon);
 
             string nameToken = $"ACHIEVEMENT_{identifier.ToUpperInvariant()}";
             Modules.Language.Add(nameToken + "_NAME", "Haku: Mastery");

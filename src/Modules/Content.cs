@@ -67,7 +67,7 @@ namespace HakuMod.Modules
             return sound;
         }
 
-        public static UnlockableDef CreateAndAddUnlockbleDef(string identifier, string nameToken, Sprite icon)
+        public static UnlockableDef CreateAndAddUnlockableDef(string identifier, string nameToken, Sprite icon)
         {
             UnlockableDef unlockable = ScriptableObject.CreateInstance<UnlockableDef>();
             unlockable.cachedName = identifier;
