@@ -80,8 +80,8 @@ namespace HakuMod.Survivors.Haku.Components
 
             // The same leg capsules are built twice at different widths: 0.85 of the leg width for
             // the ribbons and 0.6 for the obi.
-            var limbColliders = Colliders(bones, colliderType, 0.85f);
-            var pleatColliders = Colliders(bones, colliderType, 0.6f);
+            var ribbonColliders = Colliders(bones, colliderType, 0.85f);
+            var obiColliders = Colliders(bones, colliderType, 0.6f);
 
             int configured = 0;
 
@@ -109,7 +109,7 @@ namespace HakuMod.Survivors.Haku.Components
                 Set(dynamicBone, "m_EndLength", 0f);
                 Set(dynamicBone, "m_Gravity", new Vector3(0f, -0.003f, 0f));
                 // The obi is given the narrower capsule set.
-                AddColliders(dynamicBone, pleatColliders);
+                AddColliders(dynamicBone, obiColliders);
                 configured++;
             }
 
@@ -128,7 +128,7 @@ namespace HakuMod.Survivors.Haku.Components
                     Set(dynamicBone, "m_Radius", 0.02f);
                     Set(dynamicBone, "m_EndLength", 0f);
                     Set(dynamicBone, "m_Gravity", new Vector3(0f, -0.002f, 0f));
-                    AddColliders(dynamicBone, limbColliders);
+                    AddColliders(dynamicBone, ribbonColliders);
                     configured++;
                 }
             }
@@ -137,7 +137,7 @@ namespace HakuMod.Survivors.Haku.Components
             int kimono = SetupKimono(model, bones, boneType, colliderType);
 
             Log.Info($"Haku's cloth: {configured} chains swaying (obi and skirt), " +
-                $"{kimono} of the kimono's skirt, {limbColliders.Count + pleatColliders.Count} leg colliders");
+                $"{kimono} of the kimono's skirt, {ribbonColliders.Count + obiColliders.Count} leg colliders");
         }
 
         // the kimono skirt: a DynamicBone on each pleat with its own leg
@@ -152,12 +152,12 @@ namespace HakuMod.Survivors.Haku.Components
                 // Each capsule is centred halfway along its segment, with radius 0.75 of the width
                 // and length equal to the span plus 1.5 widths. For a 0.4 thigh span that is 0.4 +
                 // 0.165 = 0.565.
-                foreach (var (from, to, reach) in legs)
+                foreach (var (from, to, width) in legs)
                 {
                     if (!bones.TryGetValue(from, out var fromBone) || !bones.TryGetValue(to, out var toBone)) continue;
                     var span = fromBone.InverseTransformPoint(toBone.position);
                     limbColliders.Add(Capsule(colliderType, fromBone, span * 0.5f,
-                        reach * 0.75f, Mathf.Abs(span[DominantAxis(span)]) + 1.5f * reach, DominantAxis(span)));
+                        width * 0.75f, Mathf.Abs(span[DominantAxis(span)]) + 1.5f * width, DominantAxis(span)));
                 }
                 // and a round collider on each calf
                 foreach (string side in new[] { "l", "r" })
@@ -242,11 +242,11 @@ namespace HakuMod.Survivors.Haku.Components
             }
 
             var legPoints = new List<KimonoFollowLegs.LegPoint>();
-            foreach (var pleg in new[] { "l ", "r " })
+            foreach (var side in new[] { "l ", "r " })
             {
-                if (!(bones.TryGetValue(P + pleg + "thigh", out var thighBone)
-                    && bones.TryGetValue(P + pleg + "calf", out var calfBone)
-                    && bones.TryGetValue(P + pleg + "foot", out var footBone))) continue;
+                if (!(bones.TryGetValue(P + side + "thigh", out var thighBone)
+                    && bones.TryGetValue(P + side + "calf", out var calfBone)
+                    && bones.TryGetValue(P + side + "foot", out var footBone))) continue;
                 legPoints.Add(new KimonoFollowLegs.LegPoint { 
                     from = thighBone, 
                     to = calfBone, 
@@ -267,7 +267,7 @@ namespace HakuMod.Survivors.Haku.Components
                     to = footBone, 
                     at = 1f, 
                     radius = 0.07f });
-                if (bones.TryGetValue(P + pleg + "toe0", out var toe0)) 
+                if (bones.TryGetValue(P + side + "toe0", out var toe0)) 
                     legPoints.Add(new KimonoFollowLegs.LegPoint {
                         from = footBone, 
                         to = toe0, 
@@ -334,14 +334,14 @@ namespace HakuMod.Survivors.Haku.Components
         private static void AddColliders(Component dynamicBone, List<Component> colliders)
         {
             // Does nothing when the field is absent or there is nothing to add.
-            var list = dynamicBone.GetType().GetField("m_Colliders", BindingFlags.Public | BindingFlags.Instance);
-            if (list == null || colliders.Count == 0) return;
+            var field = dynamicBone.GetType().GetField("m_Colliders", BindingFlags.Public | BindingFlags.Instance);
+            if (field == null || colliders.Count == 0) return;
 
-            var items = list.GetValue(dynamicBone) as IList;
+            var items = field.GetValue(dynamicBone) as IList;
             if (items == null)
             {
-                items = Activator.CreateInstance(list.FieldType) as IList;
-                list.SetValue(dynamicBone, items);
+                items = Activator.CreateInstance(field.FieldType) as IList;
+                field.SetValue(dynamicBone, items);
             }
             if (items == null) return;
             foreach (var collider in colliders) items.Add(collider);
@@ -448,7 +448,7 @@ namespace HakuMod.Survivors.Haku.Components
         public Chain[] chains;
 
         // share of a neighbouring pleat's widening that a pleat takes on
-        private const float neighbours = 0.7f;
+        private const float neighbourShare = 0.7f;
 
         // how far each pleat must widen to clear the legs, this frame
         private float[] needs;
@@ -506,7 +506,7 @@ namespace HakuMod.Survivors.Haku.Components
 
                 // The skirt is treated as a ring: chain 0's neighbours are chain 7 and chain 1.
                 // With a neighbour needing 30 and itself 10, a pleat widens 21.
-                float extra = Mathf.Max(needs[i], neighbours * Mathf.Max(needs[(i + n - 1) % n], needs[(i + 1) % n]));
+                float extra = Mathf.Max(needs[i], neighbourShare * Mathf.Max(needs[(i + n - 1) % n], needs[(i + 1) % n]));
 
                 chain.targetLocal = Breeze(chain, Turn(chain, chain.targetLocal, extra), i);
                 // The bone is written before the dynamics run (order -60). The dynamics then swing
