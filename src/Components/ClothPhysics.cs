@@ -195,7 +195,7 @@ namespace HakuMod.Survivors.Haku.Components
                 if (!bones.TryGetValue(P + leg + " thigh", out var thigh)
                     || !bones.TryGetValue(P + leg + " calf", out var calf)) continue;
 
-                var span = top.parent.InverseTransformDirection((calf.position - thigh.position));
+                var span = top.parent.InverseTransformDirection(calf.position - thigh.position);
                 // A zero thigh span would give no rest direction to turn from, so that pleat keeps
                 // its DynamicBone but is not steered.
                 if (span.sqrMagnitude < 1e-6f) continue;
@@ -528,8 +528,8 @@ namespace HakuMod.Survivors.Haku.Components
             float angle = Time.time * 2f * Mathf.PI;
             // The outward angle runs from 0 to 4.5 degrees and never folds inward. Sideways sways
             // plus and minus 3.5 degrees.
-            float outAngle = breezeOut * (0.5f + 0.5f * Mathf.Sin(angle * 0.6f - index * breezeLag));
-            float sideAngle = breezeSide * Mathf.Sin(angle * 0.4f - index * breezeLag * 0.6f + 1.3f);
+            float outAngle = breezeOut * (0.5f + 0.5f * Mathf.Sin(angle * breezeOutRate - index * breezeLag));
+            float sideAngle = breezeSide * Mathf.Sin(angle * breezeSideRate - index * breezeLag * 0.6f + 1.3f);
 
             // Outward swing: deepen or narrow the fold.
             // Sideways swing: rock the pleat around its outward line.
