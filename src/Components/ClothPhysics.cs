@@ -19,25 +19,25 @@ namespace HakuMod.Survivors.Haku.Components
         /// <summary>
         /// The rig's name prefix. Every bone name below is built from it.
         /// </summary>
-        private const string P = "1hak00t0 ";
+        private const string Prefix = "1hak00t0 ";
         private const string Obi = "1hak00t0 obi01";
         private const string KimonoSkirt = "1hak00t0 kimono skirt";
 
         // the waist ribbons around the obi
         private static readonly string[] flaps =
         {
-            P + "fr waist wear01", P + "r waist wear01", P + "br waist wear01",
-            P + "fl waist wear01", P + "l waist wear01", P + "bl waist wear01"
+            Prefix + "fr waist wear01", Prefix + "r waist wear01", Prefix + "br waist wear01",
+            Prefix + "fl waist wear01", Prefix + "l waist wear01", Prefix + "bl waist wear01"
         };
 
         // the legs, bone to bone with their half-width - shared by the
         // colliders of every chain
         private static readonly (string, string, float)[] legs =
         {
-            (P + "l thigh", P + "l calf", 0.11f),
-            (P + "r thigh", P + "r calf", 0.11f),
-            (P + "l calf", P + "l foot", 0.09f),
-            (P + "r calf", P + "r foot", 0.09f)
+            (Prefix + "l thigh", Prefix + "l calf", 0.11f),
+            (Prefix + "r thigh", Prefix + "r calf", 0.11f),
+            (Prefix + "l calf", Prefix + "l foot", 0.09f),
+            (Prefix + "r calf", Prefix + "r foot", 0.09f)
         };
 
         // the kimono skirt: eight pleats of four bones each, with a hem bone
@@ -163,7 +163,7 @@ namespace HakuMod.Survivors.Haku.Components
                 foreach (string side in new[] { "l", "r" })
                 {
                     // An axis of 0 with height 0 makes a ball that pads the knee.
-                    if (bones.TryGetValue(P + side + " calf", out var calf))
+                    if (bones.TryGetValue(Prefix + side + " calf", out var calf))
                         limbColliders.Add(Capsule(colliderType, calf,
                             Vector3.zero, 0.09f, 0f, 0));
                 }
@@ -192,8 +192,8 @@ namespace HakuMod.Survivors.Haku.Components
                 // Chains 0 to 3 follow the left thigh and chains 4 to 7 follow the right.
                 bool front = i < kimonoChains / 2;
                 string leg = front ? "l" : "r";
-                if (!bones.TryGetValue(P + leg + " thigh", out var thigh)
-                    || !bones.TryGetValue(P + leg + " calf", out var calf)) continue;
+                if (!bones.TryGetValue(Prefix + leg + " thigh", out var thigh)
+                    || !bones.TryGetValue(Prefix + leg + " calf", out var calf)) continue;
 
                 var span = top.parent.InverseTransformDirection(calf.position - thigh.position);
                 // A zero thigh span would give no rest direction to turn from, so that pleat keeps
@@ -244,9 +244,9 @@ namespace HakuMod.Survivors.Haku.Components
             var legPoints = new List<KimonoFollowLegs.LegPoint>();
             foreach (var side in new[] { "l ", "r " })
             {
-                if (!(bones.TryGetValue(P + side + "thigh", out var thighBone)
-                    && bones.TryGetValue(P + side + "calf", out var calfBone)
-                    && bones.TryGetValue(P + side + "foot", out var footBone))) continue;
+                if (!(bones.TryGetValue(Prefix + side + "thigh", out var thighBone)
+                    && bones.TryGetValue(Prefix + side + "calf", out var calfBone)
+                    && bones.TryGetValue(Prefix + side + "foot", out var footBone))) continue;
                 legPoints.Add(new KimonoFollowLegs.LegPoint { 
                     from = thighBone, 
                     to = calfBone, 
@@ -267,7 +267,7 @@ namespace HakuMod.Survivors.Haku.Components
                     to = footBone, 
                     at = 1f, 
                     radius = 0.07f });
-                if (bones.TryGetValue(P + side + "toe0", out var toe0)) 
+                if (bones.TryGetValue(Prefix + side + "toe0", out var toe0)) 
                     legPoints.Add(new KimonoFollowLegs.LegPoint {
                         from = footBone, 
                         to = toe0, 
