@@ -308,9 +308,9 @@ namespace HakuMod.Survivors.Haku.Components
             {
                 return;
             }
-            foreach (GameObject renderer in looks)
+            foreach (GameObject look in looks)
             {
-                IceMirror.Grey(renderer);
+                IceMirror.Grey(look);
             }
         }
 
@@ -794,8 +794,8 @@ namespace HakuMod.Survivors.Haku.Components
 
         private void Start()
         {
-            EffectComponent data = GetComponent<EffectComponent>();
-            EffectData message = data ? data.effectData : null;
+            EffectComponent effect = GetComponent<EffectComponent>();
+            EffectData message = effect ? effect.effectData : null;
             from = transform.position;
             to = from + transform.forward;
             uint variation = 0;
