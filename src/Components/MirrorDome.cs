@@ -164,8 +164,7 @@ namespace HakuMod.Survivors.Haku.Components
                     Vector3 normal = -outward;
                     // Up runs along the mirror's face, perpendicular to its
                     // normal; mirrors on the floor stand straight up.
-                    Vector3 lip = Vector3.Cross(Vector3.Cross(normal, Vector3.up), normal);
-                    Vector3 up = lip.normalized;
+                    Vector3 up = Vector3.Cross(Vector3.Cross(normal, Vector3.up), normal).normalized;
                     // The double cross product can come out pointing down, so it is flipped to
                     // keep every mirror's top facing the sky.
                     if (up.y < 0f)
@@ -365,8 +364,7 @@ namespace HakuMod.Survivors.Haku.Components
         private void Keep(CharacterBody body)
         {
             Vector3 middle = transform.position;
-            Vector3 feet = body.corePosition;
-            Vector3 from = feet - middle;
+            Vector3 from = body.corePosition - middle;
             // Bodies up to 14.5 units out are left alone; from there to 17 they are pushed back,
             // and beyond 17 they are teleported back in.
             float limit = 14.5f;
