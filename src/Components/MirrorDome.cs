@@ -929,7 +929,7 @@ namespace HakuMod.Survivors.Haku.Components
             float along = look == HakuShots.Look.Swallow ? through * through * (3f - 2f * through) * 0.5f + through * 0.5f : through;
             // The arc is zero at both ends and largest near the middle, where it reaches three
             // quarters of the offset at half the flight, so the shot still lands on its target.
-            Vector3 next = Vector3.Lerp(from, to, along) + aside * (Mathf.Sin(through * 3.14159265f) * (1f - through * 0.5f));
+            Vector3 next = Vector3.Lerp(from, to, along) + aside * (Mathf.Sin(through * Mathf.PI) * (1f - through * 0.5f));
             Vector3 step = next - transform.position;
             if (step.sqrMagnitude > 1e-06f)
             {
