@@ -88,10 +88,10 @@ namespace HakuMod.Survivors.Haku.Components
 
             // one count drives both the shown number and the chime
             int mirrors = DomeController.MirrorsNear(targetBody);
-            bool typed = dome.IsReady();
+            bool ready = dome.IsReady();
             // Ready alone is not enough to count as usable; at least three mirrors must also be
             // near.
-            bool usable = typed && mirrors >= 3;
+            bool usable = ready && mirrors >= 3;
 
             // chime once on becoming usable, not while it stays so
             if (!primed) { primed = true; wasUsable = usable; }
@@ -130,7 +130,7 @@ namespace HakuMod.Survivors.Haku.Components
             float total = Mathf.Max(0.01f, dome.CalculateFinalRechargeInterval());
             // A ready skill counts as fully recharged even if cooldownRemaining has not reached
             // zero; the 0.01 floor keeps the division finite.
-            float recharge = typed ? 1f : Mathf.Clamp01(1f - dome.cooldownRemaining / total);
+            float recharge = ready ? 1f : Mathf.Clamp01(1f - dome.cooldownRemaining / total);
             if (sweep)
             {
                 sweep.enabled = recharge < 1f;
@@ -140,7 +140,7 @@ namespace HakuMod.Survivors.Haku.Components
             // the countdown while recharging; once ready, the mirror count until three are near
             if (cooldownText)
             {
-                bool count = typed && mirrors < 3;
+                bool count = ready && mirrors < 3;
                 // The stock size, color and alignment are read before the first change, so the
                 // countdown can return to them.
                 if (cooldownFontSize < 0f)
@@ -164,7 +164,7 @@ namespace HakuMod.Survivors.Haku.Components
 
                 // For example, "2/3" when ready with two mirrors near; empty when usable, which
                 // hides the text.
-                cooldownText.text = !typed ? Mathf.CeilToInt(dome.cooldownRemaining).ToString()
+                cooldownText.text = !ready ? Mathf.CeilToInt(dome.cooldownRemaining).ToString()
                                   : count  ? mirrors + "/" + 3
                                            : "";
                 cooldownText.enabled = cooldownText.text.Length > 0;
