@@ -164,8 +164,7 @@ namespace HakuMod.Survivors.Haku.Components
                     Vector3 normal = -outward;
                     // Up runs along the mirror's face, perpendicular to its
                     // normal; mirrors on the floor stand straight up.
-                    Vector3 lip = Vector3.Cross(Vector3.Cross(normal, Vector3.up), normal);
-                    Vector3 up = lip.normalized;
+                    Vector3 up = Vector3.Cross(Vector3.Cross(normal, Vector3.up), normal).normalized;
                     // The double cross product can come out pointing down, so it is flipped to
                     // keep every mirror's top facing the sky.
                     if (up.y < 0f)
@@ -308,9 +307,9 @@ namespace HakuMod.Survivors.Haku.Components
             {
                 return;
             }
-            foreach (GameObject renderer in looks)
+            foreach (GameObject look in looks)
             {
-                IceMirror.Grey(renderer);
+                IceMirror.Grey(look);
             }
         }
 
@@ -365,8 +364,7 @@ namespace HakuMod.Survivors.Haku.Components
         private void Keep(CharacterBody body)
         {
             Vector3 middle = transform.position;
-            Vector3 feet = body.corePosition;
-            Vector3 from = feet - middle;
+            Vector3 from = body.corePosition - middle;
             // Bodies up to 14.5 units out are left alone; from there to 17 they are pushed back,
             // and beyond 17 they are teleported back in.
             float limit = 14.5f;
@@ -794,8 +792,8 @@ namespace HakuMod.Survivors.Haku.Components
 
         private void Start()
         {
-            EffectComponent data = GetComponent<EffectComponent>();
-            EffectData message = data ? data.effectData : null;
+            EffectComponent effect = GetComponent<EffectComponent>();
+            EffectData message = effect ? effect.effectData : null;
             from = transform.position;
             to = from + transform.forward;
             uint variation = 0;
@@ -931,7 +929,7 @@ namespace HakuMod.Survivors.Haku.Components
             float along = look == HakuShots.Look.Swallow ? through * through * (3f - 2f * through) * 0.5f + through * 0.5f : through;
             // The arc is zero at both ends and largest near the middle, where it reaches three
             // quarters of the offset at half the flight, so the shot still lands on its target.
-            Vector3 next = Vector3.Lerp(from, to, along) + aside * (Mathf.Sin(through * 3.14159265f) * (1f - through * 0.5f));
+            Vector3 next = Vector3.Lerp(from, to, along) + aside * (Mathf.Sin(through * Mathf.PI) * (1f - through * 0.5f));
             Vector3 step = next - transform.position;
             if (step.sqrMagnitude > 1e-06f)
             {
