@@ -281,8 +281,8 @@ namespace HakuMod.Survivors.Haku.Components
         public static void ReflectAll(GameObject owner, bool on)
         {
             // Unlike Of, this includes mirrors already shattering or taken.
-            foreach (IceMirror mine in IceMirror.all)
-                if (mine && mine.Owner == owner) mine.Reflect(on);
+            foreach (IceMirror mirror in IceMirror.all)
+                if (mirror && mirror.Owner == owner) mirror.Reflect(on);
         }
 
         GameObject visual;
@@ -350,8 +350,8 @@ namespace HakuMod.Survivors.Haku.Components
                 block.SetColor("_Color", new Color(0.72f, 0.9f, 1.1f));
             }
             ChildLocator locator = copy.GetComponent<ChildLocator>();
-            Transform mask_ = locator ? locator.FindChild("HakuMask") : null;
-            if (mask_) mask_.gameObject.SetActive(mask);
+            Transform maskChild = locator ? locator.FindChild("HakuMask") : null;
+            if (maskChild) maskChild.gameObject.SetActive(mask);
             HakuSkins.DressCopy(locator, kimono);
             Renderer[] renderers = copy.GetComponentsInChildren<Renderer>(true);
             // Each copy has shadow casting turned off.
