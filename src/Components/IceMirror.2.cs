@@ -2,7 +2,7 @@ namespace HakuMod.Survivors.Haku.Components
 {
     public partial class IceMirror
     {
-        private const string Centered = "Center";
-        private const string Reflected = "Reflection";
+        private const string centerChild = "Center";
+        private const string reflectionChild = "Reflection";
     }
 }

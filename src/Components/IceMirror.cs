@@ -46,8 +46,8 @@ namespace HakuMod.Survivors.Haku.Components
                 ScaleIn ease = visual.AddComponent<ScaleIn>();
                 ease.duration = 0.25f;
                 ease.startScale = 0.05f;
-                center = visual.transform.Find("Center");
-                reflectionPoint = visual.transform.Find("Reflection");
+                center = visual.transform.Find(centerChild);
+                reflectionPoint = visual.transform.Find(reflectionChild);
                 // Measured at scale 1 from the prefab's face corners; without them the glass stays
                 // 1.4 by 2.3.
                 half = IceMirror.HalfSize(visual.transform, 1f);                            
