@@ -77,8 +77,8 @@ namespace HakuMod.Survivors.Haku.Components
         {
             // The first match wins. Including inactive children means bones that are disabled are
             // still found.
-            foreach (Transform all in GetComponentsInChildren<Transform>(true))
-                if (all.name.EndsWith(ending)) return new Bone { transform = all };
+            foreach (Transform child in GetComponentsInChildren<Transform>(true))
+                if (child.name.EndsWith(ending)) return new Bone { transform = child };
             return new Bone();
         }
 
@@ -103,9 +103,9 @@ namespace HakuMod.Survivors.Haku.Components
 
             // once the throw is over the gesture layer fades back to empty
             bool spent = age > interval * 1.15f + 0.06f;
-            int port;
-            if (spent && HakuAnimator.Throwing(animator, out port))
-                animator.CrossFadeInFixedTime("BufferEmpty", 0.22f, port);
+            int layer;
+            if (spent && HakuAnimator.Throwing(animator, out layer))
+                animator.CrossFadeInFixedTime("BufferEmpty", 0.22f, layer);
 
             // a full-body throw also ends when its footing no longer fits: an
             // air throw on landing, a ground throw once she leaves the ground or
@@ -114,10 +114,10 @@ namespace HakuMod.Survivors.Haku.Components
             if (bodyState != null)
             {
                 bool grounded = animator.GetBool("isGrounded");
-                // Despite its name, this is true while the footing still fits: airborne for
+                // This is true while the footing still fits: airborne for
                 // ThrowAir, or grounded and standing still for a ground throw.
-                bool spentAir = bodyState == "ThrowAir" ? !grounded : grounded && !animator.GetBool("isMoving");
-                if (spent || !spentAir)
+                bool footingFits = bodyState == "ThrowAir" ? !grounded : grounded && !animator.GetBool("isMoving");
+                if (spent || !footingFits)
                     animator.CrossFadeInFixedTime("BufferEmpty", spent ? 0.22f : keepTurn, fullBody);
             }
             // The bones must be put back every frame, before any early return. Otherwise last
@@ -138,8 +138,8 @@ namespace HakuMod.Survivors.Haku.Components
             // what the animation did to the chest, split into the lean about the
             // right axis and the rest of the turn
             Quaternion turn = rotation * Quaternion.Inverse(rest), lean = Twist(turn, right);
-            Quaternion view = turn * Quaternion.Inverse(lean);
-            Quaternion torso = Quaternion.Slerp(Quaternion.identity, view, keepTurn)
+            Quaternion swing = turn * Quaternion.Inverse(lean);
+            Quaternion torso = Quaternion.Slerp(Quaternion.identity, swing, keepTurn)
                 * Quaternion.Slerp(Quaternion.identity, lean, keepLean);
 
             // Only `weight` of the correction is applied, so the keep fades in and out with the
@@ -150,14 +150,14 @@ namespace HakuMod.Survivors.Haku.Components
             if (body && body.inputBank)
             {
                 Vector3 sight = body.inputBank.aimDirection;
-                Vector3 yaw0 = Vector3.ProjectOnPlane(sight, up);
-                if (yaw0.sqrMagnitude > 0.0001f)
+                Vector3 flatSight = Vector3.ProjectOnPlane(sight, up);
+                if (flatSight.sqrMagnitude > 0.0001f)
                 {
                     // The aim is split into yaw around the model's up axis and pitch around the
                     // horizontal side axis, each clamped before it is scaled down.
-                    float sideways = Mathf.Clamp(Vector3.SignedAngle(transform.forward, yaw0, up), -maxYaw, maxYaw);
-                    float updown = Mathf.Clamp(Vector3.SignedAngle(yaw0, sight, Vector3.Cross(up, yaw0)), -maxPitch, maxPitch);
-                    Vector3 axis = Vector3.Cross(up, yaw0).normalized;
+                    float sideways = Mathf.Clamp(Vector3.SignedAngle(transform.forward, flatSight, up), -maxYaw, maxYaw);
+                    float updown = Mathf.Clamp(Vector3.SignedAngle(flatSight, sight, Vector3.Cross(up, flatSight)), -maxPitch, maxPitch);
+                    Vector3 axis = Vector3.Cross(up, flatSight).normalized;
                     Apply(ref chest, Quaternion.AngleAxis(sideways * chestYaw * weight, up)
                         * Quaternion.AngleAxis(updown * chestPitch * weight, axis));
                     Apply(ref head, Quaternion.AngleAxis(sideways * headYaw * weight, up)
@@ -172,20 +172,20 @@ namespace HakuMod.Survivors.Haku.Components
         {
             if (gesture < 0) return 0f;
             AnimatorStateInfo now = animator.GetCurrentAnimatorStateInfo(gesture);
-            float built;
+            float share;
             if (animator.IsInTransition(gesture))
             {
                 AnimatorStateInfo next = animator.GetNextAnimatorStateInfo(gesture);
                 float amount = animator.GetAnimatorTransitionInfo(gesture).normalizedTime;
                 // During a crossfade, each side adds its own share. A throw into a throw therefore
                 // stays at 1, and a throw out to something else falls off linearly.
-                built = (Built(now) ? 1f - amount : 0f) + (Built(next) ? amount : 0f);
+                share = (IsThrow(now) ? 1f - amount : 0f) + (IsThrow(next) ? amount : 0f);
             }
-            else built = Built(now) ? 1f : 0f;
-            return Mathf.Clamp01(built) * animator.GetLayerWeight(gesture);
+            else share = IsThrow(now) ? 1f : 0f;
+            return Mathf.Clamp01(share) * animator.GetLayerWeight(gesture);
         }
 
-        static bool Built(AnimatorStateInfo state)
+        static bool IsThrow(AnimatorStateInfo state)
         {
             return state.IsName("ThrowCycle") || state.IsName("SwallowThrow") || state.IsName("SwallowAirThrow");
         }
