@@ -118,7 +118,7 @@ namespace HakuMod.Survivors.Haku.Components
                 // ThrowAir, or grounded and standing still for a ground throw.
                 bool footingFits = bodyState == "ThrowAir" ? !grounded : grounded && !animator.GetBool("isMoving");
                 if (spent || !footingFits)
-                    animator.CrossFadeInFixedTime("BufferEmpty", spent ? 0.22f : keepTurn, fullBody);
+                    animator.CrossFadeInFixedTime("BufferEmpty", spent ? 0.22f : 0.15f, fullBody);
             }
             // The bones must be put back every frame, before any early return. Otherwise last
             // frame's offset would pile up on top of poses the Animator did not rewrite.
