@@ -50,7 +50,7 @@ namespace HakuMod.Survivors.Haku.Components
         /// <summary>
         /// Between 4 and 10 units the body's size is eased out; beyond 10 the units are plain.
         /// </summary>
-        private const float framedScale = 10f;
+        private const float plainFrom = 10f;
         private static readonly FieldInfo fadeAlpha =
             typeof(FadeToBlackManager).GetField("alpha", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
         private static readonly FieldInfo lerpCameraState =
@@ -149,22 +149,22 @@ namespace HakuMod.Survivors.Haku.Components
             Shot shot = Sample(time);
 
             // Fully scaled for close shots, ramped off for far ones.
-            float reach = Mathf.Lerp(scale, 1f, Mathf.SmoothStep(0f, 1f,
-                (shot.distance - scaledUpTo) / (framedScale - scaledUpTo)));
+            float unit = Mathf.Lerp(scale, 1f, Mathf.SmoothStep(0f, 1f,
+                (shot.distance - scaledUpTo) / (plainFrom - scaledUpTo)));
 
             // Measured from the feet rather than the hips.
-            Vector3 feet = this.feet + forward * shot.ahead * reach;
-            Vector3 look = feet + Vector3.up * shot.look * reach;
+            Vector3 feet = this.feet + forward * shot.ahead * unit;
+            Vector3 look = feet + Vector3.up * shot.look * unit;
             Vector3 position = feet + (Quaternion.AngleAxis(shot.yaw, Vector3.up)
-                * forward * shot.distance + Vector3.up * shot.height) * reach;
+                * forward * shot.distance + Vector3.up * shot.height) * unit;
 
             // A shot that passes through the world is pulled in front of it.
             Vector3 toward = position - look;
-            float reaches = toward.magnitude;
+            float length = toward.magnitude;
             RaycastHit hit;
-            if (reaches > 0.01f && Physics.SphereCast(look, 0.3f, toward / reaches,
-                out hit, reaches, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
-                position = look + toward / reaches * Mathf.Max(0.8f, hit.distance);
+            if (length > 0.01f && Physics.SphereCast(look, 0.3f, toward / length,
+                out hit, length, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
+                position = look + toward / length * Mathf.Max(0.8f, hit.distance);
 
             if (trackWeight > 0f)
                 look = Vector3.Lerp(look, track, Mathf.Clamp01(trackWeight));
