@@ -178,10 +178,10 @@ namespace HakuMod.Survivors.Haku.Components
 
             // The quiet shatter is used only if that asset exists. Otherwise the normal shatter
             // plays.
-            GameObject blast0 = shot.quiet && HakuAssets.shatterQuietEffect
+            GameObject shatter = shot.quiet && HakuAssets.shatterQuietEffect
                 ? HakuAssets.shatterQuietEffect : HakuAssets.shatterEffect;
-            if (blast0)
-                EffectManager.SpawnEffect(blast0, new EffectData { origin = point, scale = shot.radius * 0.45f }, true);
+            if (shatter)
+                EffectManager.SpawnEffect(shatter, new EffectData { origin = point, scale = shot.radius * 0.45f }, true);
             if (HakuAssets.hitSparkEffect)
                 EffectManager.SpawnEffect(HakuAssets.hitSparkEffect, new EffectData { origin = point, scale = 1.5f }, true);
             if (shot.last)
