@@ -40,15 +40,15 @@ namespace HakuMod.Survivors.Haku.Components
             if (!body || !health || !wasAlive) return;
             if (!health.alive) { wasAlive = false; StormVoice.Say(gameObject, HakuVoiceLines.Death, 1f, true); return; }
             float now = Time.time;
-            float health_ = health.combinedHealth;
+            float currentHealth = health.combinedHealth;
             // Example: at 1000 max health, losing 150 or more since the last frame counts as a
             // heavy hit.
-            if (lastHealth - health_ >= heavyHit * health.fullCombinedHealth && now - lastHurt > hurtCooldown)
+            if (lastHealth - currentHealth >= heavyHit * health.fullCombinedHealth && now - lastHurt > hurtCooldown)
             {
                 lastHurt = now;
                 StormVoice.Say(gameObject, HakuVoiceLines.Hurt);
             }
-            lastHealth = health_;
+            lastHealth = currentHealth;
             // Only the authority announces the dome being ready.
             if (!body.hasEffectiveAuthority) return;
             bool ready = DomeController.CanCast(body);
